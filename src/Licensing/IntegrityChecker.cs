@@ -133,7 +133,7 @@ public sealed class IntegrityChecker : IIntegrityChecker
         {
             // MainModule can be null or throw in restricted processes; null then makes CheckAsync
             // return Skip.
-            return Process.GetCurrentProcess().MainModule?.FileName;
+            return System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
         }
         catch
         {

@@ -15,10 +15,7 @@ namespace TorteFen.Sync;
 public sealed class ContextTracker : IDisposable
 {
     /// <summary>Directories whose path segments contain any of these names are ignored entirely.</summary>
-    private static readonly HashSet<string> IgnoredDirectorySegments = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "node_modules", ".git", ".tortefen", "__pycache__", "bin", "obj", ".vs"
-    };
+    private static readonly HashSet<string> IgnoredDirectorySegments = WorkspaceFileWalker.IgnoredDirectorySegments;
 
     /// <summary>File extensions that are always ignored regardless of folder.</summary>
     private static readonly HashSet<string> IgnoredFileExtensions = new(StringComparer.OrdinalIgnoreCase)

@@ -209,8 +209,8 @@ public static class SessionReader
                 {
                     // The check runs both ways, so a session in a sub-folder or in a parent folder
                     // of the workspace is accepted. An unrelated sibling folder fails both checks.
-                    var cwdInsideWs = PathsIsInside(parsed.Value.Cwd, workspacePath);
-                    var wsInsideCwd = PathsIsInside(workspacePath, parsed.Value.Cwd);
+                    var cwdInsideWs = WorkspacePathMatcher.IsInside(parsed.Value.Cwd, workspacePath);
+                    var wsInsideCwd = WorkspacePathMatcher.IsInside(workspacePath, parsed.Value.Cwd);
                     if (!cwdInsideWs && !wsInsideCwd)
                     {
                         crossWorkspaceLines++;
@@ -531,8 +531,8 @@ public static class SessionReader
                 continue;
             // Accept a session whose cwd is INSIDE workspacePath or a parent of it, so
             // sessions started in a sub-folder of the workspace still match.
-            var cwdInsideWs = PathsIsInside(cwd, workspacePath);
-            var wsInsideCwd = PathsIsInside(workspacePath, cwd);
+            var cwdInsideWs = WorkspacePathMatcher.IsInside(cwd, workspacePath);
+            var wsInsideCwd = WorkspacePathMatcher.IsInside(workspacePath, cwd);
             if (cwdInsideWs || wsInsideCwd)
                 return file;
             // Only the first foreign cwd is remembered, solely for the log message below.
@@ -595,53 +595,6 @@ public static class SessionReader
             Debug.WriteLine("[SessionReader] session_meta read failed for " + file + ": " + ex.Message);
         }
         return null;
-    }
-
-    /// <summary>Path-equality helper: full path + trailing-slash trim, compared
-    /// case-insensitively. Falls back to a plain case-insensitive comparison when a
-    /// path cannot be resolved.</summary>
-    private static bool PathsEquivalent(string a, string b)
-    {
-        try
-        {
-            var aFull = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            var bFull = Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            return string.Equals(aFull, bFull, StringComparison.OrdinalIgnoreCase);
-        }
-        catch
-        {
-            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-        }
-    }
-
-    /// <summary>Returns <c>true</c> if <paramref name="child"/> is the same directory as
-    /// <paramref name="parent"/> or any of its sub-directories. Used by the two external
-    /// readers so a session opened under <c>&lt;workspace&gt;\src</c> still surfaces in an
-    /// IDE whose workspace is just <c>&lt;workspace&gt;</c>, and so sibling folders like
-    /// <c>&lt;workspace&gt;-agent</c> do NOT match (the trailing separator is required).
-    /// Both inputs are normalised through Path.GetFullPath + trailing-slash trim before
-    /// comparison.
-    /// </summary>
-    private static bool PathsIsInside(string child, string parent)
-    {
-        // Empty input never counts as inside. A path that can't be resolved yields false rather
-        // than throwing.
-        if (string.IsNullOrEmpty(child) || string.IsNullOrEmpty(parent))
-            return false;
-        try
-        {
-            var c = Path.GetFullPath(child).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            var p = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            if (string.Equals(c, p, StringComparison.OrdinalIgnoreCase))
-                return true;
-            // The appended separator stops prefix false positives. For example, C:\ws-agent is not
-            // inside C:\ws, but C:\ws\src is.
-            return c.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-        }
-        catch
-        {
-            return false;
-        }
     }
 
     /// <summary>

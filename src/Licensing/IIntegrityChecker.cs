@@ -1,0 +1,6 @@
+namespace TorteFen.Licensing;
+
+public interface IIntegrityChecker
+{
+    Task<IntegrityResult> CheckAsync(CancellationToken ct = default);
+}

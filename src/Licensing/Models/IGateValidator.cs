@@ -1,0 +1,6 @@
+namespace TorteFen.Licensing.Models;
+
+internal interface IGateValidator
+{
+    bool IsValid(int featureFlag);
+}

@@ -4,26 +4,6 @@ using System.Collections.Generic;
 namespace TorteFen.Sync;
 
 /// <summary>
-/// Category of an assistant event; Other covers raw types not mapped to a specific kind.
-/// </summary>
-public enum CodexEventKind
-{
-    Text,
-    Diff,
-    FileChanges,
-    Plan,
-    ToolCall,
-    CommandExec,
-    AgentPhase,
-    TokenCount,
-    TurnComplete,
-    TurnAborted,
-    Warning,
-    Error,
-    Other
-}
-
-/// <summary>
 /// One parsed assistant event. Only the fields relevant to its Kind are expected to be filled; the
 /// rest keep their defaults.
 /// </summary>

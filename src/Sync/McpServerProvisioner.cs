@@ -1071,7 +1071,7 @@ await import(pathToFileURL(globalIndex).href);";
             // want a hung --version call to block MCP setup.
             try
             {
-                using var p = Process.Start(new ProcessStartInfo
+                using var p = System.Diagnostics.Process.Start(new ProcessStartInfo
                 {
                     FileName = "node.exe",
                     UseShellExecute = false,
@@ -1131,7 +1131,7 @@ await import(pathToFileURL(globalIndex).href);";
         {
             try
             {
-                using var p = Process.Start(new ProcessStartInfo
+                using var p = System.Diagnostics.Process.Start(new ProcessStartInfo
                 {
                     FileName = commandExe,
                     UseShellExecute = false,
@@ -1474,7 +1474,7 @@ await import(pathToFileURL(globalIndex).href);";
                 // goes straight to Ready without flashing an install message.
                 Report(reporter, McpStatusKind.Installing, "Installing MCP dependencies (~30-90s, runs in background)…");
 
-                using var p = Process.Start(new ProcessStartInfo
+                using var p = System.Diagnostics.Process.Start(new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
                     WorkingDirectory = mcpServerDir,

@@ -273,7 +273,7 @@ namespace TorteFen.Sync.Antigravity
         /// Mirrors the format Claude's handoff header already uses, so the
         /// receiving agent reads both header shapes the same way.
         /// </summary>
-        private static string FormatDuration(TimeSpan d)
+        internal static string FormatDuration(TimeSpan d)
         {
             if (d <= TimeSpan.Zero) return string.Empty;
             // Parts are truncated, not rounded: 59.9 s gives "59s" and 90 minutes gives "1h 30m".

@@ -267,20 +267,20 @@ namespace TorteFen.Replay.Adapters
             var endOffset = StepOffset(steps, endExclusive - 1) + 1;
 
             return new TurnRecord(
-                id: TurnRecord.StableIdFromOffset(sessionId, startOffset),
-                ide: IdeName,
-                isSubagent: false,
-                sessionId: sessionId,
-                byteOffsetStart: startOffset,
-                byteOffsetEnd: endOffset,
-                startedAt: started,
-                userMessage: userText,
-                assistantSummary: SummarizeAssistant(assistantParts),
-                editOps: editOps,
-                allFilesReferenced: allFiles,
-                anyWritesAmbiguous: anyWrites,
-                workspacePath: _workspacePath,
-                isPending: isPending);
+                Id: TurnRecord.StableIdFromOffset(sessionId, startOffset),
+                IdeName: IdeName,
+                IsSubagent: false,
+                SessionPath: sessionId,
+                OffsetStart: startOffset,
+                OffsetEnd: endOffset,
+                Timestamp: started,
+                UserPrompt: userText,
+                AssistantSummary: SummarizeAssistant(assistantParts),
+                EditOps: editOps,
+                AllFilesAffected: allFiles,
+                IsReconstructable: anyWrites,
+                WorkspacePath: _workspacePath,
+                IsPending: isPending);
         }
 
         /// <summary>

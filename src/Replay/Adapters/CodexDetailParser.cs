@@ -521,20 +521,20 @@ namespace TorteFen.Replay.Adapters
             bool readOnly = ops.Count == 0 || ops.All(op => op.OpType != EditOpType.Write);
 
             return new TurnRecord(
-                id: TurnRecord.StableIdFromOffset(sessionPath, offsetStart),
-                ide: IdeName,
-                isSidechain: false,
-                sessionPath: sessionPath,
-                offsetStart: offsetStart,
-                offsetEnd: offsetEnd,
-                timestampUtc: ts,
-                userPrompt: userPrompt,
-                assistantSummary: summary,
-                editOps: ops,
-                filesTouched: filesAll,
-                isReadOnly: readOnly,
-                workspacePath: _workspacePath,
-                isPending: isPending);
+                Id: TurnRecord.StableIdFromOffset(sessionPath, offsetStart),
+                IdeName: IdeName,
+                IsSubagent: false,
+                SessionPath: sessionPath,
+                OffsetStart: offsetStart,
+                OffsetEnd: offsetEnd,
+                Timestamp: ts,
+                UserPrompt: userPrompt,
+                AssistantSummary: summary,
+                EditOps: ops,
+                AllFilesAffected: filesAll,
+                IsReconstructable: readOnly,
+                WorkspacePath: _workspacePath,
+                IsPending: isPending);
         }
 
         private static bool IsTaskComplete(JsonElement root)

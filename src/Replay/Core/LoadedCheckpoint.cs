@@ -5,8 +5,8 @@ namespace TorteFen.Replay.Core;
 public sealed record LoadedCheckpointFile(
     string RelativePath,
     string AbsolutePath,
-    string PreContent,
-    string PostContent,
+    string? PreContent,
+    string? PostContent,
     ReconstructionStatus PreStatus,
     PostStateStatus PostStatus,
     string? FailReason);

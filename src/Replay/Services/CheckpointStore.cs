@@ -343,8 +343,8 @@ public sealed class CheckpointStore
                 loadedFiles.Add(new LoadedCheckpointFile(
                     RelativePath: f.Path,
                     AbsolutePath: absPath,
-                    Pre:          pre,
-                    Post:         post,
+                    PreContent:   pre,
+                    PostContent:  post,
                     PreStatus:    f.PreStatus,
                     PostStatus:   f.PostStatus,
                     FailReason:   f.FailReason));

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using TorteFen.Replay.Core;
 
@@ -110,7 +111,7 @@ public sealed class RestoreService
             if (f.AbsolutePath is not null && !f.AbsolutePath.StartsWith(_workspacePath, StringComparison.OrdinalIgnoreCase))
                 continue;
             // Pre and Post are filtered differently. Pre accepts any status except
-            // Unreconstructable, while Post accepts only Success.
+            // Unreconstructable, while Post accepts only Captured.
             if (direction == RestoreDirection.Pre)
             {
                 // After this filter the chosen content is never null, which is what the later
@@ -121,7 +122,7 @@ public sealed class RestoreService
             else
             {
                 if (f.PostContent is null) continue;
-                if (f.PostStatus != ReconstructionStatus.Success) continue;
+                if (f.PostStatus != PostStateStatus.Captured) continue;
             }
             files.Add(f);
         }
@@ -427,7 +428,7 @@ public sealed class RestoreService
         // Opening Explorer is a nicety, not a contract. Failure is logged but doesn't fail the operation.
         try
         {
-            Process.Start(new ProcessStartInfo
+            System.Diagnostics.Process.Start(new ProcessStartInfo
             {
                 FileName = "explorer.exe",
                 Arguments = $"\"{folder}\"",

@@ -196,7 +196,7 @@ public sealed class SnapshotRestoreService
             Direction: RestoreDirection.Pre,
             BackupPath: backupZipPath,
             FilesRestored: ok ? -1 : 0,
-            SkippedPaths: Array.Empty<string>(),
+            FilesSkipped: Array.Empty<string>(),
             Error: ok ? null : "Rollback partially failed — check log for which files didn't restore.",
             CompletedAtUtc: DateTime.UtcNow);
     }
@@ -257,7 +257,7 @@ public sealed class SnapshotRestoreService
             Direction: RestoreDirection.Pre,
             BackupPath: null,
             FilesRestored: restored,
-            SkippedPaths: skipped,
+            FilesSkipped: skipped,
             Error: skipped.Count == 0 ? null : $"{skipped.Count} file(s) failed to materialize.",
             CompletedAtUtc: DateTime.UtcNow);
     }
@@ -385,7 +385,7 @@ public sealed class SnapshotRestoreService
                 Direction: RestoreDirection.Pre,
                 BackupPath: backupPath,
                 FilesRestored: restored,
-                SkippedPaths: skipped,
+                FilesSkipped: skipped,
                 Error: rolledBack
                     ? abortError + " Workspace rolled back from backup."
                     : abortError + " ROLLBACK ALSO FAILED — manual recovery from " + backupPath + " required.",
@@ -400,7 +400,7 @@ public sealed class SnapshotRestoreService
             Direction: RestoreDirection.Pre,
             BackupPath: backupPath,
             FilesRestored: restored,
-            SkippedPaths: skipped,
+            FilesSkipped: skipped,
             Error: skipped.Count == 0 ? null : $"{skipped.Count} file(s) were locked or unwritable; original content preserved for those.",
             CompletedAtUtc: DateTime.UtcNow);
     }
@@ -460,7 +460,7 @@ public sealed class SnapshotRestoreService
             Direction: RestoreDirection.Pre,
             BackupPath: null,
             FilesRestored: restored,
-            SkippedPaths: skipped,
+            FilesSkipped: skipped,
             Error: skipped.Count == 0 ? null : $"{skipped.Count} file(s) failed to write.",
             CompletedAtUtc: DateTime.UtcNow);
     }
@@ -472,7 +472,7 @@ public sealed class SnapshotRestoreService
     {
         try
         {
-            Process.Start(new ProcessStartInfo
+            System.Diagnostics.Process.Start(new ProcessStartInfo
             {
                 FileName = "explorer.exe",
                 Arguments = "\"" + folder + "\"",

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Media;
+
+namespace TorteFen.Core;
+
+/// <summary>
+/// Lists the tools the Welcome screen and the tab bar offer: the built-in IDEs under
+/// RulesGenerator's names, installed or not, then AppConfig's custom tools. Classic IDEs are
+/// found by their usual install folders; the MSIX apps (Codex, Claude) by their package through
+/// PowerShell, which also gives their AppUserModelID. The list is cached until InvalidateCache or
+/// a user-initiated call.
+/// </summary>
+public static class InstalledToolDetector
+{
+    private sealed record BuiltIn(string Name, Color Accent, string? MsixPackage, params string[] Candidates);
+
+    private static readonly string LocalPrograms = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
+    private static readonly string ProgramFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+
+    private static readonly BuiltIn[] BuiltIns =
+    {
+        new("Cursor", Color.FromRgb(0x8A, 0x8F, 0x98), null,
+            Path.Combine(LocalPrograms, "cursor", "Cursor.exe")),
+        new("VS Code (Copilot)", Color.FromRgb(0x00, 0x7A, 0xCC), null,
+            Path.Combine(LocalPrograms, "Microsoft VS Code", "Code.exe"),
+            Path.Combine(ProgramFiles, "Microsoft VS Code", "Code.exe")),
+        new("Windsurf", Color.FromRgb(0x09, 0xB6, 0xA2), null,
+            Path.Combine(LocalPrograms, "Windsurf", "Windsurf.exe")),
+        new("Antigravity", Color.FromRgb(0x42, 0x85, 0xF4), null,
+            Path.Combine(LocalPrograms, "Antigravity", "Antigravity IDE.exe"),
+            Path.Combine(LocalPrograms, "Antigravity", "Antigravity.exe")),
+        new("Codex", Color.FromRgb(0x10, 0xA3, 0x7F), "OpenAI.Codex"),
+        new("Claude Code", Color.FromRgb(0xD9, 0x77, 0x57), "Claude"),
+    };
+
+    private static readonly Color CustomAccent = Color.FromRgb(0x9A, 0x9A, 0x9A);
+
+    private static readonly object Lock = new();
+    private static List<DetectedTool>? _cache;
+
+    public static List<DetectedTool> DetectTools(AppConfig config, bool userInitiated)
+    {
+        lock (Lock)
+        {
+            if (_cache == null || userInitiated)
+            {
+                _cache = Detect(config);
+                Debug.WriteLine($"[InstalledToolDetector] Detected {_cache.Count(t => t.IsInstalled)}/{_cache.Count} installed " +
+                                $"(userInitiated={userInitiated})");
+            }
+            // A new list over the cached tools, so callers can't change the cache but icons set on
+            // a tool stay with it.
+            return new List<DetectedTool>(_cache);
+        }
+    }
+
+    public static void InvalidateCache()
+    {
+        lock (Lock) _cache = null;
+    }
+
+    private static List<DetectedTool> Detect(AppConfig config)
+    {
+        var tools = new List<DetectedTool>();
+        foreach (var b in BuiltIns)
+        {
+            string? exe = null;
+            string? aumid = null;
+            if (b.MsixPackage != null)
+            {
+                (aumid, exe) = ProbeAumid(b.MsixPackage);
+            }
+            else
+            {
+                exe = b.Candidates.FirstOrDefault(File.Exists);
+            }
+            tools.Add(new DetectedTool
+            {
+                Name = b.Name,
+                ExePath = exe,
+                AppUserModelId = aumid,
+                AccentColor = b.Accent,
+                IsInstalled = exe != null,
+            });
+        }
+
+        foreach (var (name, exe) in config.CustomToolPaths)
+        {
+            tools.Add(new DetectedTool
+            {
+                Name = name,
+                ExePath = exe,
+                AccentColor = CustomAccent,
+                IsInstalled = File.Exists(exe),
+                IsCustom = true,
+            });
+        }
+        return tools;
+    }
+
+    /// <summary>
+    /// Asks PowerShell for an installed MSIX package by name and returns its AppUserModelID
+    /// ("PackageFamilyName!AppId") and the executable its manifest names. (null, null) where the
+    /// package isn't installed or there is no Windows PowerShell.
+    /// </summary>
+    private static (string? Aumid, string? ExePath) ProbeAumid(string packageName)
+    {
+        if (!OperatingSystem.IsWindows()) return (null, null);
+        try
+        {
+            var script =
+                $"$p = Get-AppxPackage -Name '{packageName}' | Select-Object -First 1; " +
+                "if ($p) { $a = (Get-AppxPackageManifest $p).Package.Applications.Application | Select-Object -First 1; " +
+                "$p.PackageFamilyName + '!' + $a.Id; Join-Path $p.InstallLocation $a.Executable }";
+            var psi = new ProcessStartInfo("powershell.exe")
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            };
+            foreach (var arg in new[] { "-NoProfile", "-NonInteractive", "-Command", script }) psi.ArgumentList.Add(arg);
+            using var ps = System.Diagnostics.Process.Start(psi);
+            if (ps == null) return (null, null);
+            var output = ps.StandardOutput.ReadToEnd();
+            ps.WaitForExit(10_000);
+
+            // Lines are trimmed: an AUMID with whitespace would fail at activation.
+            var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (lines.Length < 2 || !lines[0].Contains('!') || lines[0].EndsWith('!')) return (null, null);
+            return (lines[0], lines[1]);
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine($"[InstalledToolDetector] ProbeAumid({packageName}) failed: {ex.Message}");
+            return (null, null);
+        }
+    }
+}

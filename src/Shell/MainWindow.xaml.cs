@@ -1065,7 +1065,7 @@ namespace TorteFen.Shell
 
                         if (!string.IsNullOrEmpty(md))
                         {
-                            logger.WriteContinuityEntry("Antigravity", md, sessionTurnCount: 0);
+                            logger.WriteContinuityEntry("Antigravity", md, turnCount: 0);
                             MarkChattingAnchor();
                         }
                         else
@@ -2305,8 +2305,8 @@ namespace TorteFen.Shell
             TorteFen.Sync.McpServerProvisioner.EnsureMcpServer(
                 path,
                 tools,
-                onStatus: status => Dispatcher.BeginInvoke(() => StatusBarControl.ShowMcpStatus(status)),
-                isMcpAcknowledged: key => _appConfig.HasMcpAcknowledgment(key));
+                reporter: status => Dispatcher.BeginInvoke(() => StatusBarControl.ShowMcpStatus(status)),
+                isAcknowledged: key => _appConfig.HasMcpAcknowledgment(key));
 
             PopulateTabs(tools, path, preferredToolName);
 
@@ -2543,7 +2543,7 @@ namespace TorteFen.Shell
                 {
                     try
                     {
-                        await _transitionEngine.SwitchVisualAsync(prev, tab);
+                        await _transitionEngine.SwitchVisualAsync(prev, tab, CancellationToken.None);
                     }
                     catch (Exception ex)
                     {
@@ -2731,11 +2731,11 @@ namespace TorteFen.Shell
                 if (isMsix)
                 {
                     strategy = await _msixPipeline!.EmbedAsync(
-                        processInfo, containerHwnd, tab.AppUserModelId!);
+                        processInfo, containerHwnd, tab.AppUserModelId!, CancellationToken.None);
                 }
                 else
                 {
-                    strategy = await _strategyDetector.DetectAsync(processInfo, containerHwnd);
+                    strategy = await _strategyDetector.DetectAsync(processInfo, containerHwnd, CancellationToken.None);
                 }
                 Debug.WriteLine($"[MainWindow] Strategy detected: {strategy.Type} for {tab.Name}");
 
@@ -3249,7 +3249,7 @@ namespace TorteFen.Shell
                     bool ok;
                     try
                     {
-                        ok = await posSync.EmbedAsync(appHwnd, tab.ContainerHwnd, freshOffset);
+                        ok = await posSync.EmbedAsync(appHwnd, tab.ContainerHwnd, freshOffset, CancellationToken.None);
                     }
                     catch (Exception ex)
                     {
@@ -3275,7 +3275,7 @@ namespace TorteFen.Shell
                         bool backOk;
                         try
                         {
-                            backOk = await fallback.EmbedAsync(appHwnd, tab.ContainerHwnd, freshOffset);
+                            backOk = await fallback.EmbedAsync(appHwnd, tab.ContainerHwnd, freshOffset, CancellationToken.None);
                         }
                         catch (Exception ex)
                         {

@@ -66,6 +66,7 @@ public static class InstalledToolDetector
 
     private static List<DetectedTool> Detect(AppConfig config)
     {
+        var msix = ProbeAumid(BuiltIns.Where(b => b.MsixPackage != null).Select(b => b.MsixPackage!));
         var tools = new List<DetectedTool>();
         foreach (var b in BuiltIns)
         {
@@ -73,7 +74,7 @@ public static class InstalledToolDetector
             string? aumid = null;
             if (b.MsixPackage != null)
             {
-                (aumid, exe) = ProbeAumid(b.MsixPackage);
+                if (msix.TryGetValue(b.MsixPackage, out var found)) (aumid, exe) = found;
             }
             else
             {
@@ -104,19 +105,21 @@ public static class InstalledToolDetector
     }
 
     /// <summary>
-    /// Asks PowerShell for an installed MSIX package by name and returns its AppUserModelID
-    /// ("PackageFamilyName!AppId") and the executable its manifest names. (null, null) where the
-    /// package isn't installed or there is no Windows PowerShell.
+    /// Asks PowerShell, in one run, for the installed MSIX packages of the given names and returns,
+    /// per package name, its AppUserModelID ("PackageFamilyName!AppId") and the executable its
+    /// manifest names. Empty where none is installed or there is no Windows PowerShell.
     /// </summary>
-    private static (string? Aumid, string? ExePath) ProbeAumid(string packageName)
+    private static Dictionary<string, (string Aumid, string ExePath)> ProbeAumid(IEnumerable<string> packageNames)
     {
-        if (!OperatingSystem.IsWindows()) return (null, null);
+        var found = new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase);
+        if (!OperatingSystem.IsWindows()) return found;
         try
         {
+            var names = string.Join(",", packageNames.Select(n => "'" + n + "'"));
             var script =
-                $"$p = Get-AppxPackage -Name '{packageName}' | Select-Object -First 1; " +
+                $"foreach ($n in @({names})) {{ $p = Get-AppxPackage -Name $n | Select-Object -First 1; " +
                 "if ($p) { $a = (Get-AppxPackageManifest $p).Package.Applications.Application | Select-Object -First 1; " +
-                "$p.PackageFamilyName + '!' + $a.Id; Join-Path $p.InstallLocation $a.Executable }";
+                "$n + '|' + $p.PackageFamilyName + '!' + $a.Id + '|' + (Join-Path $p.InstallLocation $a.Executable) } }";
             var psi = new ProcessStartInfo("powershell.exe")
             {
                 RedirectStandardOutput = true,
@@ -125,19 +128,22 @@ public static class InstalledToolDetector
             };
             foreach (var arg in new[] { "-NoProfile", "-NonInteractive", "-Command", script }) psi.ArgumentList.Add(arg);
             using var ps = System.Diagnostics.Process.Start(psi);
-            if (ps == null) return (null, null);
+            if (ps == null) return found;
             var output = ps.StandardOutput.ReadToEnd();
             ps.WaitForExit(10_000);
 
-            // Lines are trimmed: an AUMID with whitespace would fail at activation.
-            var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            if (lines.Length < 2 || !lines[0].Contains('!') || lines[0].EndsWith('!')) return (null, null);
-            return (lines[0], lines[1]);
+            // Fields are trimmed: an AUMID with whitespace would fail at activation.
+            foreach (var line in output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var f = line.Split('|', StringSplitOptions.TrimEntries);
+                if (f.Length != 3 || !f[1].Contains('!') || f[1].EndsWith('!') || f[2].Length == 0) continue;
+                found[f[0]] = (f[1], f[2]);
+            }
         }
         catch (Exception ex)
         {
-            Debug.WriteLine($"[InstalledToolDetector] ProbeAumid({packageName}) failed: {ex.Message}");
-            return (null, null);
+            Debug.WriteLine($"[InstalledToolDetector] ProbeAumid failed: {ex.Message}");
         }
+        return found;
     }
 }

@@ -184,9 +184,9 @@ public sealed class ActivationViewModel : System.ComponentModel.INotifyPropertyC
                 .ActivateAsync(_licenseKey.Trim())
                 .ConfigureAwait(true); // Stay on UI thread for VM updates
 
-            // Only Active and Trialing count as success; any other returned status leaves the user
+            // Only Active and TrialActive count as success; any other returned status leaves the user
             // on this screen with a message.
-            if (status is LicenseStatus.Active or LicenseStatus.Trialing)
+            if (status is LicenseStatus.Active or LicenseStatus.TrialActive)
             {
                 Debug.WriteLine($"[ActivationViewModel] Activation succeeded — status={status}");
                 ActivationCompleted?.Invoke(this, EventArgs.Empty);
@@ -346,7 +346,7 @@ public sealed class ActivationViewModel : System.ComponentModel.INotifyPropertyC
         {
             // UseShellExecute hands the URL to the default browser; failures are only logged so a
             // missing handler cannot crash the view model.
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (Exception ex)
         {

@@ -199,8 +199,7 @@ public static class SessionReader
                 sawAnyParseableLine = true;
 
                 // Only finished assistant turns are shown.
-                if (parsed.Value.Role == "assistant"
-                    && !string.Equals(parsed.Value.StopReason, "end_turn", StringComparison.Ordinal))
+                if (!IsShownClaudeLine(parsed.Value))
                     continue;
 
                 // workspace-isolation: the session must run IN `workspacePath`, inside a
@@ -225,13 +224,7 @@ public static class SessionReader
                 if (string.IsNullOrWhiteSpace(parsed.Value.Content))
                     continue;
 
-                messages.Add(new ChatMessage
-                {
-                    Role = parsed.Value.Role,
-                    Content = parsed.Value.Content.Trim(),
-                    Timestamp = parsed.Value.Timestamp,
-                    IdeName = ClaudeIde,
-                });
+                messages.Add(ToClaudeMessage(parsed.Value));
             }
         }
 
@@ -254,6 +247,34 @@ public static class SessionReader
         // returns items 15 to 24; with 8 messages it returns the same list instance, not a copy.
         return TakeTail(messages, count);
     }
+
+    /// <summary>
+    /// The messages of one Claude Code session file, with no workspace filter: the caller named
+    /// the session (the Copilot proxy's external session).
+    /// </summary>
+    internal static List<ChatMessage> ReadClaudeSessionFile(string file)
+    {
+        var messages = new List<ChatMessage>();
+        foreach (var line in ReadAllLinesWithRetry(file))
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+            var parsed = TryParseClaudeLineRaw(line);
+            if (parsed.HasValue && IsShownClaudeLine(parsed.Value) && !string.IsNullOrWhiteSpace(parsed.Value.Content))
+                messages.Add(ToClaudeMessage(parsed.Value));
+        }
+        return messages;
+    }
+
+    private static bool IsShownClaudeLine(ClaudeLineParse p)
+        => p.Role != "assistant" || string.Equals(p.StopReason, "end_turn", StringComparison.Ordinal);
+
+    private static ChatMessage ToClaudeMessage(ClaudeLineParse p) => new()
+    {
+        Role = p.Role,
+        Content = p.Content.Trim(),
+        Timestamp = p.Timestamp,
+        IdeName = ClaudeIde,
+    };
 
     /// <summary>
     /// Enumerates every `*.jsonl` under `~/.claude/projects/` (one level deep), mtime-descending.

@@ -1643,7 +1643,7 @@ await import(pathToFileURL(globalIndex).href);";
         /// <item>serialized output matches existing disk content (serializer normalized whitespace) → byte-skip.</item>
         /// </list>
         /// </summary>
-        private static void RegisterJsonEntry(
+        internal static void RegisterJsonEntry(
             string filePath,
             string parentKey,
             string serverKey,
@@ -1908,7 +1908,7 @@ await import(pathToFileURL(globalIndex).href);";
         /// A header found mid-line (e.g. inside a quoted value) is left alone
         /// and the write is skipped.
         /// </summary>
-        private static void RegisterCodexTomlEntry(string filePath, string indexJsPath)
+        internal static void RegisterCodexTomlEntry(string filePath, string indexJsPath)
         {
             try
             {

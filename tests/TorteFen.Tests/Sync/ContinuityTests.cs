@@ -154,6 +154,30 @@ public class ContinuityTests
     }
 
     [Fact]
+    public void CopilotProxiedSession_IsSummarisedUnderTheCopilotTab_OnlyForItsWorkspace()
+    {
+        using var home = new TestHome();
+        var ws = home.Dir("ws");
+        var tab = "VS Code (Copilot)";
+        Assert.Null(CopilotProxiedSummaryBuilder.TryBuild(ws, tab, TimeSpan.Zero, 5, 0, null));
+
+        File.WriteAllText(Path.Combine(home.Dir(".tortefen"), "copilot-proxy-session.json"),
+            Line(new { workspacePath = ws, providerType = "claude-code", externalSessionId = "abc-123" }));
+        File.WriteAllLines(Path.Combine(home.Dir(".claude/projects/p"), "abc-123.jsonl"), new[]
+        {
+            Line(new { type = "user", message = new { role = "user", content = "Split the module" } }),
+            Line(new { type = "assistant", message = new { role = "assistant", content = LongReply, stop_reason = "end_turn" } }),
+        });
+
+        var summary = CopilotProxiedSummaryBuilder.TryBuild(ws, tab, TimeSpan.Zero, 5, 0, null);
+        Assert.NotNull(summary);
+        Assert.Equal("Split the module", Assert.Single(summary.Turns).UserMessage);
+        Assert.StartsWith($"[CONTINUITY CONTEXT from {tab} — 1 turn]", summary.FormatAsText());
+        Assert.Equal("abc-123", CopilotSessionRouter.GetActiveSession(ws + "/")?.ExternalSessionId);
+        Assert.Null(CopilotSessionRouter.GetActiveSession(home.Dir("other")));
+    }
+
+    [Fact]
     public async Task AntigravityTranscript_IsRenderedAsHandoff_WithCodeBodiesStripped()
     {
         using var home = new TestHome();

@@ -351,9 +351,9 @@ namespace TorteFen.Replay.Adapters
                 }
 
                 ops.Add(new EditOp(
-                    TargetFile: targetFile,
-                    OldText:    target ?? string.Empty,
-                    NewText:    replacement ?? string.Empty,
+                    FilePath:   targetFile,
+                    OldString:  target ?? string.Empty,
+                    NewString:  replacement ?? string.Empty,
                     OpType:     EditOpType.StrReplace));
                 return;
             }
@@ -365,9 +365,9 @@ namespace TorteFen.Replay.Adapters
                 // than showing the marker text as content.
                 if (AntigravityTranscriptParser.LooksTruncated(content)) content = null;
                 ops.Add(new EditOp(
-                    TargetFile: targetFile,
-                    OldText:    string.Empty,
-                    NewText:    content ?? string.Empty,
+                    FilePath:   targetFile,
+                    OldString:  string.Empty,
+                    NewString:  content ?? string.Empty,
                     OpType:     EditOpType.Write));
                 return;
             }
@@ -378,9 +378,9 @@ namespace TorteFen.Replay.Adapters
             if (LooksLikeFileEdit(name))
             {
                 ops.Add(new EditOp(
-                    TargetFile: targetFile,
-                    OldText:    string.Empty,
-                    NewText:    string.Empty,
+                    FilePath:   targetFile,
+                    OldString:  string.Empty,
+                    NewString:  string.Empty,
                     OpType:     EditOpType.Write));
             }
         }

@@ -296,15 +296,24 @@ namespace TorteFen.Replay.Adapters
             long offsetEnd = endExclusive > startInclusive ? buffer[endExclusive - 1].OffsetEnd : 0;
             string sessionPath = endExclusive > startInclusive ? buffer[startInclusive].SessionPath : string.Empty;
 
+            // Replaying the same call twice would double its edits, so the call_ids of the applied
+            // patch_apply_end events in the range are gathered first, and an apply_patch
+            // custom_tool_call with one of those ids is skipped wherever it stands.
             HashSet<string> returnedCallIds = new HashSet<string>(StringComparer.Ordinal);
+            for (int i = startInclusive; i < endExclusive; i++)
+            {
+                JsonElement r = buffer[i].Json;
+                if (ReadStringProp(r, "type") == "event_msg" && r.TryGetProperty("payload", out JsonElement p)
+                    && ReadStringProp(p, "type") == "patch_apply_end"
+                    && !(p.TryGetProperty("success", out JsonElement ok) && ok.ValueKind == JsonValueKind.False))
+                {
+                    returnedCallIds.Add(ReadStringProp(p, "call_id"));
+                }
+            }
 
             string? lastFinalAnswer = null;
             string? lastCompleteMessage = null;
 
-            // Replaying the same call twice would double its edits, so within a turn event_msg
-            // patch_apply_end entries register their call_id here. A later custom_tool_call with
-            // the same id is then skipped. The check only works when the end event comes earlier
-            // in the buffer than the tool call.
             for (int i = startInclusive; i < endExclusive; i++)
             {
                 JsonElement root = buffer[i].Json;
@@ -372,15 +381,6 @@ namespace TorteFen.Replay.Adapters
                                 if (payload.TryGetProperty("success", out JsonElement successEl) && successEl.ValueKind == JsonValueKind.False)
                                 {
                                     break;
-                                }
-
-                                // The call_id is recorded only for patches that were not marked
-                                // failed. A failed patch_apply_end therefore lets the matching
-                                // custom_tool_call input still be parsed.
-                                string callId = ReadStringProp(payload, "call_id");
-                                if (!string.IsNullOrEmpty(callId))
-                                {
-                                    returnedCallIds.Add(callId);
                                 }
 
                                 if (payload.TryGetProperty("changes", out JsonElement changes) && changes.ValueKind == JsonValueKind.Object)

@@ -50,6 +50,8 @@ namespace TorteFen.Replay.Core
 
                 // Encoding.UTF8 명시: BOM 없는 파일과 있는 파일 모두 올바르게 처리
                 using var reader = new StreamReader(fs, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true);
+                // A second handle reads each line's terminator, which ReadLine drops.
+                using var peek = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 // Lines appended after this point can still be read, but lineEnd is capped at this
                 // length.
@@ -60,16 +62,12 @@ namespace TorteFen.Replay.Core
 
                 while ((line = reader.ReadLine()) != null)
                 {
-                    // UTF-8 bytes 길이로 스트림 위치 계산
-                    // - "\r\n" (CRLF): ReadLine 이 \r 을 제거 → GetByteCount+1 = 라인+1바이트 (오차 1, 허용)
-                    // - "\n" (LF): 정확하게 처리됨
+                    // UTF-8 bytes 길이로 스트림 위치 계산 (줄바꿈: "\r\n" 2바이트, "\n" 1바이트)
                     long lineStart = runningPos;
                     // Positions count UTF-8 bytes, not characters: "é" is 2 bytes, so the line "é"
                     // spans 3 bytes with its LF.
                     int numBytes = Encoding.UTF8.GetByteCount(line);
-                    // With CRLF the stored offset falls one byte short per line, so later offsets
-                    // drift backwards and can point inside a line.
-                    long lineEnd = lineStart + numBytes + 1; // +1: 줄바꿈 1바이트
+                    long lineEnd = lineStart + numBytes + TerminatorLength(peek, lineStart + numBytes);
 
                     // fileLen 초과 방지 (마지막 라인에 \r\n 없는 경우)
                     if (lineEnd > fileLen)
@@ -120,6 +118,13 @@ namespace TorteFen.Replay.Core
             }
 
             return result;
+        }
+
+        /// <summary>Length of the line break at <paramref name="pos"/>: 2 for CRLF, else 1.</summary>
+        private static int TerminatorLength(FileStream fs, long pos)
+        {
+            fs.Position = pos;
+            return fs.ReadByte() == '\r' && fs.ReadByte() == '\n' ? 2 : 1;
         }
     }
 }

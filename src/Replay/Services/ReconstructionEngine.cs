@@ -63,6 +63,8 @@ namespace TorteFen.Replay.Services
 
         private static ReconstructionResult ReconstructOne(string filePath, List<EditOp> ops, string workspacePath)
         {
+            // Relative op paths (Codex patches) are taken from the workspace, not the process folder.
+            filePath = WorkspacePathHelper.ResolveAbsolute(workspacePath, filePath);
             string postText;
             try
             {

@@ -76,8 +76,8 @@ namespace TorteFen.Replay.Core
                     // 다음 읽기 위치를 임시 저장 후 newOffset 확정
                     // (파싱에 실패해도 newOffset 은 진행시켜 무한 재시도 방지)
                     runningPos = lineEnd;
-                    // The offset advances before parsing, so a bad line is never read again; a
-                    // partly written last line is also passed over for good.
+                    // The offset advances before parsing, so a bad line is never read again,
+                    // unless it is an unterminated last line (see the catch below).
                     newOffset = lineEnd;
 
                     // 빈 줄 스킵
@@ -96,6 +96,13 @@ namespace TorteFen.Replay.Core
                     }
                     catch (JsonException jex)
                     {
+                        // An unterminated last line may still be being written: it is read again
+                        // whole next time.
+                        if (lineStart + numBytes >= fileLen)
+                        {
+                            newOffset = lineStart;
+                            break;
+                        }
                         // 파싱 실패 라인 스킵 (newOffset 은 이미 진행됨)
                         Debug.WriteLine($"[JsonlLineReader] JSON skip (ide={ideName}): {jex.Message}");
                         continue;

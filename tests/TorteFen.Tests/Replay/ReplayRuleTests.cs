@@ -109,7 +109,7 @@ public sealed class ReplayRuleTests : IDisposable
     }
 
     [Fact]
-    public void JsonlLineReaderOffsetsCountCrlfLineBreaks()
+    public void JsonlLineReaderOffsetsCountCrlfLineBreaksAndAHalfWrittenLineIsReadAgain()
     {
         var path = Path.Combine(_ws, "s.jsonl");
         File.WriteAllText(path, "{\"n\":1}\r\n{\"n\":2}\r\n");
@@ -118,7 +118,11 @@ public sealed class ReplayRuleTests : IDisposable
         Assert.Equal(new[] { (0L, 9L), (9L, 18L) }, first.Select(e => (e.OffsetStart, e.OffsetEnd)));
         Assert.Equal(18, offset);
 
-        File.AppendAllText(path, "{\"n\":3}\r\n");
+        File.AppendAllText(path, "{\"n\":");
+        Assert.Empty(JsonlLineReader.ReadLines(path, offset, out offset, "codex"));
+        Assert.Equal(18, offset);
+
+        File.AppendAllText(path, "3}\r\n");
         var next = Assert.Single(JsonlLineReader.ReadLines(path, offset, out offset, "codex"));
         Assert.Equal(3, next.Json.GetProperty("n").GetInt32());
         Assert.Equal(27, offset);

@@ -128,9 +128,9 @@ namespace TorteFen.Shell
                 // CancellationToken.None: once started, a manual capture cannot be cancelled from
                 // this panel.
                 var manifest = await _orchestrator.Snapshots.CreateAsync(
-                    trigger: "manual_user",
-                    rules:   dialog.ChosenRules,
-                    ct:      System.Threading.CancellationToken.None);
+                    reason:        "manual_user",
+                    rulesOverride: dialog.ChosenRules,
+                    ct:            System.Threading.CancellationToken.None);
                 // A null manifest is treated as failure without an exception; the details are left
                 // to the snapshot service's own logging.
                 if (manifest != null)

@@ -269,7 +269,7 @@ namespace TorteFen.Shell
                     FilesRestored: 0,
                     FilesSkipped:  Array.Empty<string>(),
                     Error:         "Unexpected error: " + ex.Message,
-                    StartedUtc:    DateTime.UtcNow);
+                    CompletedAtUtc: DateTime.UtcNow);
             }
 
             // The last result is kept because Undo and Open backup read its BackupPath after the
@@ -398,7 +398,7 @@ namespace TorteFen.Shell
             if (_lastResult?.BackupPath == null) return;
             try
             {
-                Process.Start(new ProcessStartInfo
+                System.Diagnostics.Process.Start(new ProcessStartInfo
                 {
                     FileName        = "explorer.exe",
                     Arguments       = "/select,\"" + _lastResult.BackupPath + "\"",

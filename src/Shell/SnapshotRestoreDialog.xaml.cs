@@ -222,7 +222,7 @@ public partial class SnapshotRestoreDialog : Window
         {
             // The /select switch opens Explorer with the backup entry highlighted; the path is
             // quoted so spaces survive. Failures are only logged.
-            Process.Start(new ProcessStartInfo
+            System.Diagnostics.Process.Start(new ProcessStartInfo
             {
                 FileName = "explorer.exe",
                 Arguments = $"/select,\"{_lastResult.BackupPath}\"",

@@ -1,0 +1,160 @@
+using System.Text.Json;
+using TorteFen.Licensing;
+using TorteFen.Replay.Core;
+using TorteFen.Replay.Services;
+using TorteFen.Sync.Antigravity;
+using Xunit;
+
+namespace TorteFen.Tests.Replay;
+
+/// <summary>
+/// ReplayOrchestrator as MainWindow.OpenWorkspace creates it, over a workspace holding a.txt, with
+/// a Claude Code session under HOME whose turn edits "old" to "new".
+/// </summary>
+public sealed class OrchestratorTests : IDisposable
+{
+    private readonly TestHome _home = new();
+    private readonly string _ws;
+    private readonly string _file;
+
+    public OrchestratorTests()
+    {
+        LicenseGate.ResetForTest();
+        ReplayPaths.SetStorageBaseForTest(_home.Dir(".tortefen/replay"));
+        _ws = _home.Dir("ws");
+        _file = Path.Combine(_ws, "a.txt");
+        File.WriteAllText(_file, "hello old\n");
+    }
+
+    public void Dispose() => _home.Dispose();
+
+    private ReplayOrchestrator Create(bool turnSnapshots = true) => new(
+        _ws, 500, new AntigravityCredentialCache(),
+        ignoreRulesProvider: () => SnapshotIgnoreRules.Create(_ws, false, 10, true),
+        turnSnapshotEnabledProvider: () => turnSnapshots,
+        backupRetentionDaysProvider: () => 30);
+
+    /// <summary>
+    /// Writes the session (a completed turn, then the next prompt still open) and the edit it made:
+    /// a replacement, or a whole-file write whose pre-state no checkpoint can rebuild.
+    /// </summary>
+    private void WriteSession(bool wholeFile)
+    {
+        string Line(string role, object content) => JsonSerializer.Serialize(new
+        {
+            cwd = _ws,
+            timestamp = DateTime.UtcNow.ToString("o"),
+            message = new { role, stop_reason = role == "assistant" ? "end_turn" : null, content },
+        });
+        object edit = wholeFile
+            ? new { type = "tool_use", name = "Write", input = (object)new { file_path = _file, content = "hello new\n" } }
+            : new { type = "tool_use", name = "Edit", input = (object)new { file_path = _file, old_string = "old", new_string = "new" } };
+        File.WriteAllLines(Path.Combine(_home.Dir(".claude/projects/p"), "s.jsonl"), new[]
+        {
+            Line("user", "change it"),
+            Line("assistant", new object[] { new { type = "text", text = "done" }, edit }),
+            Line("user", "next"),
+        });
+        File.WriteAllText(_file, "hello new\n");
+    }
+
+    private async Task<TurnRecord> RecordTurnAsync(ReplayOrchestrator orch, bool wholeFile = false)
+    {
+        await orch.InitializeAsync();
+        WriteSession(wholeFile);
+        await orch.PollAsync();
+        return Assert.Single(orch.Store!.GetTurns());
+    }
+
+    [Fact]
+    public async Task CompletedTurn_ReachesTheStore_WithCheckpointAndTurnSnapshot()
+    {
+        await using var orch = Create();
+        var turn = await RecordTurnAsync(orch);
+
+        Assert.Equal("change it", turn.UserPrompt);
+        var checkpoint = await orch.Checkpoints!.LoadAsync(turn.Id);
+        Assert.Equal("hello old\n", Assert.Single(checkpoint!.Files).PreContent);
+        Assert.True(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Post));
+    }
+
+    [Fact]
+    public async Task TurnSeenTwice_IsStoredOnce_AndPendingTurn_OnlyReachesTheTimeline()
+    {
+        await using var orch = Create();
+        var received = new List<TurnRecord>();
+        orch.TurnReceived += t => { lock (received) received.Add(t); };
+        var turn = await RecordTurnAsync(orch);
+
+        orch.EnqueueTurn(turn);
+        await orch.PollAsync();
+        Assert.Single(orch.Store!.GetTurns());
+        Assert.Single(File.ReadAllLines(orch.Store.TurnsPath));
+
+        var pending = Assert.Single(received, t => t.IsPending);
+        Assert.Equal("next", pending.UserPrompt);
+        Assert.Null(await orch.Checkpoints!.LoadAsync(pending.Id));
+        Assert.False(orch.HasTurnSnapshot(pending.Id, RestoreDirection.Post));
+    }
+
+    [Fact]
+    public async Task RestoreTurn_PreHardReplace_PutsTheOldTextBack_AndRollbackUndoesIt()
+    {
+        await using var orch = Create();
+        // The first turn's pre-state is the workspace baseline taken at start.
+        var turn = await RecordTurnAsync(orch, wholeFile: true);
+
+        var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+        Assert.True(result.Success, result.Error);
+        Assert.Equal("hello old\n", File.ReadAllText(_file));
+
+        Assert.True((await orch.Restorer!.RollbackAsync(result.BackupPath!)).Success);
+        Assert.Equal("hello new\n", File.ReadAllText(_file));
+    }
+
+    [Fact]
+    public async Task RestoreTurn_WithoutTurnSnapshots_RestoresFromTheCheckpoint()
+    {
+        await using var orch = Create(turnSnapshots: false);
+        var turn = await RecordTurnAsync(orch);
+        Assert.False(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Pre));
+
+        var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+        Assert.True(result.Success, result.Error);
+        Assert.Equal("hello old\n", File.ReadAllText(_file));
+    }
+
+    [Fact]
+    public async Task AutoSnapshot_IsTakenWhenDueAndChanged_AndNotWhenUnchanged()
+    {
+        await using var orch = Create();
+        await orch.InitializeAsync();
+        var policy = new AutoSnapshotConfig(Enabled: true, IntervalMinutes: 30, RetentionDays: 30, KeepAll: false);
+        File.WriteAllText(_file, "changed\n");
+        // File times come from a coarser clock than DateTime.UtcNow.
+        File.SetLastWriteTimeUtc(_file, DateTime.UtcNow.AddSeconds(1));
+
+        await orch.AutoSnapshotTickAsync(policy, DateTime.UtcNow.AddMinutes(31));
+        int AutoCount() => orch.Snapshots!.ListSnapshots().Count(s => s.Reason == "auto_periodic");
+        Assert.Equal(1, AutoCount());
+        Assert.NotEqual(DateTime.MinValue, orch.LastAutoSnapTimeUtc);
+
+        await orch.AutoSnapshotTickAsync(policy, DateTime.UtcNow.AddMinutes(62));
+        Assert.Equal(1, AutoCount());
+    }
+
+    [Fact]
+    public async Task Dispose_DuringInitialize_LeavesNoException_AndNoWatcher()
+    {
+        WriteSession(wholeFile: false);
+        ReplayOrchestrator? orch = null;
+        // Initialisation asks this provider before the baseline snapshot, half-way through.
+        orch = new ReplayOrchestrator(_ws, 500, new AntigravityCredentialCache(), null,
+            turnSnapshotEnabledProvider: () => { orch!.Dispose(); return true; }, backupRetentionDaysProvider: null);
+
+        Assert.Null(await Record.ExceptionAsync(orch.InitializeAsync));
+        await orch.PollAsync();
+        Assert.Empty(orch.Store!.GetTurns());
+        Assert.Null(await Record.ExceptionAsync(() => orch.DisposeAsync().AsTask()));
+    }
+}

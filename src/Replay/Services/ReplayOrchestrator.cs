@@ -43,6 +43,11 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     private int _autoTickRunning;
     /// <summary>Changes after this moment make the next automatic snapshot worth taking.</summary>
     private DateTime _autoCheckedUtc;
+    /// <summary>
+    /// False during the watcher's first read, whose turns completed before this session: the
+    /// workspace no longer holds their post-state, so they get no per-turn snapshot.
+    /// </summary>
+    private volatile bool _live;
     /// <summary>True between a pending turn and the next completed one: an agent is at work.</summary>
     private volatile bool _agentBusy;
     private volatile bool _disposed;
@@ -147,6 +152,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
                 _watcher = watcher;
             }
             watcher.Initialize(WorkspacePath, registry.All, store.GetMaxOffsetEnd);
+            _live = true;
 
             lock (_gate)
             {
@@ -190,15 +196,17 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
         lock (_pipelineLock) return _pipeline;
     }
 
+    /// <summary>The watcher's TurnCompleted handler: queues the turn behind those before it.</summary>
     internal void EnqueueTurn(TurnRecord turn)
     {
         if (turn == null) return;
+        bool live = _live;
         lock (_pipelineLock)
-            _pipeline = _pipeline.ContinueWith(_ => HandleTurnAsync(turn), CancellationToken.None,
+            _pipeline = _pipeline.ContinueWith(_ => HandleTurnAsync(turn, live), CancellationToken.None,
                 TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();
     }
 
-    private async Task HandleTurnAsync(TurnRecord turn)
+    private async Task HandleTurnAsync(TurnRecord turn, bool live)
     {
         var store = Store;
         if (store == null) return;
@@ -228,7 +236,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
             {
                 Debug.WriteLine($"[ReplayOrchestrator] Checkpoint for {turn.Id} failed: {ex.Message}");
             }
-            if (TurnSnapshots is { } turnSnapshots)
+            if (live && TurnSnapshots is { } turnSnapshots)
                 await turnSnapshots.CaptureForTurnCompleteAsync(turn.Id, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { }

@@ -98,6 +98,19 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
+    public async Task TurnCompletedBeforeTheSession_GetsACheckpoint_ButNoTurnSnapshot()
+    {
+        WriteSession(wholeFile: false);
+        await using var orch = Create();
+        await orch.InitializeAsync();
+        await orch.PollAsync();
+
+        var turn = Assert.Single(orch.Store!.GetTurns());
+        Assert.NotNull(await orch.Checkpoints!.LoadAsync(turn.Id));
+        Assert.False(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Post));
+    }
+
+    [Fact]
     public async Task RestoreTurn_PreHardReplace_PutsTheOldTextBack_AndRollbackUndoesIt()
     {
         await using var orch = Create();

@@ -22,6 +22,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     /// <summary>The watcher only flushes idle turns when something processes its files.</summary>
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan AutoSnapshotCheckInterval = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan AgentBusyHold = TimeSpan.FromMinutes(2);
 
     private readonly int _storageCapMb;
     private readonly AntigravityCredentialCache _creds;
@@ -48,8 +49,11 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     /// workspace no longer holds their post-state, so they get no per-turn snapshot.
     /// </summary>
     private volatile bool _live;
-    /// <summary>True between a pending turn and the next completed one: an agent is at work.</summary>
-    private volatile bool _agentBusy;
+    /// <summary>
+    /// An agent is at work until then (UTC ticks): a pending turn holds off automatic snapshots for
+    /// a while, a completed one lifts that at once.
+    /// </summary>
+    private long _agentBusyUntilTicks;
     private volatile bool _disposed;
 
     public ReplayOrchestrator(
@@ -213,7 +217,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
         try
         {
             turn = CopilotProxiedTurnRelabeler.Maybe(turn, WorkspacePath);
-            _agentBusy = turn.IsPending;
+            Interlocked.Exchange(ref _agentBusyUntilTicks, turn.IsPending ? (DateTime.UtcNow + AgentBusyHold).Ticks : 0);
             // Pending turns are only shown; the completed turn replaces them.
             if (turn.IsPending)
             {
@@ -320,7 +324,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     internal async Task AutoSnapshotTickAsync(AutoSnapshotConfig policy, DateTime nowUtc)
     {
         var snapshots = Snapshots;
-        if (!policy.Enabled || snapshots == null || _agentBusy || _disposed) return;
+        if (!policy.Enabled || snapshots == null || _disposed || nowUtc.Ticks < Interlocked.Read(ref _agentBusyUntilTicks)) return;
         if (Interlocked.Exchange(ref _autoTickRunning, 1) == 1) return;
         try
         {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Windows.Media;
+using TorteFen.Replay.UI;
 
 namespace TorteFen.Core;
 
@@ -16,7 +16,7 @@ namespace TorteFen.Core;
 /// </summary>
 public static class InstalledToolDetector
 {
-    private sealed record BuiltIn(string Name, Color Accent, string? MsixPackage, params string[] Candidates);
+    private sealed record BuiltIn(string Name, string? MsixPackage, params string[] Candidates);
 
     private static readonly string LocalPrograms = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
@@ -24,21 +24,19 @@ public static class InstalledToolDetector
 
     private static readonly BuiltIn[] BuiltIns =
     {
-        new("Cursor", Color.FromRgb(0x8A, 0x8F, 0x98), null,
+        new("Cursor", null,
             Path.Combine(LocalPrograms, "cursor", "Cursor.exe")),
-        new("VS Code (Copilot)", Color.FromRgb(0x00, 0x7A, 0xCC), null,
+        new("VS Code (Copilot)", null,
             Path.Combine(LocalPrograms, "Microsoft VS Code", "Code.exe"),
             Path.Combine(ProgramFiles, "Microsoft VS Code", "Code.exe")),
-        new("Windsurf", Color.FromRgb(0x09, 0xB6, 0xA2), null,
+        new("Windsurf", null,
             Path.Combine(LocalPrograms, "Windsurf", "Windsurf.exe")),
-        new("Antigravity", Color.FromRgb(0x42, 0x85, 0xF4), null,
+        new("Antigravity", null,
             Path.Combine(LocalPrograms, "Antigravity", "Antigravity IDE.exe"),
             Path.Combine(LocalPrograms, "Antigravity", "Antigravity.exe")),
-        new("Codex", Color.FromRgb(0x10, 0xA3, 0x7F), "OpenAI.Codex"),
-        new("Claude Code", Color.FromRgb(0xD9, 0x77, 0x57), "Claude"),
+        new("Codex", "OpenAI.Codex"),
+        new("Claude Code", "Claude"),
     };
-
-    private static readonly Color CustomAccent = Color.FromRgb(0x9A, 0x9A, 0x9A);
 
     private static readonly object Lock = new();
     private static List<DetectedTool>? _cache;
@@ -85,7 +83,7 @@ public static class InstalledToolDetector
                 Name = b.Name,
                 ExePath = exe,
                 AppUserModelId = aumid,
-                AccentColor = b.Accent,
+                AccentColor = IdeAccentPalette.Resolve(b.Name),
                 IsInstalled = exe != null,
             });
         }
@@ -96,7 +94,7 @@ public static class InstalledToolDetector
             {
                 Name = name,
                 ExePath = exe,
-                AccentColor = CustomAccent,
+                AccentColor = IdeAccentPalette.Resolve(name),
                 IsInstalled = File.Exists(exe),
                 IsCustom = true,
             });

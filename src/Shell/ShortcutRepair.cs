@@ -26,14 +26,16 @@ namespace TorteFen.Shell
                 if (shellType == null) return;
                 dynamic shell = Activator.CreateInstance(shellType)!;
 
-                foreach (var folder in new[]
+                // The Start Menu's program folders are searched through; the Desktop only at its top.
+                foreach (var (folder, recurse) in new[]
                 {
-                    Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                    Environment.GetFolderPath(Environment.SpecialFolder.Programs),
+                    (Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), false),
+                    (Environment.GetFolderPath(Environment.SpecialFolder.Programs), true),
                 })
                 {
                     if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) continue;
-                    foreach (var lnk in Directory.EnumerateFiles(folder, "*.lnk", SearchOption.AllDirectories))
+                    var options = new EnumerationOptions { RecurseSubdirectories = recurse, IgnoreInaccessible = true };
+                    foreach (var lnk in Directory.EnumerateFiles(folder, "*.lnk", options))
                     {
                         try
                         {

@@ -267,20 +267,20 @@ namespace TorteFen.Replay.Adapters
             var endOffset = StepOffset(steps, endExclusive - 1) + 1;
 
             return new TurnRecord(
-                id: TurnRecord.StableIdFromOffset(sessionId, startOffset),
-                ide: IdeName,
-                isSubagent: false,
-                sessionId: sessionId,
-                byteOffsetStart: startOffset,
-                byteOffsetEnd: endOffset,
-                startedAt: started,
-                userMessage: userText,
-                assistantSummary: SummarizeAssistant(assistantParts),
-                editOps: editOps,
-                allFilesReferenced: allFiles,
-                anyWritesAmbiguous: anyWrites,
-                workspacePath: _workspacePath,
-                isPending: isPending);
+                Id: TurnRecord.StableIdFromOffset(sessionId, startOffset),
+                IdeName: IdeName,
+                IsSubagent: false,
+                SessionPath: sessionId,
+                OffsetStart: startOffset,
+                OffsetEnd: endOffset,
+                Timestamp: started,
+                UserPrompt: userText,
+                AssistantSummary: SummarizeAssistant(assistantParts),
+                EditOps: editOps,
+                AllFilesAffected: allFiles,
+                IsReconstructable: anyWrites,
+                WorkspacePath: _workspacePath,
+                IsPending: isPending);
         }
 
         /// <summary>
@@ -351,9 +351,9 @@ namespace TorteFen.Replay.Adapters
                 }
 
                 ops.Add(new EditOp(
-                    TargetFile: targetFile,
-                    OldText:    target ?? string.Empty,
-                    NewText:    replacement ?? string.Empty,
+                    FilePath:   targetFile,
+                    OldString:  target ?? string.Empty,
+                    NewString:  replacement ?? string.Empty,
                     OpType:     EditOpType.StrReplace));
                 return;
             }
@@ -365,9 +365,9 @@ namespace TorteFen.Replay.Adapters
                 // than showing the marker text as content.
                 if (AntigravityTranscriptParser.LooksTruncated(content)) content = null;
                 ops.Add(new EditOp(
-                    TargetFile: targetFile,
-                    OldText:    string.Empty,
-                    NewText:    content ?? string.Empty,
+                    FilePath:   targetFile,
+                    OldString:  string.Empty,
+                    NewString:  content ?? string.Empty,
                     OpType:     EditOpType.Write));
                 return;
             }
@@ -378,9 +378,9 @@ namespace TorteFen.Replay.Adapters
             if (LooksLikeFileEdit(name))
             {
                 ops.Add(new EditOp(
-                    TargetFile: targetFile,
-                    OldText:    string.Empty,
-                    NewText:    string.Empty,
+                    FilePath:   targetFile,
+                    OldString:  string.Empty,
+                    NewString:  string.Empty,
                     OpType:     EditOpType.Write));
             }
         }

@@ -250,7 +250,7 @@ namespace TorteFen.Shell
 
         /// <summary>
         /// Color-swatch click — apply the highlight + close the picker. Tag carries the color
-        /// name (yellow/green/red/blue).
+        /// name (yellow/green/red/purple).
         /// </summary>
         private async void HighlightColor_Click(object sender, MouseButtonEventArgs e)
         {

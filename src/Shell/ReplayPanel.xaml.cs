@@ -35,6 +35,45 @@ namespace TorteFen.Shell
             // The view model gets the panel's dispatcher so it can marshal updates onto the UI thread.
             ViewModel   = new TimelineViewModel(Dispatcher);
             DataContext = ViewModel;
+
+            // The filter strip narrows the timeline's default view; TimelineList shows that view.
+            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(ViewModel.Items);
+            view.Filter = PassesFilters;
+            IdeFilterCombo.Items.Add(AllIdes);
+            IdeFilterCombo.SelectedIndex = 0;
+            IdeFilterCombo.DropDownOpened += (_, _) => RefreshIdeChoices();
+            IdeFilterCombo.SelectionChanged += (_, _) => view.Refresh();
+            HighlightedOnlyToggle.Click += (_, _) => view.Refresh();
+            ShowSnapshotsToggle.Click += (_, _) => view.Refresh();
+            SearchBox.TextChanged += (_, _) => view.Refresh();
+        }
+
+        private const string AllIdes = "All IDEs";
+
+        private void RefreshIdeChoices()
+        {
+            var selected = IdeFilterCombo.SelectedItem as string ?? AllIdes;
+            var names = ViewModel.Items.OfType<TurnCardViewModel>().Select(c => c.IdeDisplayName)
+                .Distinct().OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+            IdeFilterCombo.Items.Clear();
+            IdeFilterCombo.Items.Add(AllIdes);
+            foreach (var name in names) IdeFilterCombo.Items.Add(name);
+            IdeFilterCombo.SelectedItem = IdeFilterCombo.Items.Contains(selected) ? selected : AllIdes;
+        }
+
+        /// <summary>IDE, highlighted-only and search text narrow the turns; snapshots show while their toggle is on.</summary>
+        private bool PassesFilters(object item)
+        {
+            bool highlightedOnly = HighlightedOnlyToggle.IsChecked == true;
+            if (item is SnapshotCardViewModel) return ShowSnapshotsToggle.IsChecked == true && !highlightedOnly;
+            if (item is not TurnCardViewModel card) return true;
+            if (highlightedOnly && !card.IsHighlighted) return false;
+            if (IdeFilterCombo.SelectedItem is string ide && ide != AllIdes && ide != card.IdeDisplayName) return false;
+            var text = SearchBox.Text.Trim();
+            return text.Length == 0
+                || card.Record.UserPrompt?.Contains(text, StringComparison.OrdinalIgnoreCase) == true
+                || card.Record.AssistantSummary?.Contains(text, StringComparison.OrdinalIgnoreCase) == true
+                || card.Record.AllFilesAffected.Any(f => f.Contains(text, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

@@ -2175,12 +2175,14 @@ namespace TorteFen.Shell
             await Task.Delay(80);
             Debug.WriteLine("[MainWindow] LoadingOverlay paint-frame wait completed");
 
-            _appConfig.AddRecentWorkspace(path);
-            _appConfig.Save();
-
             // Phase 7 — capture any in-flight tracker BEFORE we tear it down so
             // its diff lands in the PREVIOUS workspace's log, not the new one.
+            // It runs before AddRecentWorkspace: with no active tab the flush
+            // reads the outgoing IDE's sessions under LastWorkspacePath.
             FlushActiveTrackerIfAny();
+
+            _appConfig.AddRecentWorkspace(path);
+            _appConfig.Save();
             _contextTracker?.Dispose();
             // Phase 10.2a — tear down the previous workspace's orchestrator. Detach
             // the panel first so no in-flight binding lands on a disposed instance.

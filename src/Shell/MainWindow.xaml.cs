@@ -2200,6 +2200,9 @@ namespace TorteFen.Shell
                 _contextTracker = new ContextTracker(path);
                 _contextLogger = new ContextLogger(path);
                 _continuityLogger = new ContinuityLogger(path, _appConfig.SyncContinuityRetainedBlocks);
+                // Hub-open cull: blocks verified while the Hub was closed leave the log before the
+                // first tab's sync warning is computed.
+                _continuityLogger.CullVerifiedBlocks();
                 // This handler is attached to each new logger. The old logger is only dropped,
                 // never unsubscribed.
                 _continuityLogger.HandoffWritten += (sender, turns) =>

@@ -56,7 +56,9 @@ public partial class WelcomeScreen : UserControl
         // the next workspace pick.
         _selectedTool = null;
 
-        // Reset to step 1
+        // Reset to step 1. The fade-out to step 2 holds the panel's opacity at 0 and would
+        // override the value set below, so that animation is removed first.
+        IdeSelectionPanel.BeginAnimation(OpacityProperty, null);
         IdeSelectionPanel.Visibility = Visibility.Visible;
         IdeSelectionPanel.Opacity = 1;
         ProjectSelectionPanel.Visibility = Visibility.Collapsed;

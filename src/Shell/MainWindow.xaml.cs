@@ -629,8 +629,9 @@ namespace TorteFen.Shell
             // Check if hovering over Maximize button: return HTMAXBUTTON to support native Win11 snap layouts
             if (TabBarControl.FindName("MaximizeBtn") is FrameworkElement maxBtn)
             {
-                var maxBtnTopLeft = maxBtn.PointToScreen(new Point(0, 0));
-                var bounds = new Rect(maxBtnTopLeft.X, maxBtnTopLeft.Y, maxBtn.ActualWidth, maxBtn.ActualHeight);
+                // PointToScreen gives physical pixels, like the cursor; ActualWidth/Height are DIPs.
+                var bounds = new Rect(maxBtn.PointToScreen(new Point(0, 0)),
+                                      maxBtn.PointToScreen(new Point(maxBtn.ActualWidth, maxBtn.ActualHeight)));
                 if (bounds.Contains(new Point(cursorX, cursorY)))
                 {
                     return (IntPtr)9; // HTMAXBUTTON

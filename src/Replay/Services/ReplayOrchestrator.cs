@@ -258,7 +258,8 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
 
     /// <summary>
     /// True when a per-turn snapshot holds the turn's state in that direction. Post is the turn's
-    /// own; Pre is the previous turn's post snapshot, or the workspace baseline for the first.
+    /// own; Pre is the previous turn's post snapshot, or the workspace baseline for a first turn
+    /// that began after it.
     /// </summary>
     public bool HasTurnSnapshot(string turnId, RestoreDirection direction)
         => FindTurnSnapshotId(turnId, direction) != null;
@@ -276,7 +277,9 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
             int index = -1;
             for (int i = 0; i < turns.Count && index < 0; i++)
                 if (string.Equals(turns[i].Id, turnId, StringComparison.Ordinal)) index = i;
-            if (index == 0) id = turnSnapshots.GetBaselineSnapshotId();
+            // The baseline holds the workspace as first opened: the pre-state only of a turn begun after it.
+            var baseline = index == 0 ? turnSnapshots.GetSnapshotsForTurn(TurnSnapshotService.BaselineTurnId) : null;
+            if (baseline != null && turns[0].Timestamp >= baseline.UpdatedUtc) id = baseline.PostSnapshotId;
             else if (index > 0) id = turnSnapshots.GetSnapshotsForTurn(turns[index - 1].Id)?.PostSnapshotId;
         }
         return string.IsNullOrEmpty(id) ? null : id;

@@ -50,7 +50,7 @@ public sealed class TurnSnapshotService
     /// TreeView.1: sentinel turnId for the workspace-open baseline snapshot. Two
     /// underscores on each side keep it from colliding with any UUID-style turn id.
     /// </summary>
-    private const string BaselineTurnId = "__baseline__";
+    internal const string BaselineTurnId = "__baseline__";
     private static readonly JsonSerializerOptions IndexJsonOptions = new()
     {
         WriteIndented = false,

@@ -108,6 +108,11 @@ public sealed class OrchestratorTests : IDisposable
         var turn = Assert.Single(orch.Store!.GetTurns());
         Assert.NotNull(await orch.Checkpoints!.LoadAsync(turn.Id));
         Assert.False(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Post));
+        // The baseline, taken after this turn, is not its pre-state: the checkpoint restores it.
+        Assert.False(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Pre));
+        var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+        Assert.True(result.Success, result.Error);
+        Assert.Equal("hello old\n", File.ReadAllText(_file));
     }
 
     [Fact]

@@ -49,6 +49,8 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     /// workspace no longer holds their post-state, so they get no per-turn snapshot.
     /// </summary>
     private volatile bool _live;
+    /// <summary>When this session's services started: Antigravity turns begun earlier are not live.</summary>
+    private DateTime _startedUtc;
     /// <summary>
     /// An agent is at work until then (UTC ticks): a pending turn holds off automatic snapshots for
     /// a while, a completed one lifts that at once.
@@ -107,7 +109,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     {
         try
         {
-            _autoCheckedUtc = DateTime.UtcNow;
+            _startedUtc = _autoCheckedUtc = DateTime.UtcNow;
             if (_disposed) return;
             ReplayStorageMigrator.EnsureMigrated(WorkspacePath);
 
@@ -183,7 +185,9 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
         var parser = _antigravity;
         if (parser == null || _disposed) return;
         var turns = await parser.TryGetLatestTurnsAsync(WorkspacePath, _cts.Token).ConfigureAwait(false);
-        foreach (var turn in turns) EnqueueTurn(turn);
+        // Each read returns the whole transcript: turns begun before this session also ended
+        // before it, and, like the watcher's first pass, get no per-turn snapshot.
+        foreach (var turn in turns) EnqueueTurn(turn, turn.Timestamp >= _startedUtc);
         await CurrentPipeline().ConfigureAwait(false);
     }
 
@@ -201,10 +205,11 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     }
 
     /// <summary>The watcher's TurnCompleted handler: queues the turn behind those before it.</summary>
-    internal void EnqueueTurn(TurnRecord turn)
+    internal void EnqueueTurn(TurnRecord turn) => EnqueueTurn(turn, _live);
+
+    private void EnqueueTurn(TurnRecord turn, bool live)
     {
         if (turn == null) return;
-        bool live = _live;
         lock (_pipelineLock)
             _pipeline = _pipeline.ContinueWith(_ => HandleTurnAsync(turn, live), CancellationToken.None,
                 TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();

@@ -116,6 +116,40 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
+    public async Task AntigravityTurnsOlderThanTheSession_GetNoTurnSnapshot_AndRestoreFromTheirCheckpoint()
+    {
+        static string Line(object o) => JsonSerializer.Serialize(o);
+        var brain = _home.Dir("brain");
+        var logs = Directory.CreateDirectory(Path.Combine(brain, "c1", ".system_generated", "logs")).FullName;
+        File.WriteAllLines(Path.Combine(logs, "transcript.jsonl"), new[] { ("2026-01-02T10:00:00Z", "hello"), ("2026-01-02T10:01:00Z", "old") }
+            .SelectMany(s => new[]
+            {
+                Line(new { type = "USER_INPUT", created_at = s.Item1, content = "<USER_REQUEST>say " + s.Item2 + "</USER_REQUEST>" }),
+                Line(new { type = "PLANNER_RESPONSE", created_at = s.Item1, content = "Done.", tool_calls = new[] { new { name = "replace_file_content",
+                    args = new { TargetFile = Line(_file), TargetContent = Line(s.Item2 == "hello" ? "hi" : "new"), ReplacementContent = Line(s.Item2) } } } }),
+            }));
+        AntigravityTranscriptLocator.BrainRootsOverrideForTest = new[] { brain };
+        AntigravityWorkspaceResolver.ClearCachesForTest();
+        try
+        {
+            await using var orch = Create();
+            await orch.InitializeAsync();
+            await orch.OnAntigravityTabDeactivatedAsync();
+
+            var second = orch.Store!.GetTurns()[1];
+            Assert.Equal("say old", second.UserPrompt);
+            Assert.False(orch.HasTurnSnapshot(second.Id, RestoreDirection.Pre));
+            var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+            Assert.True(result.Success, result.Error);
+            Assert.Equal("hello new\n", File.ReadAllText(_file));
+        }
+        finally
+        {
+            AntigravityTranscriptLocator.BrainRootsOverrideForTest = null;
+        }
+    }
+
+    [Fact]
     public async Task RestoreTurn_PreHardReplace_PutsTheOldTextBack_AndRollbackUndoesIt()
     {
         await using var orch = Create();

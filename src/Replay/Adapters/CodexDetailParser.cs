@@ -297,14 +297,15 @@ namespace TorteFen.Replay.Adapters
             string sessionPath = endExclusive > startInclusive ? buffer[startInclusive].SessionPath : string.Empty;
 
             // Replaying the same call twice would double its edits, so the call_ids of the applied
-            // patch_apply_end events in the range are gathered first, and an apply_patch
-            // custom_tool_call with one of those ids is skipped wherever it stands.
+            // patch_apply_end events in the range that carry their changes are gathered first, and
+            // an apply_patch custom_tool_call with one of those ids is skipped wherever it stands.
             HashSet<string> returnedCallIds = new HashSet<string>(StringComparer.Ordinal);
             for (int i = startInclusive; i < endExclusive; i++)
             {
                 JsonElement r = buffer[i].Json;
                 if (ReadStringProp(r, "type") == "event_msg" && r.TryGetProperty("payload", out JsonElement p)
                     && ReadStringProp(p, "type") == "patch_apply_end"
+                    && p.TryGetProperty("changes", out JsonElement ch) && ch.ValueKind == JsonValueKind.Object
                     && !(p.TryGetProperty("success", out JsonElement ok) && ok.ValueKind == JsonValueKind.False))
                 {
                     returnedCallIds.Add(ReadStringProp(p, "call_id"));

@@ -78,17 +78,19 @@ public sealed class ReplayJobTests : IDisposable
         Assert.Equal("hello there\n", File.ReadAllText(_file));
     }
 
-    [Fact]
-    public async Task CodexRolloutGivesOneTurnWhosePatchIsCountedOnceAndResolvedInTheWorkspace()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // a rollout whose patch_apply_end carries no changes: the apply_patch call's own
+    public async Task CodexRolloutGivesOneTurnWhosePatchIsCountedOnceAndResolvedInTheWorkspace(bool endCarriesChanges)
     {
         const string patch = "*** Begin Patch\n*** Update File: a.txt\n@@\n-hello world\n+hello there\n*** End Patch";
+        var changes = new Dictionary<string, object> { ["a.txt"] = new { type = "update", unified_diff = "@@\n-hello world\n+hello there" } };
         var turns = Watch(new CodexDetailParser(_ws),
             Path.Combine(_home.Path, ".codex", "sessions", "2026", "01", "01", "rollout-1.jsonl"),
             new { type = "session_meta", payload = new { cwd = _ws } },
             new { type = "event_msg", timestamp = "2026-01-01T10:00:00Z", payload = new { type = "user_message", message = "greet differently" } },
             new { type = "response_item", payload = new { type = "custom_tool_call", name = "apply_patch", call_id = "c1", input = patch } },
-            new { type = "event_msg", payload = new { type = "patch_apply_end", call_id = "c1", success = true,
-                changes = new Dictionary<string, object> { ["a.txt"] = new { type = "update", unified_diff = "@@\n-hello world\n+hello there" } } } },
+            new { type = "event_msg", payload = new { type = "patch_apply_end", call_id = "c1", success = true, changes = endCarriesChanges ? changes : null } },
             new { type = "event_msg", payload = new { type = "task_complete", last_agent_message = "Done." } });
 
         var turn = Assert.Single(turns);

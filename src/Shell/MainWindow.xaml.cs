@@ -2267,8 +2267,10 @@ namespace TorteFen.Shell
                         Dispatcher.BeginInvoke(() =>
                         {
                             // The re-attach runs on the dispatcher because the panel is a WPF
-                            // control and initialization finishes on a pool thread.
-                            ReplayPanelControl.AttachOrchestrator(orch, _appConfig);
+                            // control and initialization finishes on a pool thread. A workspace
+                            // opened meanwhile has disposed this orchestrator and attached its own.
+                            if (_replayOrchestrator == orch)
+                                ReplayPanelControl.AttachOrchestrator(orch, _appConfig);
                         });
                     }
                     catch (Exception ex)

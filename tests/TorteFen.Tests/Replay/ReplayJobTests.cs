@@ -80,7 +80,7 @@ public sealed class ReplayJobTests : IDisposable
 
     [Theory]
     [InlineData(true)]
-    [InlineData(false)] // a rollout whose patch_apply_end carries no changes: the apply_patch call's own
+    [InlineData(false)] // a patch_apply_end without changes: the apply_patch call gives the edit
     public async Task CodexRolloutGivesOneTurnWhosePatchIsCountedOnceAndResolvedInTheWorkspace(bool endCarriesChanges)
     {
         const string patch = "*** Begin Patch\n*** Update File: a.txt\n@@\n-hello world\n+hello there\n*** End Patch";

@@ -49,6 +49,8 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     /// workspace no longer holds their post-state, so they get no per-turn snapshot.
     /// </summary>
     private volatile bool _live;
+    /// <summary>When this session's services started: Antigravity turns begun earlier are not live.</summary>
+    private DateTime _startedUtc;
     /// <summary>
     /// An agent is at work until then (UTC ticks): a pending turn holds off automatic snapshots for
     /// a while, a completed one lifts that at once.
@@ -107,7 +109,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     {
         try
         {
-            _autoCheckedUtc = DateTime.UtcNow;
+            _startedUtc = _autoCheckedUtc = DateTime.UtcNow;
             if (_disposed) return;
             ReplayStorageMigrator.EnsureMigrated(WorkspacePath);
 
@@ -183,7 +185,9 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
         var parser = _antigravity;
         if (parser == null || _disposed) return;
         var turns = await parser.TryGetLatestTurnsAsync(WorkspacePath, _cts.Token).ConfigureAwait(false);
-        foreach (var turn in turns) EnqueueTurn(turn);
+        // Each read returns the whole transcript: turns begun before this session also ended
+        // before it, and, like the watcher's first pass, get no per-turn snapshot.
+        foreach (var turn in turns) EnqueueTurn(turn, turn.Timestamp >= _startedUtc);
         await CurrentPipeline().ConfigureAwait(false);
     }
 
@@ -201,10 +205,11 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     }
 
     /// <summary>The watcher's TurnCompleted handler: queues the turn behind those before it.</summary>
-    internal void EnqueueTurn(TurnRecord turn)
+    internal void EnqueueTurn(TurnRecord turn) => EnqueueTurn(turn, _live);
+
+    private void EnqueueTurn(TurnRecord turn, bool live)
     {
         if (turn == null) return;
-        bool live = _live;
         lock (_pipelineLock)
             _pipeline = _pipeline.ContinueWith(_ => HandleTurnAsync(turn, live), CancellationToken.None,
                 TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();
@@ -258,7 +263,8 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
 
     /// <summary>
     /// True when a per-turn snapshot holds the turn's state in that direction. Post is the turn's
-    /// own; Pre is the previous turn's post snapshot, or the workspace baseline for the first.
+    /// own; Pre is the previous turn's post snapshot, or the workspace baseline for a first turn
+    /// that began after it.
     /// </summary>
     public bool HasTurnSnapshot(string turnId, RestoreDirection direction)
         => FindTurnSnapshotId(turnId, direction) != null;
@@ -276,7 +282,9 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
             int index = -1;
             for (int i = 0; i < turns.Count && index < 0; i++)
                 if (string.Equals(turns[i].Id, turnId, StringComparison.Ordinal)) index = i;
-            if (index == 0) id = turnSnapshots.GetBaselineSnapshotId();
+            // The baseline holds the workspace as first opened: the pre-state only of a turn begun after it.
+            var baseline = index == 0 ? turnSnapshots.GetSnapshotsForTurn(TurnSnapshotService.BaselineTurnId) : null;
+            if (baseline != null && turns[0].Timestamp >= baseline.UpdatedUtc) id = baseline.PostSnapshotId;
             else if (index > 0) id = turnSnapshots.GetSnapshotsForTurn(turns[index - 1].Id)?.PostSnapshotId;
         }
         return string.IsNullOrEmpty(id) ? null : id;

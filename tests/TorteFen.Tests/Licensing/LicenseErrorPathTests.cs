@@ -42,7 +42,7 @@ public sealed class LicenseErrorPathTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_4xx_is_not_retried_and_carries_the_server_code()
+    public async Task A4xxIsNotRetriedAndCarriesTheServerCode()
     {
         var handler = new Answering(_ => null);
         using var client = new LicenseApiClient(handler, _server.BaseUrl);
@@ -53,7 +53,7 @@ public sealed class LicenseErrorPathTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_4xx_without_a_json_body_gets_the_generic_code()
+    public async Task A4xxWithoutAJsonBodyGetsTheGenericCode()
     {
         using var client = new LicenseApiClient(new Answering(_ => new HttpResponseMessage(HttpStatusCode.Forbidden)), _server.BaseUrl);
 
@@ -63,7 +63,7 @@ public sealed class LicenseErrorPathTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_5xx_is_retried_once()
+    public async Task A5xxIsRetriedOnce()
     {
         var handler = new Answering(call => call == 1 ? Reply(HttpStatusCode.ServiceUnavailable, "busy") : null);
         using var client = new LicenseApiClient(handler, _server.BaseUrl);
@@ -74,7 +74,7 @@ public sealed class LicenseErrorPathTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Two_5xx_end_in_a_network_error()
+    public async Task Two5xxEndInANetworkError()
     {
         var handler = new Answering(_ => Reply(HttpStatusCode.BadGateway, "down"));
         using var client = new LicenseApiClient(handler, _server.BaseUrl);
@@ -89,7 +89,7 @@ public sealed class LicenseErrorPathTests : IAsyncLifetime
     [InlineData("license_expired", LicenseStatus.Expired)]
     [InlineData("hwid_mismatch", LicenseStatus.HwidMismatch)]
     [InlineData("rate_limited", LicenseStatus.NeedsActivation)]
-    public async Task A_saved_licence_the_server_refuses_takes_the_status_of_its_code(string? code, LicenseStatus expected)
+    public async Task ASavedLicenceTheServerRefusesTakesTheStatusOfItsCode(string? code, LicenseStatus expected)
     {
         var saved = new LicenseCacheRecord
         {

@@ -30,7 +30,7 @@ public sealed class LicenseStartTests : IAsyncLifetime, IDisposable
     }
 
     [Fact]
-    public async Task Start_with_no_saved_licence_needs_activation_and_closes_the_gates()
+    public async Task StartWithNoSavedLicenceNeedsActivationAndClosesTheGates()
     {
         var service = NewService(_server.BaseUrl);
         await service.InitializeAsync();
@@ -45,7 +45,7 @@ public sealed class LicenseStartTests : IAsyncLifetime, IDisposable
     }
 
     [Fact]
-    public async Task Activation_refused_by_the_server_keeps_the_status_and_shows_its_code()
+    public async Task ActivationRefusedByTheServerKeepsTheStatusAndShowsItsCode()
     {
         var service = NewService(_server.BaseUrl);
         await service.InitializeAsync();
@@ -69,7 +69,7 @@ public sealed class LicenseStartTests : IAsyncLifetime, IDisposable
     }
 
     [Fact]
-    public void Gates_are_open_only_inside_the_startup_grace()
+    public void GatesAreOpenOnlyInsideTheStartupGrace()
     {
         LicenseGate.ResetForTest();
         Assert.True(LicenseGate.CanWriteContinuity() && LicenseGate.CanProvisionMcp() && LicenseGate.CanSnapshot()
@@ -93,7 +93,7 @@ public sealed class LicenseStartTests : IAsyncLifetime, IDisposable
     [InlineData(LicenseStatus.Revoked, "revoked", LicenseStatusFormatter.LicenseChipPalette.Critical)]
     [InlineData(LicenseStatus.NetworkRequired, "reconnect to verify", LicenseStatusFormatter.LicenseChipPalette.Warning)]
     [InlineData(LicenseStatus.HwidMismatch, "hardware changed", LicenseStatusFormatter.LicenseChipPalette.Critical)]
-    public void Chip_text_follows_the_status(LicenseStatus status, string detail, LicenseStatusFormatter.LicenseChipPalette palette)
+    public void ChipTextFollowsTheStatus(LicenseStatus status, string detail, LicenseStatusFormatter.LicenseChipPalette palette)
     {
         var chip = LicenseStatusFormatter.Format(status, Record("monthly"), Now)!;
 
@@ -101,7 +101,7 @@ public sealed class LicenseStartTests : IAsyncLifetime, IDisposable
     }
 
     [Fact]
-    public void Chip_shows_nothing_before_a_licence_is_known()
+    public void ChipShowsNothingBeforeALicenceIsKnown()
     {
         Assert.Null(LicenseStatusFormatter.Format(LicenseStatus.Unknown, Record("monthly"), Now));
         Assert.Null(LicenseStatusFormatter.Format(LicenseStatus.NeedsActivation, Record("monthly"), Now));
@@ -115,7 +115,7 @@ public sealed class LicenseStartTests : IAsyncLifetime, IDisposable
     [InlineData("lifetime", null, null, "lifetime", LicenseStatusFormatter.LicenseChipPalette.Healthy, false)]
     [InlineData("basic", null, -1, "updates ended", LicenseStatusFormatter.LicenseChipPalette.Healthy, true)]
     [InlineData("team", 3, 30, "perpetual", LicenseStatusFormatter.LicenseChipPalette.Healthy, false)]
-    public void Active_chip_counts_down_by_plan(string plan, int? daysLeft, int? updateDays, string detail,
+    public void ActiveChipCountsDownByPlan(string plan, int? daysLeft, int? updateDays, string detail,
         LicenseStatusFormatter.LicenseChipPalette palette, bool actionable)
     {
         static DateTime? In(int? days) => days is int d ? Now.AddDays(d) : null;

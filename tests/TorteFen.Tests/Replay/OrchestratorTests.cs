@@ -67,7 +67,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task CompletedTurn_ReachesTheStore_WithCheckpointAndTurnSnapshot()
+    public async Task CompletedTurnReachesTheStoreWithCheckpointAndTurnSnapshot()
     {
         await using var orch = Create();
         var turn = await RecordTurnAsync(orch);
@@ -79,7 +79,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task TurnSeenTwice_IsStoredOnce_AndPendingTurn_OnlyReachesTheTimeline()
+    public async Task TurnSeenTwiceIsStoredOnceAndPendingTurnOnlyReachesTheTimeline()
     {
         await using var orch = Create();
         var received = new List<TurnRecord>();
@@ -98,7 +98,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task TurnCompletedBeforeTheSession_GetsACheckpoint_ButNoTurnSnapshot()
+    public async Task TurnCompletedBeforeTheSessionGetsACheckpointButNoTurnSnapshot()
     {
         WriteSession(wholeFile: false);
         await using var orch = Create();
@@ -116,7 +116,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task AntigravityTurnsOlderThanTheSession_GetNoTurnSnapshot_AndRestoreFromTheirCheckpoint()
+    public async Task AntigravityTurnsOlderThanTheSessionGetNoTurnSnapshotAndRestoreFromTheirCheckpoint()
     {
         static string Line(object o) => JsonSerializer.Serialize(o);
         var brain = _home.Dir("brain");
@@ -150,7 +150,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task RestoreTurn_PreHardReplace_PutsTheOldTextBack_AndRollbackUndoesIt()
+    public async Task RestoreTurnPreHardReplacePutsTheOldTextBackAndRollbackUndoesIt()
     {
         await using var orch = Create();
         // The first turn's pre-state is the workspace baseline taken at start.
@@ -165,7 +165,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task RestoreTurn_WithoutTurnSnapshots_RestoresFromTheCheckpoint()
+    public async Task RestoreTurnWithoutTurnSnapshotsRestoresFromTheCheckpoint()
     {
         await using var orch = Create(turnSnapshots: false);
         var turn = await RecordTurnAsync(orch);
@@ -177,7 +177,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task AutoSnapshot_IsTakenWhenDueAndChanged_AndNotWhenUnchanged()
+    public async Task AutoSnapshotIsTakenWhenDueAndChangedAndNotWhenUnchanged()
     {
         await using var orch = Create();
         await orch.InitializeAsync();
@@ -196,7 +196,7 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task Dispose_DuringInitialize_LeavesNoException_AndNoWatcher()
+    public async Task DisposeDuringInitializeLeavesNoExceptionAndNoWatcher()
     {
         WriteSession(wholeFile: false);
         ReplayOrchestrator? orch = null;

@@ -6,7 +6,7 @@ namespace TorteFen.Tests.Shell;
 public class AppConfigRecentWorkspacesTests
 {
     [Fact]
-    public void Recent_workspaces_are_deduplicated_newest_first_and_capped()
+    public void RecentWorkspacesAreDeduplicatedNewestFirstAndCapped()
     {
         var config = new AppConfig();
         config.AddRecentWorkspace("/w/a");

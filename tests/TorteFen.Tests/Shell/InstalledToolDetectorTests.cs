@@ -6,7 +6,7 @@ namespace TorteFen.Tests.Shell;
 public class InstalledToolDetectorTests
 {
     [Fact]
-    public void Lists_custom_tools_and_re_detects_after_invalidation()
+    public void ListsCustomToolsAndReDetectsAfterInvalidation()
     {
         using var home = new TestHome();
         var exe = Path.Combine(home.Dir("tools"), "mytool.exe");

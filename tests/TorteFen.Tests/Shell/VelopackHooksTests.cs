@@ -10,13 +10,13 @@ public class VelopackHooksTests
     [InlineData("--veloapp-install")]
     // An unknown hook is still handled, so no window opens for it.
     [InlineData("--veloapp-something-new")]
-    public void Hook_arguments_are_handled(string hook)
+    public void HookArgumentsAreHandled(string hook)
     {
         Assert.True(VelopackHooks.TryHandle(new[] { hook, "1.2.3" }));
     }
 
     [Fact]
-    public void Normal_arguments_start_the_program()
+    public void NormalArgumentsStartTheProgram()
     {
         Assert.False(VelopackHooks.TryHandle(Array.Empty<string>()));
         // Only the first argument is a hook position.

@@ -16,7 +16,7 @@ public class ContinuityTests
         $"[CONTINUITY CONTEXT from {ide} — {turns} {(turns == 1 ? "turn" : "turns")}]\nStatus: Completed{body}";
 
     [Fact]
-    public void CodexSession_IsSummarisedWritten_ThenReadBackAsPendingForOtherIdes()
+    public void CodexSessionIsSummarisedWrittenThenReadBackAsPendingForOtherIdes()
     {
         using var home = new TestHome();
         LicenseGate.ResetForTest();
@@ -66,7 +66,7 @@ public class ContinuityTests
     }
 
     [Fact]
-    public void BlockList_SameIdeReplaces_OtherIdeAppends_CapPrunes_VerifiedAreCulled()
+    public void BlockListSameIdeReplacesOtherIdeAppendsCapPrunesVerifiedAreCulled()
     {
         using var home = new TestHome();
         LicenseGate.ResetForTest();
@@ -96,7 +96,7 @@ public class ContinuityTests
     }
 
     [Fact]
-    public void Utf16SyncNotes_AreReadAndRewrittenAsUtf8()
+    public void Utf16SyncNotesAreReadAndRewrittenAsUtf8()
     {
         using var home = new TestHome();
         LicenseGate.ResetForTest();
@@ -115,7 +115,7 @@ public class ContinuityTests
     }
 
     [Fact]
-    public void ClaudeCodeAndCursorTranscripts_AreSummarised()
+    public void ClaudeCodeAndCursorTranscriptsAreSummarised()
     {
         using var home = new TestHome();
         var ws = home.Dir("ws");
@@ -154,7 +154,7 @@ public class ContinuityTests
     }
 
     [Fact]
-    public void CopilotProxiedSession_IsSummarisedUnderTheCopilotTab_OnlyForItsWorkspace()
+    public void CopilotProxiedSessionIsSummarisedUnderTheCopilotTabOnlyForItsWorkspace()
     {
         using var home = new TestHome();
         var ws = home.Dir("ws");
@@ -178,7 +178,7 @@ public class ContinuityTests
     }
 
     [Fact]
-    public async Task AntigravityTranscript_IsRenderedAsHandoff_WithCodeBodiesStripped()
+    public async Task AntigravityTranscriptIsRenderedAsHandoffWithCodeBodiesStripped()
     {
         using var home = new TestHome();
         var ws = home.Dir("ws");

@@ -14,7 +14,7 @@ public class WorkspaceSetupTests
         names.Select(n => new DetectedTool { Name = n, IsInstalled = true }).ToList();
 
     [Fact]
-    public void RulesGenerator_WritesFreshAgentsMd_AndInjectsIntoExistingOnceOnly()
+    public void RulesGeneratorWritesFreshAgentsMdAndInjectsIntoExistingOnceOnly()
     {
         using var home = new TestHome();
         var fresh = home.Dir("fresh");
@@ -47,7 +47,7 @@ public class WorkspaceSetupTests
     }
 
     [Fact]
-    public void McpConfigWriters_KeepSiblingEntries_AndRewriteOnlyTheirOwn()
+    public void McpConfigWritersKeepSiblingEntriesAndRewriteOnlyTheirOwn()
     {
         using var home = new TestHome();
         var ws = home.Dir("ws");
@@ -80,7 +80,7 @@ public class WorkspaceSetupTests
     }
 
     [Fact]
-    public async Task ContextTracker_SeesCreatedFile_SkipsIgnoredFolders_AndContextLoggerWritesIt()
+    public async Task ContextTrackerSeesCreatedFileSkipsIgnoredFoldersAndContextLoggerWritesIt()
     {
         using var home = new TestHome();
         var ws = home.Dir("ws");
@@ -106,7 +106,7 @@ public class WorkspaceSetupTests
     }
 
     [Fact]
-    public void CursorMcpEnableProbe_FindsTheWorkspacesApprovedEntry()
+    public void CursorMcpEnableProbeFindsTheWorkspacesApprovedEntry()
     {
         using var home = new TestHome();
         var ws = home.Dir("proj");

@@ -1198,7 +1198,12 @@ namespace TorteFen.Shell
                     else
                     {
                         var turns = SessionReader.ReadLastMessages(ideSnap, wsSnap, _appConfig.SyncMessagesReadLimit);
-                        summary = ConversationSummarizer.Summarize(turns, ideSnap, durSnap, recentCap, effectiveSkip, sinceSnap);
+                        // The snapshot counted the user turns of the whole session; the skip applies to
+                        // the window read here, less the turns that fell before it.
+                        static int UserTurns(List<ChatMessage> ms) => ms.Count(m => string.Equals(m.Role, "user", StringComparison.OrdinalIgnoreCase));
+                        var windowSkip = effectiveSkip == 0 ? 0 : Math.Max(0, effectiveSkip
+                            - (UserTurns(SessionReader.ReadLastMessages(ideSnap, wsSnap, int.MaxValue)) - UserTurns(turns)));
+                        summary = ConversationSummarizer.Summarize(turns, ideSnap, durSnap, recentCap, windowSkip, sinceSnap);
                     }
 
                     Debug.WriteLine(

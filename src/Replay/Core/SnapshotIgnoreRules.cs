@@ -4,7 +4,8 @@ namespace TorteFen.Replay.Core;
 
 /// <summary>
 /// Which workspace files a snapshot captures: a per-file size cap, binaries left out unless
-/// asked for, and the workspace's root .gitignore honoured when asked to.
+/// asked for, and the workspace's .gitignore files (the root's and those of its folders) honoured
+/// when asked to.
 /// </summary>
 public sealed class SnapshotIgnoreRules
 {
@@ -12,13 +13,17 @@ public sealed class SnapshotIgnoreRules
 
     private readonly bool _includeBinaries;
     private readonly long _maxFileBytes;
-    private readonly Ignore.Ignore? _gitignore;
+    private readonly string _workspacePath;
+    private readonly bool _respectGitignore;
+    /// <summary>The .gitignore rules in force in each workspace folder met so far ("" is the root).</summary>
+    private readonly Dictionary<string, Ignore.Ignore?> _gitignoreByDir = new();
 
-    private SnapshotIgnoreRules(bool includeBinaries, long maxFileBytes, Ignore.Ignore? gitignore)
+    private SnapshotIgnoreRules(string workspacePath, bool includeBinaries, long maxFileBytes, bool respectGitignore)
     {
+        _workspacePath = workspacePath;
         _includeBinaries = includeBinaries;
         _maxFileBytes = maxFileBytes;
-        _gitignore = gitignore;
+        _respectGitignore = respectGitignore;
     }
 
     /// <summary>The settings' defaults: no binaries, 10 MB a file, .gitignore honoured.</summary>
@@ -26,16 +31,7 @@ public sealed class SnapshotIgnoreRules
         => Create(workspacePath, includeBinaries: false, maxFileSizeMb: 10, respectGitignore: true);
 
     public static SnapshotIgnoreRules Create(string workspacePath, bool includeBinaries, int maxFileSizeMb, bool respectGitignore)
-    {
-        Ignore.Ignore? gitignore = null;
-        string gitignorePath = Path.Combine(workspacePath, ".gitignore");
-        if (respectGitignore && File.Exists(gitignorePath))
-        {
-            gitignore = new Ignore.Ignore();
-            gitignore.Add(File.ReadAllLines(gitignorePath));
-        }
-        return new SnapshotIgnoreRules(includeBinaries, Math.Max(1, maxFileSizeMb) * 1024L * 1024L, gitignore);
-    }
+        => new(workspacePath, includeBinaries, Math.Max(1, maxFileSizeMb) * 1024L * 1024L, respectGitignore);
 
     /// <summary>
     /// True when the file is captured; otherwise <paramref name="skipReason"/> says why not.
@@ -48,7 +44,9 @@ public sealed class SnapshotIgnoreRules
             skipReason = $"larger than {_maxFileBytes / (1024 * 1024)} MB";
             return false;
         }
-        if (_gitignore != null && _gitignore.IsIgnored(relPath))
+        int slash = relPath.LastIndexOf('/');
+        if (_respectGitignore && RulesFor(slash < 0 ? string.Empty : relPath[..slash]) is { } gitignore
+            && gitignore.IsIgnored(relPath))
         {
             skipReason = "matched by .gitignore";
             return false;
@@ -60,6 +58,38 @@ public sealed class SnapshotIgnoreRules
         }
         skipReason = string.Empty;
         return true;
+    }
+
+    /// <summary>
+    /// The rules in force in a folder: its parent's, then those of its own .gitignore, whose
+    /// patterns are rooted at the folder (later rules win, so a deeper file overrides).
+    /// </summary>
+    private Ignore.Ignore? RulesFor(string relDir)
+    {
+        if (_gitignoreByDir.TryGetValue(relDir, out Ignore.Ignore? known))
+            return known;
+        int slash = relDir.LastIndexOf('/');
+        Ignore.Ignore? rules = relDir.Length == 0 ? null : RulesFor(slash < 0 ? string.Empty : relDir[..slash]);
+        string gitignorePath = Path.Combine(_workspacePath, relDir, ".gitignore");
+        if (File.Exists(gitignorePath))
+        {
+            var own = new Ignore.Ignore();
+            if (rules != null) own.Add(rules.OriginalRules);
+            own.Add(File.ReadAllLines(gitignorePath).Select(line => RootAt(relDir, line)));
+            rules = own;
+        }
+        return _gitignoreByDir[relDir] = rules;
+    }
+
+    /// <summary>A pattern of <paramref name="relDir"/>'s .gitignore as a workspace-relative one: with a slash before its end it is anchored there, else it matches at any depth below.</summary>
+    private static string RootAt(string relDir, string line)
+    {
+        string body = line.TrimEnd();
+        if (relDir.Length == 0 || body.Length == 0 || body[0] == '#') return line;
+        bool negate = body[0] == '!';
+        if (negate) body = body[1..];
+        string rooted = relDir + (body.TrimEnd('/').Contains('/') ? "/" + body.TrimStart('/') : "/**/" + body);
+        return negate ? "!" + rooted : rooted;
     }
 
     /// <summary>A NUL byte in the first bytes marks a binary file; an unreadable file counts as one.</summary>

@@ -57,6 +57,23 @@ public sealed class ReplayRuleTests : IDisposable
     }
 
     [Fact]
+    public void SnapshotRulesHonourAFolderGitignoreBelowTheRootOne()
+    {
+        File.WriteAllText(Path.Combine(_ws, ".gitignore"), "*.log\n");
+        Directory.CreateDirectory(Path.Combine(_ws, "sub", "q"));
+        File.WriteAllText(Path.Combine(_ws, "sub", ".gitignore"), "secret.txt\n!keep.log\n/only-here/\n");
+        var rules = SnapshotIgnoreRules.Create(_ws, includeBinaries: true, maxFileSizeMb: 10, respectGitignore: true);
+        bool Included(string rel) => rules.ShouldIncludeFile(Path.Combine(_ws, rel), rel, 1, out _);
+
+        Assert.False(Included("sub/q/secret.txt"));
+        Assert.True(Included("secret.txt"));
+        Assert.True(Included("sub/keep.log"));
+        Assert.False(Included("sub/other.log"));
+        Assert.False(Included("sub/only-here/a.txt"));
+        Assert.True(Included("sub/q/only-here/a.txt"));
+    }
+
+    [Fact]
     public void BackupRetentionDeletesOnlyOldBackupsBeyondTheNewestFive()
     {
         var backups = new BackupService(_ws);

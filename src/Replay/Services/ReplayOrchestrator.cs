@@ -302,7 +302,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
         CancellationToken ct)
     {
         if (!LicenseGate.CanRestore())
-            return Failure(mode, direction, "Restore unavailable (license limit)");
+            return RestoreService.Failure(mode, direction, "Restore unavailable (license limit)");
         var snapshotId = FindTurnSnapshotId(turnId, direction);
         if (snapshotId != null && SnapshotRestorer is { } snapshotRestorer)
         {
@@ -311,11 +311,8 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
         }
         if (Restorer is { } restorer)
             return await restorer.RestoreAsync(turnId, direction, mode, progress, ct).ConfigureAwait(false);
-        return Failure(mode, direction, "Restore service is not available yet.");
+        return RestoreService.Failure(mode, direction, "Restore service is not available yet.");
     }
-
-    private static RestoreOperationResult Failure(RestoreMode mode, RestoreDirection direction, string error)
-        => new(false, mode, direction, null, 0, Array.Empty<string>(), error, DateTime.UtcNow);
 
     private static AutoSnapshotConfig LoadAutoSnapshotPolicy()
     {

@@ -458,7 +458,7 @@ public sealed class RestoreService
     /// Failure results never carry a backup path, because every caller of this helper returns
     /// before a backup exists.
     /// </summary>
-    private static RestoreOperationResult Failure(RestoreMode mode, RestoreDirection direction, string error)
+    internal static RestoreOperationResult Failure(RestoreMode mode, RestoreDirection direction, string error)
         => new(
             Success: false,
             Mode: mode,

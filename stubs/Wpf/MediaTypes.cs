@@ -10,9 +10,7 @@ namespace System.Windows.Media
         public byte G { get; set; }
         public byte B { get; set; }
 
-        public static Color FromRgb(byte r, byte g, byte b) => FromArgb(255, r, g, b);
-
-        public static Color FromArgb(byte a, byte r, byte g, byte b) => new() { A = a, R = r, G = g, B = b };
+        public static Color FromRgb(byte r, byte g, byte b) => new() { A = 255, R = r, G = g, B = b };
     }
 
     public abstract class ImageSource

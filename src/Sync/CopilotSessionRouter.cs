@@ -16,7 +16,7 @@ public static class CopilotSessionRouter
     /// ExternalSessionId is that CLI's own session id, the name of its JSONL file.</summary>
     public sealed record ActiveSession(string ProviderType, string ExternalSessionId);
 
-    internal static string StatePath => Path.Combine(
+    private static string StatePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".tortefen", "copilot-proxy-session.json");
 
     public static ActiveSession? GetActiveSession(string workspacePath)

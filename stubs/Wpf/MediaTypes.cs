@@ -1,6 +1,6 @@
 // Stand-in, for the test project only: the two System.Windows.Media types that non-WPF files of
-// src/ name (DetectedTool, TabItemModel). The machine that runs the tests has no WPF runtime; the
-// app itself uses the real types.
+// src/ name (DetectedTool, TabItemModel; IdeAccentPalette builds its colours with FromRgb). The
+// machine that runs the tests has no WPF runtime; the app itself uses the real types.
 namespace System.Windows.Media
 {
     public struct Color

@@ -1203,6 +1203,9 @@ namespace TorteFen.Shell
                         static int UserTurns(List<ChatMessage> ms) => ms.Count(m => string.Equals(m.Role, "user", StringComparison.OrdinalIgnoreCase));
                         var windowSkip = effectiveSkip == 0 ? 0 : Math.Max(0, effectiveSkip
                             - (UserTurns(SessionReader.ReadLastMessages(ideSnap, wsSnap, int.MaxValue)) - UserTurns(turns)));
+                        // Past the reader's line cap, lines appended now push old ones out of the full
+                        // count, so the skip never reaches a turn begun after the tab opened.
+                        windowSkip = Math.Min(windowSkip, UserTurns(turns.FindAll(m => m.Timestamp < sinceSnap)));
                         summary = ConversationSummarizer.Summarize(turns, ideSnap, durSnap, recentCap, windowSkip, sinceSnap);
                     }
 

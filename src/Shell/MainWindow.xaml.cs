@@ -2675,8 +2675,9 @@ namespace TorteFen.Shell
 
             tab.State = TabState.Loading;
             // The tab is marked Loading before any await, so the status bar reflects the launch at
-            // once.
-            StatusBarControl.UpdateTabState(TabState.Loading);
+            // once. The status bar shows the active tab: a launch that goes on behind another tab
+            // leaves it alone.
+            if (ReferenceEquals(tab, _activeTab)) StatusBarControl.UpdateTabState(TabState.Loading);
             ApplyReplayPanelLayout(animate: true);
             LoadingOverlay.Visibility = Visibility.Visible;
             if (_loadingOverlayShownAtUtc == DateTime.MinValue)
@@ -2772,7 +2773,7 @@ namespace TorteFen.Shell
                 tab.TitleBarOffset = processInfo.TitleBarOffset;
                 tab.LastActiveTime = DateTime.UtcNow;
 
-                StatusBarControl.UpdateTabState(TabState.Active);
+                if (ReferenceEquals(tab, _activeTab)) StatusBarControl.UpdateTabState(TabState.Active);
                 ApplyReplayPanelLayout(animate: true);
                 UpdateEmbeddedLayout();
 
@@ -2810,7 +2811,7 @@ namespace TorteFen.Shell
                     tab.ContainerHwnd = IntPtr.Zero;
                 }
                 tab.State = TabState.Crashed;
-                StatusBarControl.UpdateTabState(TabState.Crashed);
+                if (ReferenceEquals(tab, _activeTab)) StatusBarControl.UpdateTabState(TabState.Crashed);
                 ApplyReplayPanelLayout(animate: true);
                 StopLoadingAnimation();
                 LoadingOverlay.Visibility = Visibility.Collapsed;
@@ -2962,7 +2963,7 @@ namespace TorteFen.Shell
                     // Surface the slow-startup state both in the tab UI and on the
                     // LoadingOverlay text so the user knows why the wait is longer.
                     tab.State = TabState.SlowStartup;
-                    StatusBarControl.UpdateTabState(TabState.SlowStartup);
+                    if (ReferenceEquals(tab, _activeTab)) StatusBarControl.UpdateTabState(TabState.SlowStartup);
                     LoadingText.Text = $"Starting {tab.Name} — first launch can take up to {nextSec} seconds...";
                 }
             }

@@ -187,6 +187,9 @@ public sealed class OverlayManager : IDisposable
         ShowWindow(_overlayHwnd, SW_HIDE);
         // Clearing the bitmap makes later WM_PAINT draw nothing and makes FadeOutAsync a no-op.
         _current = null;
+        // The bitmap leaves the memory DC too: TransitionEngine disposes cached snapshots, and
+        // DeleteObject fails on a bitmap still selected into a DC.
+        if (_initialSelectedObj != nint.Zero) SelectObject(_memDc, _initialSelectedObj);
     }
 
     // --- Window proc (WM_PAINT only; everything else falls through) ---

@@ -2776,6 +2776,10 @@ namespace TorteFen.Shell
                 if (ReferenceEquals(tab, _activeTab)) StatusBarControl.UpdateTabState(TabState.Active);
                 ApplyReplayPanelLayout(animate: true);
                 UpdateEmbeddedLayout();
+                // A launch can outlast tab switches: its own tab shows the window even when a
+                // switch away and back hid the container meanwhile; behind another tab it stays hidden.
+                if (!ReferenceEquals(tab, _activeTab)) _transitionEngine?.HideTab(tab);
+                else if (_transitionEngine != null) await _transitionEngine.SwitchVisualAsync(tab, tab, CancellationToken.None);
 
                 // Waits out the rest of the 1500 ms minimum before hiding the overlay.
                 await EnforceMinimumLoadingDurationAsync();

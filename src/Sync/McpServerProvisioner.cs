@@ -538,7 +538,8 @@ async function recallIdeActivity(args) {
 
   try {
     const content = await fs.readFile(CONTINUITY_LOG, ""utf-8"");
-    for (const b of parseBlocks(content)) {
+    // The log lists blocks oldest first; reversed so they come newest first.
+    for (const b of parseBlocks(content).reverse()) {
       entries.push({
         type: ""block"",
         sender: b.sender,
@@ -574,7 +575,8 @@ async function recallIdeActivity(args) {
 
   // Newest first by timestamp where available. Blocks have no timestamp;
   // their empty-string sort puts them after timestamped sync-notes entries
-  // (which is fine — sync-notes are downstream of blocks anyway).
+  // (which is fine — sync-notes are downstream of blocks anyway), in the
+  // newest-first order they were pushed in (the sort is stable).
   entries.sort((a, b) => {
     const at = a.timestamp || """";
     const bt = b.timestamp || """";

@@ -223,13 +223,15 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
         {
             turn = CopilotProxiedTurnRelabeler.Maybe(turn, WorkspacePath);
             Interlocked.Exchange(ref _agentBusyUntilTicks, turn.IsPending ? (DateTime.UtcNow + AgentBusyHold).Ticks : 0);
+            // A turn deleted from the timeline, even while pending, is not shown again.
+            if (store.IsDeleted(turn.Id)) return;
             // Pending turns are only shown; the completed turn replaces them.
             if (turn.IsPending)
             {
                 RaiseTurnReceived(turn);
                 return;
             }
-            if (store.HasTurn(turn.SessionPath, turn.OffsetStart, turn.OffsetEnd) || store.IsDeleted(turn.Id))
+            if (store.HasTurn(turn.SessionPath, turn.OffsetStart, turn.OffsetEnd))
                 return;
             await store.AppendTurnAsync(turn).ConfigureAwait(false);
             RaiseTurnReceived(turn);

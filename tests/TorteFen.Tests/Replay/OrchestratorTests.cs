@@ -98,6 +98,21 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
+    public async Task PendingTurnDeletedFromTheTimelineIsNotShownAgain()
+    {
+        await using var orch = Create();
+        var received = new List<TurnRecord>();
+        orch.TurnReceived += t => { lock (received) received.Add(t); };
+        await RecordTurnAsync(orch);
+        var pending = Assert.Single(received, t => t.IsPending);
+
+        Assert.True(await orch.Store!.DeleteTurnAsync(pending.Id));
+        orch.EnqueueTurn(pending with { AssistantSummary = "working" });
+        await orch.PollAsync();
+        Assert.Single(received, t => t.IsPending);
+    }
+
+    [Fact]
     public async Task TurnCompletedBeforeTheSessionGetsACheckpointButNoTurnSnapshot()
     {
         WriteSession(wholeFile: false);

@@ -128,15 +128,22 @@ public sealed class TimelineViewModel
 
     private static List<object> BuildCards(ReplayOrchestrator orchestrator)
     {
-        var cards = new List<(DateTime At, object Card)>();
+        var cards = new List<object>();
         foreach (var turn in orchestrator.Store?.GetTurns() ?? Array.Empty<TurnRecord>())
-            cards.Add((turn.Timestamp ?? DateTime.MinValue, CreateTurnCard(orchestrator, turn)));
+            cards.Add(CreateTurnCard(orchestrator, turn));
         // Newest first, so each one's previous is the next in the list.
         var snapshots = (orchestrator.Snapshots?.ListSnapshots() ?? Array.Empty<SnapshotManifest>()).Where(IsTimelineSnapshot).ToList();
         for (int i = 0; i < snapshots.Count; i++)
-            cards.Add((snapshots[i].CreatedAtUtc, new SnapshotCardViewModel(snapshots[i], i + 1 < snapshots.Count ? snapshots[i + 1].Id : null)));
-        return cards.OrderBy(c => c.At).Select(c => c.Card).ToList();
+            cards.Add(new SnapshotCardViewModel(snapshots[i], i + 1 < snapshots.Count ? snapshots[i + 1].Id : null));
+        return cards.OrderBy(At).ToList();
     }
+
+    private static DateTime At(object card) => card switch
+    {
+        TurnCardViewModel t => t.Record.Timestamp ?? DateTime.MinValue,
+        SnapshotCardViewModel s => s.Manifest.CreatedAtUtc,
+        _ => DateTime.MinValue,
+    };
 
     private static TurnCardViewModel CreateTurnCard(ReplayOrchestrator orchestrator, TurnRecord turn)
     {
@@ -155,7 +162,10 @@ public sealed class TimelineViewModel
         _ => string.Empty,
     };
 
-    /// <summary>A pending turn's card is replaced by its later versions (same id), else appended.</summary>
+    /// <summary>
+    /// A pending turn's card is replaced by its later versions (same id); a new card goes after
+    /// every card not later than it (a turn read late, e.g. Antigravity's, may have begun earlier).
+    /// </summary>
     private void AddOrReplace(TurnCardViewModel card)
     {
         for (int i = 0; i < Items.Count; i++)
@@ -166,7 +176,9 @@ public sealed class TimelineViewModel
                 return;
             }
         }
-        Items.Add(card);
+        int at = Items.Count;
+        while (at > 0 && At(Items[at - 1]) > At(card)) at--;
+        Items.Insert(at, card);
     }
 
     private void RemoveWhere(Func<object, bool> match)

@@ -385,6 +385,17 @@ namespace TorteFen.Shell
             catch (Exception ex) { Debug.WriteLine("[ReplayPanel] RemoveHighlight_Click failed: " + ex.Message); }
         }
 
+        /// <summary>
+        /// The note typed in the picker is kept on the card (a colour click saves it with the colour)
+        /// and, once the card is highlighted, saved with its highlight when the box loses focus.
+        /// </summary>
+        private async void NoteBox_LostFocus(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (!(sender is System.Windows.FrameworkElement fe) || !(fe.DataContext is TurnCardViewModel card) || !card.IsHighlighted) return;
+            try { await ViewModel.SetHighlightAsync(card.Record.Id, card.HighlightColor!, card.Note); }
+            catch (Exception ex) { Debug.WriteLine("[ReplayPanel] NoteBox_LostFocus failed: " + ex.Message); }
+        }
+
         // ─── Snapshot card handlers ─────────────────────────────────────────────────
 
         private void SnapThisBtn_Click(object sender, System.Windows.RoutedEventArgs e)

@@ -381,6 +381,9 @@ namespace TorteFen.Shell
             // Clear through the card's setter so the UI re-renders; then close any open picker.
             card.ApplyHighlight(null);
             card.IsPickerOpen = false;
+            // With "Highlighted" on, the card no longer passes the filter.
+            if (HighlightedOnlyToggle.IsChecked == true)
+                System.Windows.Data.CollectionViewSource.GetDefaultView(ViewModel.Items).Refresh();
             try { await ViewModel.RemoveHighlightAsync(card.Record.Id); }
             catch (Exception ex) { Debug.WriteLine("[ReplayPanel] RemoveHighlight_Click failed: " + ex.Message); }
         }

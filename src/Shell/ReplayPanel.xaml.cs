@@ -381,8 +381,22 @@ namespace TorteFen.Shell
             // Clear through the card's setter so the UI re-renders; then close any open picker.
             card.ApplyHighlight(null);
             card.IsPickerOpen = false;
+            // With "Highlighted" on, the card no longer passes the filter.
+            if (HighlightedOnlyToggle.IsChecked == true)
+                System.Windows.Data.CollectionViewSource.GetDefaultView(ViewModel.Items).Refresh();
             try { await ViewModel.RemoveHighlightAsync(card.Record.Id); }
             catch (Exception ex) { Debug.WriteLine("[ReplayPanel] RemoveHighlight_Click failed: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// The note typed in the picker is kept on the card (a colour click saves it with the colour)
+        /// and, once the card is highlighted, saved with its highlight when the box loses focus.
+        /// </summary>
+        private async void NoteBox_LostFocus(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (!(sender is System.Windows.FrameworkElement fe) || !(fe.DataContext is TurnCardViewModel card) || !card.IsHighlighted) return;
+            try { await ViewModel.SetHighlightAsync(card.Record.Id, card.HighlightColor!, card.Note); }
+            catch (Exception ex) { Debug.WriteLine("[ReplayPanel] NoteBox_LostFocus failed: " + ex.Message); }
         }
 
         // ─── Snapshot card handlers ─────────────────────────────────────────────────

@@ -1,4 +1,5 @@
 using System.IO;
+using TorteFen.Core;
 
 namespace TorteFen.Replay.Core;
 
@@ -26,9 +27,12 @@ public sealed class SnapshotIgnoreRules
         _respectGitignore = respectGitignore;
     }
 
-    /// <summary>The settings' defaults: no binaries, 10 MB a file, .gitignore honoured.</summary>
+    /// <summary>AppConfig's default snapshot settings.</summary>
     public static SnapshotIgnoreRules Default(string workspacePath)
-        => Create(workspacePath, includeBinaries: false, maxFileSizeMb: 10, respectGitignore: true);
+    {
+        var defaults = new AppConfig();
+        return Create(workspacePath, defaults.SnapshotIncludeBinaries, defaults.SnapshotMaxFileSizeMb, defaults.SnapshotRespectGitignore);
+    }
 
     public static SnapshotIgnoreRules Create(string workspacePath, bool includeBinaries, int maxFileSizeMb, bool respectGitignore)
         => new(workspacePath, includeBinaries, Math.Max(1, maxFileSizeMb) * 1024L * 1024L, respectGitignore);

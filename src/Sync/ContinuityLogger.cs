@@ -181,6 +181,7 @@ public sealed class ContinuityLogger
     }
 
     public string LogPath => _logPath;
+    internal string SyncNotesPath => _syncNotesPath;
 
     /// <summary>
     /// Writes a turn-block log from a structured <see cref="ConversationSummary"/>.

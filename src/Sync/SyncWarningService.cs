@@ -19,11 +19,10 @@ public static class SyncWarningService
     public static Result ComputeForIde(string workspacePath, string ideName)
     {
         var logger = new ContinuityLogger(workspacePath);
-        var syncNotes = Path.Combine(Path.GetDirectoryName(logger.LogPath)!, "sync-notes.md");
         try
         {
             if (!File.Exists(logger.LogPath)) return new Result(0, Array.Empty<string>());
-            var verified = ContinuityLogger.LoadVerifiedBlockIds(syncNotes, ideName);
+            var verified = ContinuityLogger.LoadVerifiedBlockIds(logger.SyncNotesPath, ideName);
             var pending = ContinuityLogger.ParseExistingBlocks(File.ReadAllText(logger.LogPath))
                 .Where(b => !string.Equals(b.Sender, ideName, StringComparison.OrdinalIgnoreCase)
                     && !verified.Contains(ContinuityLogger.NormalizeBlockIdForMatching(b.Id)))

@@ -1197,12 +1197,15 @@ namespace TorteFen.Shell
                     }
                     else
                     {
-                        var turns = SessionReader.ReadLastMessages(ideSnap, wsSnap, _appConfig.SyncMessagesReadLimit);
+                        // The reader scans the whole session either way: read it once and keep the
+                        // last SyncMessagesReadLimit messages as the window.
+                        var all = SessionReader.ReadLastMessages(ideSnap, wsSnap, int.MaxValue);
+                        var limit = Math.Max(0, _appConfig.SyncMessagesReadLimit);
+                        var turns = all.Count <= limit ? all : all.GetRange(all.Count - limit, limit);
                         // The snapshot counted the user turns of the whole session; the skip applies to
-                        // the window read here, less the turns that fell before it.
+                        // the window, less the turns that fell before it.
                         static int UserTurns(List<ChatMessage> ms) => ms.Count(m => string.Equals(m.Role, "user", StringComparison.OrdinalIgnoreCase));
-                        var windowSkip = effectiveSkip == 0 ? 0 : Math.Max(0, effectiveSkip
-                            - (UserTurns(SessionReader.ReadLastMessages(ideSnap, wsSnap, int.MaxValue)) - UserTurns(turns)));
+                        var windowSkip = Math.Max(0, effectiveSkip - (UserTurns(all) - UserTurns(turns)));
                         // Past the reader's line cap, lines appended now push old ones out of the full
                         // count, so the skip never reaches a turn begun after the tab opened.
                         windowSkip = Math.Min(windowSkip, UserTurns(turns.FindAll(m => m.Timestamp < sinceSnap)));

@@ -37,18 +37,21 @@ namespace TorteFen.Shell
             DataContext = ViewModel;
 
             // The filter strip narrows the timeline's default view; TimelineList shows that view.
-            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(ViewModel.Items);
-            view.Filter = PassesFilters;
+            _timelineView = System.Windows.Data.CollectionViewSource.GetDefaultView(ViewModel.Items);
+            _timelineView.Filter = PassesFilters;
             IdeFilterCombo.Items.Add(AllIdes);
             IdeFilterCombo.SelectedIndex = 0;
             IdeFilterCombo.DropDownOpened += (_, _) => RefreshIdeChoices();
-            IdeFilterCombo.SelectionChanged += (_, _) => view.Refresh();
-            HighlightedOnlyToggle.Click += (_, _) => view.Refresh();
-            ShowSnapshotsToggle.Click += (_, _) => view.Refresh();
-            SearchBox.TextChanged += (_, _) => view.Refresh();
+            IdeFilterCombo.SelectionChanged += (_, _) => _timelineView.Refresh();
+            HighlightedOnlyToggle.Click += (_, _) => _timelineView.Refresh();
+            ShowSnapshotsToggle.Click += (_, _) => _timelineView.Refresh();
+            SearchBox.TextChanged += (_, _) => _timelineView.Refresh();
         }
 
         private const string AllIdes = "All IDEs";
+
+        /// <summary>The timeline's default view, which TimelineList shows and the filter strip narrows.</summary>
+        private readonly System.ComponentModel.ICollectionView _timelineView;
 
         private void RefreshIdeChoices()
         {
@@ -383,7 +386,7 @@ namespace TorteFen.Shell
             card.IsPickerOpen = false;
             // With "Highlighted" on, the card no longer passes the filter.
             if (HighlightedOnlyToggle.IsChecked == true)
-                System.Windows.Data.CollectionViewSource.GetDefaultView(ViewModel.Items).Refresh();
+                _timelineView.Refresh();
             try { await ViewModel.RemoveHighlightAsync(card.Record.Id); }
             catch (Exception ex) { Debug.WriteLine("[ReplayPanel] RemoveHighlight_Click failed: " + ex.Message); }
         }

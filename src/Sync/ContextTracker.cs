@@ -305,15 +305,15 @@ public sealed class ContextTracker : IDisposable
         foreach (var key in stale) _recentEvents.Remove(key);
     }
 
-    private static bool IsIgnored(string fullPath)
+    private bool IsIgnored(string fullPath)
     {
         var ext = Path.GetExtension(fullPath);
         // Extension match ignores case, e.g. "Foo.SUO" is ignored too.
         if (!string.IsNullOrEmpty(ext) && IgnoredFileExtensions.Contains(ext)) return true;
 
-        // Every segment of the absolute path is checked, including those above the workspace, so a
-        // workspace under a folder named "bin" ignores everything.
-        foreach (var segment in fullPath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
+        // Only the segments inside the workspace are checked, so a workspace under a folder named
+        // "bin" is still watched.
+        foreach (var segment in Path.GetRelativePath(_workspacePath, fullPath).Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
                                                StringSplitOptions.RemoveEmptyEntries))
         {
             if (IgnoredDirectorySegments.Contains(segment)) return true;

@@ -83,8 +83,9 @@ public class WorkspaceSetupTests
     public async Task ContextTrackerSeesCreatedFileSkipsIgnoredFoldersAndContextLoggerWritesIt()
     {
         using var home = new TestHome();
-        var ws = home.Dir("ws");
-        home.Dir("ws/node_modules");
+        // A folder named like an ignored one above the workspace doesn't hide it.
+        var ws = home.Dir("bin/ws");
+        home.Dir("bin/ws/node_modules");
         using var tracker = new ContextTracker(ws);
         tracker.StartTracking("Codex");
 

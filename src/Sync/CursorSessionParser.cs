@@ -69,6 +69,8 @@ public static class CursorSessionParser
         // Stays null until the first user line arrives; an assistant line before that opens a
         // placeholder turn.
         UserTurn? currentTurn = null;
+        // Set once any assistant text arrives for the current turn, kept as a message or not.
+        var answered = false;
 
         foreach (var wrapLine in lines)
         {
@@ -106,7 +108,7 @@ public static class CursorSessionParser
                     // (tool-result-only user line).
                     if (currentTurn != null &&
                         currentTurn.UserMessage != "(assistant initiative)" &&
-                        currentTurn.AssistantMessages.Count == 0 &&
+                        !answered &&
                         currentTurn.FilesChanged.Count == 0 &&
                         currentTurn.Commands.Count == 0)
                     {
@@ -125,6 +127,7 @@ public static class CursorSessionParser
                             Timestamp = DateTime.UtcNow,
                         };
                         turns.Add(currentTurn);
+                        answered = false;
                     }
                 }
                 else
@@ -132,6 +135,7 @@ public static class CursorSessionParser
                     // Assistant content joins the latest turn even across several assistant lines;
                     // only a new user line starts a new turn.
                     currentTurn ??= OpenAssistantInitiativeTurn(turns);
+                    answered |= !string.IsNullOrWhiteSpace(ExtractAllText(content));
                     ProcessAssistantContent(content, currentTurn);
                 }
             }
@@ -195,8 +199,8 @@ public static class CursorSessionParser
         var final = MultiBlankLineRegex.Replace(cleaned, "\n\n").Trim();
         if (string.IsNullOrEmpty(final)) return;
 
-        // Progress updates (<10 words) are skipped entirely so the chat stream
-        // stays readable.
+        // Progress updates (<10 words) are not kept so the chat stream stays
+        // readable; the turn still counts as answered.
         if (CountWords(final) < ProgressUpdateWordThreshold) return;
 
         // So a turn ends with at most one assistant message: the last text of at least ten words.

@@ -136,6 +136,9 @@ public class ContinuityTests
         var slug = ws.Replace(":", "").Replace('/', '-').Replace('\\', '-').Replace('.', '-').Replace('_', '-');
         File.WriteAllLines(Path.Combine(home.Dir($".cursor/projects/{slug}/agent-transcripts"), "t.jsonl"), new[]
         {
+            // A reply too short to keep still answers its prompt.
+            Line(new { role = "user", message = new { content = new[] { new { type = "text", text = "What port?" } } } }),
+            Line(new { role = "assistant", message = new { content = new[] { new { type = "text", text = "Port 8080." } } } }),
             Line(new { role = "user", message = new { content = new[] { new { type = "text", text = "<user_query>Rename Foo</user_query>" } } } }),
             Line(new { role = "assistant", message = new { content = new object[]
             {
@@ -147,8 +150,7 @@ public class ContinuityTests
         var cursorFile = SessionReader.FindLatestSessionFile("Cursor", ws);
         var cursor = ConversationSummarizer.Summarize(
             CursorSessionParser.ParseTranscript(SessionReader.ReadAllSessionLines(cursorFile)), "Cursor", TimeSpan.Zero);
-        var cturn = Assert.Single(cursor.Turns);
-        Assert.Equal("Rename Foo", cturn.UserMessage);
+        Assert.Equal(new[] { "What port?", "Rename Foo" }, cursor.Turns.Select(t => t.UserMessage));
         Assert.Equal(new[] { "Foo.cs" }, cursor.AggregateFilesTouched);
         Assert.Equal("make", Assert.Single(cursor.AggregateCommands).Command);
     }

@@ -746,10 +746,10 @@ public sealed class ContinuityLogger
     /// 3-byte prefix and decode rest as UTF-8.</description></item>
     /// <item><description>UTF-8 without BOM — straight UTF-8 decode
     /// (the well-formed baseline).</description></item>
-    /// <item><description>UTF-16 LE with BOM (<c>FF FE</c>) — the leading
-    /// run of ASCII UTF-16 LE code units is decoded as UTF-16 LE, and
-    /// whatever follows (content appended later by a UTF-8 writer) is
-    /// decoded as UTF-8.</description></item>
+    /// <item><description>UTF-16 LE with BOM (<c>FF FE</c>) — the text up
+    /// to the first line whose first code unit has a non-zero high byte is
+    /// decoded as UTF-16 LE, and from there on (content appended later by a
+    /// UTF-8 writer) as UTF-8.</description></item>
     /// </list>
     /// This is a pure read-side tolerance and never mutates the file. The
     /// companion <see cref="NormalizeSyncNotesEncoding"/> rewrites the BOM-
@@ -775,11 +775,11 @@ public sealed class ContinuityLogger
 
         if (raw.Length >= 2 && raw[0] == 0xFF && raw[1] == 0xFE)
         {
-            // UTF-16 LE BOM. Walk the code units after the BOM while their
-            // high byte is zero — that run is the UTF-16 LE part of the file.
+            // UTF-16 LE BOM. Walk the code units after the BOM until a line
+            // starts with a non-zero high byte — the UTF-16 LE part of the file.
             var bomEnd = 2;
             var i = bomEnd;
-            while (i + 1 < raw.Length && raw[i + 1] == 0)
+            while (i + 1 < raw.Length && (raw[i + 1] == 0 || raw[i - 2] != (byte)'\n' || raw[i - 1] != 0))
             {
                 i += 2;
             }

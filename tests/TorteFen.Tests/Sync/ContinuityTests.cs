@@ -104,13 +104,17 @@ public class ContinuityTests
         new ContinuityLogger(ws).WriteContinuityEntry("Codex", Block("Codex", 1));
         var id = new ContinuityLogger(ws).ReadActivity().PendingBlocks[0].Id;
         var notes = Path.Combine(ws, ".tortefen", "sync-notes.md");
-        File.WriteAllText(notes, $"2026-01-02T10:05:00Z | Cursor | block-{id} | verified | ok\n", Encoding.Unicode);
+        // A UTF-16 part with characters past U+00FF, then a row appended by a UTF-8 writer.
+        File.WriteAllBytes(notes, Encoding.Unicode.GetPreamble()
+            .Concat(Encoding.Unicode.GetBytes($"# Sync Notes — Cursor → Codex\n2026-01-02T10:05:00Z | Cursor | block-{id} | verified | ok\n"))
+            .Concat(Encoding.UTF8.GetBytes("2026-01-02T10:06:00Z | Zed | block-x | verified | ok — tail\n")).ToArray());
         Assert.True(SyncWarningService.ComputeForIde(ws, "Windsurf").HasUnsynced);
 
         var logger = new ContinuityLogger(ws);
 
         Assert.NotEqual(0xFF, File.ReadAllBytes(notes)[0]);
-        Assert.Single(logger.ReadActivity().VerifiedEntries);
+        Assert.DoesNotContain('\0', File.ReadAllText(notes));
+        Assert.Equal(2, logger.ReadActivity().VerifiedEntries.Count);
         Assert.False(SyncWarningService.ComputeForIde(ws, "Cursor").HasUnsynced);
     }
 

@@ -351,8 +351,6 @@ public static class ConversationSummarizer
         int skipCount,
         DateTime? sinceUtc)
     {
-        var isPullSlice = skipCount > 0 || sinceUtc != null;
-
         // A skip count past the end (or zero) keeps every turn rather than none, so an
         // out-of-range pull still returns the full list before the time filter.
         var skippedTurns = skipCount > 0 && skipCount <= allTurns.Count
@@ -365,9 +363,8 @@ public static class ConversationSummarizer
             skippedTurns = skippedTurns.FindAll(t => t.Timestamp >= cutoff);
         }
 
-        // Pull slices (skip or since given) return everything that survived filtering; only a
-        // plain summary is trimmed to the tail, and never to fewer than one turn.
-        var recent = isPullSlice ? skippedTurns : TakeTail(skippedTurns, Math.Max(1, recentTurns));
+        // Every summary, pull slice or not, is trimmed to the tail, and never to fewer than one turn.
+        var recent = TakeTail(skippedTurns, Math.Max(1, recentTurns));
 
         return new ConversationSummary
         {
@@ -885,9 +882,8 @@ public static class ConversationSummarizer
 
     private static string DeriveStatus(List<UserTurn> recent, List<UserTurn> allTurns)
     {
-        // Completion anywhere in the conversation wins, even when the completed turn lies outside
-        // the recent slice.
-        if (recent.Any(t => t.IsCompleted) || allTurns.Any(t => t.IsCompleted))
+        // Only the handed-off turns decide: a completed turn outside the recent slice does not count.
+        if (recent.Any(t => t.IsCompleted))
             return "Completed";
 
         // Only the newest turn that ran commands decides the status, and only by its last command:
@@ -904,8 +900,8 @@ public static class ConversationSummarizer
 
     private static List<string> CollectAggregateFiles(List<UserTurn> turns)
     {
-        // Files are de-duplicated by short name, case-insensitively, so same-named files in
-        // different folders appear once.
+        // Files are de-duplicated by path, case-insensitively, so same-named files in different
+        // folders are each listed (by short name).
         var seenNames = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var ordered = new List<string>();
         foreach (var turn in turns)
@@ -914,7 +910,7 @@ public static class ConversationSummarizer
             {
                 var name = ShortFileName(file);
                 if (string.IsNullOrEmpty(name)) continue;
-                if (seenNames.Add(name)) ordered.Add(name);
+                if (seenNames.Add(file)) ordered.Add(name);
             }
         }
         return ordered;
@@ -1219,8 +1215,8 @@ public static class ConversationSummarizer
     private static int CountLines(string body)
     {
         if (string.IsNullOrEmpty(body)) return 0;
-        // A body with no newline counts as one line; a trailing newline adds one.
-        int n = 1;
+        // A body with no newline counts as one line; a trailing newline adds none.
+        int n = body.EndsWith('\n') ? 0 : 1;
         foreach (var c in body) if (c == '\n') n++;
         return n;
     }

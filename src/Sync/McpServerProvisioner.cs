@@ -574,13 +574,13 @@ async function recallIdeActivity(args) {
   }
 
   // Newest first by timestamp where available. Blocks have no timestamp;
-  // their empty-string sort puts them after timestamped sync-notes entries
-  // (which is fine — sync-notes are downstream of blocks anyway), in the
-  // newest-first order they were pushed in (the sort is stable).
+  // they come before the timestamped sync-notes entries (so the limit cuts
+  // notes first), in the newest-first order they were pushed in (the sort
+  // is stable).
   entries.sort((a, b) => {
     const at = a.timestamp || """";
     const bt = b.timestamp || """";
-    return bt.localeCompare(at);
+    return (at ? 1 : 0) - (bt ? 1 : 0) || bt.localeCompare(at);
   });
 
   return textResponse(JSON.stringify(entries.slice(0, limit), null, 2));

@@ -183,10 +183,10 @@ public sealed class AppConfig
                 return new AppConfig();
             }
             // Deserialization builds a dictionary with the default case-sensitive comparer.
-            // Rebuilding it restores case-insensitive tool names; keys that differ only in case
-            // would throw here and reset the whole config.
+            // Rebuilding it restores case-insensitive tool names; of keys that differ only in case,
+            // the later one is kept.
             cfg.CustomToolPaths = new Dictionary<string, string>(
-                cfg.CustomToolPaths,
+                cfg.CustomToolPaths.GroupBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.Last()),
                 StringComparer.OrdinalIgnoreCase);
             // Silent validation, not user-facing warnings — a corrupt or
             // hand-edited config.json shouldn't be able to break UI feature behavior.

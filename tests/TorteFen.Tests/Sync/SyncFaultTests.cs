@@ -1,3 +1,5 @@
+using System.Runtime.Loader;
+using TorteFen.Core;
 using TorteFen.Sync;
 using Xunit;
 
@@ -35,5 +37,22 @@ public class SyncFaultTests
         Assert.Equal("Blocked", summary.Status);
         Assert.Equal(new[] { "index.ts", "index.ts" }, summary.AggregateFilesTouched);
         Assert.EndsWith("[Code: 2 lines]", summary.Turns[0].AssistantMessages[0]);
+    }
+
+    [Fact]
+    public void LoadKeepsTheLaterOfCustomToolsDifferingInCaseAndTheRestOfTheConfig()
+    {
+        using var home = new TestHome();
+        File.WriteAllText(Path.Combine(home.Dir(".tortefen"), "config.json"),
+            """{"recentWorkspaces":["/w/a"],"customToolPaths":{"Zed":"/opt/old/zed","zed":"/opt/zed"}}""");
+        // AppConfig fixes its config path on first use, so a fresh copy reads this HOME's file.
+        var alc = new AssemblyLoadContext("config", isCollectible: true);
+        var type = alc.LoadFromAssemblyPath(typeof(AppConfig).Assembly.Location).GetType(typeof(AppConfig).FullName!)!;
+        dynamic config = type.GetMethod(nameof(AppConfig.Load))!.Invoke(null, null)!;
+        alc.Unload();
+
+        Assert.Equal(new[] { "/w/a" }, (List<string>)config.RecentWorkspaces);
+        Assert.Equal("/opt/zed", (string)config.CustomToolPaths["ZED"]);
+        Assert.Equal(1, (int)config.CustomToolPaths.Count);
     }
 }

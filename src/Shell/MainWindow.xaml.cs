@@ -1045,6 +1045,7 @@ namespace TorteFen.Shell
                 var skipCap = isChatting ? 0 : snapshot.TurnCount;
                 var expectedCascadeCap = isChatting ? string.Empty : snapshot.SessionId;
                 var sinceCap = anchorUtc;
+                var recentTurnsCap = _appConfig.SyncRecentTurnsCap;
 
                 async Task WriteAntigravityAsync()
                 {
@@ -1053,6 +1054,7 @@ namespace TorteFen.Shell
                         var areader = new AntigravitySessionReader(cap, credCache);
                         var aOptions = TorteFen.Sync.Antigravity.RenderOptions.Continuity();
                         aOptions.SkipFirstNUserTurns = skipCap;
+                        aOptions.SliceLastNTurns = recentTurnsCap;
                         aOptions.Duration = durCap;
                         aOptions.ExpectedSessionId = string.IsNullOrEmpty(expectedCascadeCap)
                             ? null : expectedCascadeCap;

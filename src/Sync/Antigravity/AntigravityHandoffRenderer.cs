@@ -48,18 +48,13 @@ namespace TorteFen.Sync.Antigravity
             // cover every processed step even when the blocks below are windowed.
             var (blocks, summary) = AntigravityStepProcessor.Process(stepsToRender, options);
 
-            // Turn-based slicing windows the EXPORT — only applies on the
-            // baseline (SinceUtc == null) export path. The incremental path
-            // is already filtered through SliceStepsSinceUtc above.
-            if (!options.SinceUtc.HasValue)
-            {
-                // SkipFirstNUserTurns takes precedence; when it is positive, SliceLastNTurns is
-                // ignored rather than combined.
-                if (options.SkipFirstNUserTurns > 0)
-                    blocks = SkipFirstNUserTurns(blocks, options.SkipFirstNUserTurns);
-                else if (options.SliceLastNTurns is > 0)
-                    blocks = SliceLastNUserTurns(blocks, options.SliceLastNTurns.Value);
-            }
+            // Skipping turns only applies on the baseline (SinceUtc == null) export path; the
+            // incremental path is already filtered through SliceStepsSinceUtc above. The
+            // SliceLastNTurns cap then applies to every export.
+            if (!options.SinceUtc.HasValue && options.SkipFirstNUserTurns > 0)
+                blocks = SkipFirstNUserTurns(blocks, options.SkipFirstNUserTurns);
+            if (options.SliceLastNTurns is > 0)
+                blocks = SliceLastNUserTurns(blocks, options.SliceLastNTurns.Value);
             // Counted after slicing so the header's turn count matches the blocks actually
             // rendered.
             var turnCount = CountUserTurns(blocks);

@@ -191,7 +191,8 @@ public class ContinuityTests
         var brain = home.Dir("brain");
         var logs = Directory.CreateDirectory(Path.Combine(brain, "cascade-0001", ".system_generated", "logs")).FullName;
         var target = Path.Combine(ws, "app.py");
-        File.WriteAllLines(Path.Combine(logs, "transcript.jsonl"), new[]
+        var transcript = Path.Combine(logs, "transcript.jsonl");
+        File.WriteAllLines(transcript, new[]
         {
             Line(new { type = "USER_INPUT", created_at = "2026-01-02T10:00:00Z", content = "<USER_REQUEST>Write the app</USER_REQUEST>" }),
             Line(new { type = "PLANNER_RESPONSE", created_at = "2026-01-02T10:00:30Z", content = "Writing app.py now.",
@@ -210,6 +211,14 @@ public class ContinuityTests
             Assert.Contains("CodeContent stripped", md);
             Assert.DoesNotContain("print('hi')", md);
             Assert.Null(await new AntigravitySessionReader(home.Dir("other")).TryReadHandoffMarkdownAsync(new RenderOptions()));
+
+            // A skipped pull is still cut to the recent-turns cap.
+            File.AppendAllLines(transcript, new[] { "Add tests", "Ship it" }.Select((text, i) =>
+                Line(new { type = "USER_INPUT", created_at = $"2026-01-02T10:0{i + 1}:00Z", content = $"<USER_REQUEST>{text}</USER_REQUEST>" })));
+            AntigravityWorkspaceResolver.ClearCachesForTest();
+            var capped = await new AntigravitySessionReader(ws).TryReadHandoffMarkdownAsync(new RenderOptions { SkipFirstNUserTurns = 1, SliceLastNTurns = 1 });
+            Assert.StartsWith("[CONTINUITY CONTEXT from Antigravity — 1 turn]", capped);
+            Assert.Contains("Ship it", capped);
         }
         finally
         {

@@ -798,8 +798,6 @@ public static class SessionReader
                     continue;
 
                 var content = File.ReadAllText(wjson);
-                // This is a plain substring match. A target like c%3a/ws also matches
-                // c%3a/ws-agent, and any parent-folder entry is missed.
                 if (!ContainsMatchingFolder(content, normalizedTarget))
                     continue;
 
@@ -857,17 +855,17 @@ public static class SessionReader
     }
 
     /// <summary>
-    /// Returns <c>true</c> when VS Code's <c>workspace.json</c> content contains the target
-    /// folder (already normalised by <see cref="NormalizeWorkspacePathForVsCode"/>).
-    /// Equality is a string-contains check on the lowercased content.
+    /// Returns <c>true</c> when VS Code's <c>workspace.json</c> <c>folder</c> URI is exactly the
+    /// target folder (already normalised by <see cref="NormalizeWorkspacePathForVsCode"/>),
+    /// compared case-insensitively.
     /// </summary>
     private static bool ContainsMatchingFolder(string workspaceJsonContent, string normalizedTarget)
     {
         if (string.IsNullOrEmpty(workspaceJsonContent) || string.IsNullOrEmpty(normalizedTarget))
             return false;
-        // Both sides are compared lowercased; normalizedTarget is already lowercase from
-        // NormalizeWorkspacePathForVsCode.
-        return workspaceJsonContent.ToLowerInvariant().Contains(normalizedTarget, StringComparison.Ordinal);
+        using var doc = JsonDocument.Parse(workspaceJsonContent);
+        return doc.RootElement.TryGetProperty("folder", out var folder) && string.Equals(folder.GetString(),
+            "file:///" + normalizedTarget.TrimStart('/'), StringComparison.OrdinalIgnoreCase);
     }
 
     #endregion

@@ -1,0 +1,47 @@
+using TorteFen.Sync;
+using TorteFen.Sync.Antigravity;
+using Xunit;
+
+namespace TorteFen.Tests.Sync;
+
+public class SessionLookupTests
+{
+    private static string Line(object o) => System.Text.Json.JsonSerializer.Serialize(o);
+
+    private static string ClaudeUser(string cwd, string text, int minute) =>
+        Line(new { type = "user", cwd, timestamp = $"2026-01-02T{10 + minute / 60:00}:{minute % 60:00}:00Z", message = new { role = "user", content = text } });
+
+    private static string CodexDay(TestHome home, DateTime day) => home.Dir($".codex/sessions/{day:yyyy}/{day:MM}/{day:dd}");
+
+    private static string CodexRollout(string dir, string name, string cwd, string message, DateTime lastWrite)
+    {
+        var file = Path.Combine(dir, name);
+        File.WriteAllLines(file, new[]
+        {
+            Line(new { type = "session_meta", payload = new { cwd } }),
+            Line(new { type = "event_msg", payload = new { type = "user_message", message } }),
+        });
+        File.SetLastWriteTimeUtc(file, lastWrite);
+        return file;
+    }
+
+    [Fact]
+    public void CopilotLookupTakesOnlyTheStorageFolderOfTheWorkspaceItself()
+    {
+        using var home = new TestHome();
+        var ws = home.Dir("proj/shop-api");
+        var storage = home.Dir(".config/Code/User/workspaceStorage");
+        string Transcript(string hash, string folder, DateTime lastWrite)
+        {
+            File.WriteAllText(Path.Combine(home.Dir($"{storage}/{hash}"), "workspace.json"), Line(new { folder = "file://" + folder }));
+            var file = Path.Combine(home.Dir($"{storage}/{hash}/GitHub.copilot-chat/transcripts"), "t.jsonl");
+            File.WriteAllText(file, "{}\n");
+            File.SetLastWriteTimeUtc(file, lastWrite);
+            return file;
+        }
+        var own = Transcript("a1", ws, DateTime.UtcNow.AddHours(-1));
+        Transcript("b2", ws + "-v2", DateTime.UtcNow);
+
+        Assert.Equal(own, SessionReader.FindLatestSessionFile("VS Code (Copilot)", ws));
+    }
+}

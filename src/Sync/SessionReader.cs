@@ -164,8 +164,7 @@ public static class SessionReader
     {
         // Workspace-filtered scan. We enumerate every project subfolder, mtime-sort every
         // .jsonl file, and filter per line by `cwd == workspacePath OR cwd is inside
-        // workspacePath OR workspacePath is inside cwd`, so sessions started in a
-        // sub-folder of the workspace still surface.
+        // workspacePath`, so sessions started in a sub-folder of the workspace still surface.
         //
         // Every candidate line is gated by this cwd check before any row is emitted,
         // so sessions of other workspaces never leak into this one.
@@ -202,15 +201,11 @@ public static class SessionReader
                 if (!IsShownClaudeLine(parsed.Value))
                     continue;
 
-                // workspace-isolation: the session must run IN `workspacePath`, inside a
-                // sub-directory of it, or in a parent of it. Otherwise skip.
+                // workspace-isolation: the session must run IN `workspacePath` or inside a
+                // sub-directory of it. Otherwise skip.
                 if (!string.IsNullOrEmpty(parsed.Value.Cwd))
                 {
-                    // The check runs both ways, so a session in a sub-folder or in a parent folder
-                    // of the workspace is accepted. An unrelated sibling folder fails both checks.
-                    var cwdInsideWs = WorkspacePathMatcher.IsInside(parsed.Value.Cwd, workspacePath);
-                    var wsInsideCwd = WorkspacePathMatcher.IsInside(workspacePath, parsed.Value.Cwd);
-                    if (!cwdInsideWs && !wsInsideCwd)
+                    if (!WorkspacePathMatcher.IsInside(parsed.Value.Cwd, workspacePath))
                     {
                         crossWorkspaceLines++;
                         if (firstNonMatchingCwd == null)
@@ -550,11 +545,9 @@ public static class SessionReader
             var cwd = ReadCodexSessionCwd(file);
             if (cwd == null)
                 continue;
-            // Accept a session whose cwd is INSIDE workspacePath or a parent of it, so
-            // sessions started in a sub-folder of the workspace still match.
-            var cwdInsideWs = WorkspacePathMatcher.IsInside(cwd, workspacePath);
-            var wsInsideCwd = WorkspacePathMatcher.IsInside(workspacePath, cwd);
-            if (cwdInsideWs || wsInsideCwd)
+            // Accept a session whose cwd is workspacePath or INSIDE it, so sessions started in a
+            // sub-folder of the workspace still match.
+            if (WorkspacePathMatcher.IsInside(cwd, workspacePath))
                 return file;
             // Only the first foreign cwd is remembered, solely for the log message below.
             if (crossWorkspaceCwd == null && !string.IsNullOrEmpty(cwd))
@@ -651,7 +644,7 @@ public static class SessionReader
 
     // Codex layer. `~/.codex/sessions/{YYYY}/{MM}/{DD}/rollout-*.jsonl` is keyed by date.
     // The winner is the newest .jsonl in today's dir whose session_meta.cwd matches
-    // workspacePath (same folder, sub-folder or parent); we fall through to yesterday only
+    // workspacePath (same folder or sub-folder); we fall through to yesterday only
     // if today's dir yielded no workspace-matching file.
     private static string? FindLatestCodexFile(string workspacePath)
     {

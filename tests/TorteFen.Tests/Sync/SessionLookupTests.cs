@@ -44,4 +44,42 @@ public class SessionLookupTests
 
         Assert.Equal(own, SessionReader.FindLatestSessionFile("VS Code (Copilot)", ws));
     }
+
+    [Fact]
+    public async Task SessionsAndCascadesOfAParentFolderAreNotTheWorkspaces()
+    {
+        using var home = new TestHome();
+        var proj = home.Dir("proj");
+        var ws = home.Dir("proj/shop-api");
+        File.WriteAllLines(Path.Combine(home.Dir(".claude/projects/p"), "s.jsonl"), new[]
+        {
+            ClaudeUser(proj, "Tidy the monorepo", 0),
+            ClaudeUser(Path.Combine(ws, "src"), "Add the orders route", 1),
+        });
+        Assert.Equal(new[] { "Add the orders route" }, SessionReader.ReadLastMessages("Claude Code", ws).Select(m => m.Content));
+
+        var day = CodexDay(home, DateTime.Now);
+        var inside = CodexRollout(day, "rollout-1.jsonl", ws, "Fix the build", DateTime.UtcNow.AddMinutes(-5));
+        CodexRollout(day, "rollout-2.jsonl", proj, "Bump all versions", DateTime.UtcNow);
+        Assert.Equal(inside, SessionReader.FindLatestSessionFile("Codex", ws));
+
+        var brain = home.Dir("brain");
+        var logs = home.Dir($"{brain}/cascade-0001/.system_generated/logs");
+        File.WriteAllLines(Path.Combine(logs, "transcript.jsonl"), new[]
+        {
+            Line(new { type = "USER_INPUT", created_at = "2026-01-02T10:00:00Z", content = "<USER_REQUEST>What is in code?</USER_REQUEST>" }),
+            Line(new { type = "PLANNER_RESPONSE", created_at = "2026-01-02T10:00:30Z", content = "Listing it.",
+                tool_calls = new[] { new { name = "list_dir", args = new { DirectoryPath = Line(home.Dir("code")) } } } }),
+        });
+        AntigravityTranscriptLocator.BrainRootsOverrideForTest = new[] { brain };
+        AntigravityWorkspaceResolver.ClearCachesForTest();
+        try
+        {
+            Assert.Null(await new AntigravitySessionReader(home.Dir("code/shop")).TryReadHandoffMarkdownAsync(new RenderOptions()));
+        }
+        finally
+        {
+            AntigravityTranscriptLocator.BrainRootsOverrideForTest = null;
+        }
+    }
 }

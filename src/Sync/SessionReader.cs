@@ -512,22 +512,16 @@ public static class SessionReader
     }
 
     /// <summary>
-    /// Looks only in sessionsRoot/yyyy/MM/dd for the given day, using invariant-culture digits so
-    /// folder names don't depend on locale.
+    /// Looks in every sessionsRoot/yyyy/MM/dd day folder: a resumed session keeps writing the
+    /// rollout of the day it began.
     /// </summary>
-    private static string? FindNewestCodexJsonl(string sessionsRoot, DateTime day, string workspacePath)
+    private static string? FindNewestCodexJsonl(string sessionsRoot, string workspacePath)
     {
-        var yearDir = Path.Combine(sessionsRoot, day.ToString("yyyy", CultureInfo.InvariantCulture));
-        var monthDir = Path.Combine(yearDir, day.ToString("MM", CultureInfo.InvariantCulture));
-        var dayDir = Path.Combine(monthDir, day.ToString("dd", CultureInfo.InvariantCulture));
-        if (!Directory.Exists(dayDir))
-            return null;
-
         string[] files;
-        try { files = Directory.GetFiles(dayDir, "*.jsonl"); }
+        try { files = Directory.GetFiles(sessionsRoot, "*.jsonl", SearchOption.AllDirectories); }
         catch (Exception ex)
         {
-            Debug.WriteLine("[SessionReader] Enumerate " + dayDir + " failed: " + ex.Message);
+            Debug.WriteLine("[SessionReader] Enumerate " + sessionsRoot + " failed: " + ex.Message);
             return null;
         }
         if (files.Length == 0)
@@ -556,7 +550,7 @@ public static class SessionReader
 
         if (crossWorkspaceCwd != null)
         {
-            Debug.WriteLine($"[SessionReader] No Codex session matched cwd={workspacePath} in {dayDir}; " +
+            Debug.WriteLine($"[SessionReader] No Codex session matched cwd={workspacePath} in {sessionsRoot}; " +
                 $"found {files.Length} session(s) for other workspaces (e.g. {crossWorkspaceCwd})");
         }
         return null;
@@ -643,9 +637,8 @@ public static class SessionReader
     }
 
     // Codex layer. `~/.codex/sessions/{YYYY}/{MM}/{DD}/rollout-*.jsonl` is keyed by date.
-    // The winner is the newest .jsonl in today's dir whose session_meta.cwd matches
-    // workspacePath (same folder or sub-folder); we fall through to yesterday only
-    // if today's dir yielded no workspace-matching file.
+    // The winner is the .jsonl of any day with the newest last write whose session_meta.cwd
+    // matches workspacePath (same folder or sub-folder).
     private static string? FindLatestCodexFile(string workspacePath)
     {
         var sessionRoot = Path.Combine(
@@ -657,11 +650,7 @@ public static class SessionReader
             return null;
         }
 
-        // Local time is used because the day folders are named by local date. Yesterday is also
-        // tried so that sessions just after midnight are still found.
-        var now = DateTime.Now;
-        return FindNewestCodexJsonl(sessionRoot, now, workspacePath)
-            ?? FindNewestCodexJsonl(sessionRoot, now.AddDays(-1), workspacePath);
+        return FindNewestCodexJsonl(sessionRoot, workspacePath);
     }
 
     // ~/.cursor/projects/{slug}/agent-transcripts/*.jsonl

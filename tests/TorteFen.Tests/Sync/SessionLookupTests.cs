@@ -82,4 +82,18 @@ public class SessionLookupTests
             AntigravityTranscriptLocator.BrainRootsOverrideForTest = null;
         }
     }
+
+    [Fact]
+    public void ResumedCodexRolloutInAnOlderDayFolderIsFoundWhenWrittenLast()
+    {
+        using var home = new TestHome();
+        var ws = home.Dir("proj/shop-api");
+        var older = CodexDay(home, DateTime.Now.AddDays(-3));
+        var resumed = CodexRollout(older, "rollout-old.jsonl", ws, "Resume the refactor", DateTime.UtcNow);
+        Assert.Equal(resumed, SessionReader.FindLatestSessionFile("Codex", ws));
+
+        var today = CodexDay(home, DateTime.Now);
+        CodexRollout(today, "rollout-new.jsonl", ws, "Quick question", DateTime.UtcNow.AddMinutes(-10));
+        Assert.Equal(resumed, SessionReader.FindLatestSessionFile("Codex", ws));
+    }
 }

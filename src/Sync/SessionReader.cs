@@ -183,11 +183,12 @@ public static class SessionReader
             if (linesScanned >= MaxClaudeLinesScanned)
                 break;
 
-            foreach (var line in ReadAllLinesWithRetry(candidate))
+            // Each file is read from its end, and only this workspace's lines count toward the cap,
+            // so the cap drops the workspace's oldest messages, never its newest.
+            foreach (var line in Enumerable.Reverse(ReadAllLinesWithRetry(candidate)))
             {
                 if (linesScanned >= MaxClaudeLinesScanned)
                     break;
-                linesScanned++;
 
                 if (string.IsNullOrWhiteSpace(line))
                     continue;
@@ -213,6 +214,7 @@ public static class SessionReader
                         continue;
                     }
                 }
+                linesScanned++;
 
                 // Belt-and-braces skip for truly empty text; ExtractClaudeContentText
                 // already returns the empty string for non-text content.
@@ -223,9 +225,10 @@ public static class SessionReader
             }
         }
 
-        // Files are visited newest-first, but their lines are collected out of time order, so the
+        // Files and their lines are visited newest-first, so they are collected out of time order; the
         // sort by Timestamp restores chronology before the tail is taken. Lines without a
         // parseable timestamp get the current UTC time and sort last.
+        messages.Reverse();
         messages.Sort((a, b) => a.Timestamp.CompareTo(b.Timestamp));
 
         // This is logged only when nothing matched but lines were parsed and at least one was

@@ -96,4 +96,20 @@ public class SessionLookupTests
         CodexRollout(today, "rollout-new.jsonl", ws, "Quick question", DateTime.UtcNow.AddMinutes(-10));
         Assert.Equal(resumed, SessionReader.FindLatestSessionFile("Codex", ws));
     }
+
+    [Fact]
+    public void ClaudeLineCapKeepsTheWorkspacesNewestMessages()
+    {
+        using var home = new TestHome();
+        var ws = home.Dir("proj/shop-api");
+        var other = home.Dir("proj/other");
+        var own = Path.Combine(home.Dir(".claude/projects/ws"), "s.jsonl");
+        File.WriteAllLines(own, Enumerable.Range(0, 20000).Select(i => ClaudeUser(ws, "old " + i, 0))
+            .Append(ClaudeUser(ws, "Ship the release", 1)));
+        File.SetLastWriteTimeUtc(own, DateTime.UtcNow.AddHours(-1));
+        File.WriteAllLines(Path.Combine(home.Dir(".claude/projects/other"), "s.jsonl"),
+            Enumerable.Range(0, 20000).Select(i => ClaudeUser(other, "other " + i, 2)));
+
+        Assert.Equal("Ship the release", SessionReader.ReadLastMessages("Claude Code", ws, 1).Single().Content);
+    }
 }

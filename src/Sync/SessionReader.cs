@@ -164,8 +164,7 @@ public static class SessionReader
     {
         // Workspace-filtered scan. We enumerate every project subfolder, mtime-sort every
         // .jsonl file, and filter per line by `cwd == workspacePath OR cwd is inside
-        // workspacePath OR workspacePath is inside cwd`, so sessions started in a
-        // sub-folder of the workspace still surface.
+        // workspacePath`, so sessions started in a sub-folder of the workspace still surface.
         //
         // Every candidate line is gated by this cwd check before any row is emitted,
         // so sessions of other workspaces never leak into this one.
@@ -184,11 +183,12 @@ public static class SessionReader
             if (linesScanned >= MaxClaudeLinesScanned)
                 break;
 
-            foreach (var line in ReadAllLinesWithRetry(candidate))
+            // Each file is read from its end, and only this workspace's lines count toward the cap,
+            // so the cap drops the workspace's oldest messages, never its newest.
+            foreach (var line in Enumerable.Reverse(ReadAllLinesWithRetry(candidate)))
             {
                 if (linesScanned >= MaxClaudeLinesScanned)
                     break;
-                linesScanned++;
 
                 if (string.IsNullOrWhiteSpace(line))
                     continue;
@@ -202,15 +202,11 @@ public static class SessionReader
                 if (!IsShownClaudeLine(parsed.Value))
                     continue;
 
-                // workspace-isolation: the session must run IN `workspacePath`, inside a
-                // sub-directory of it, or in a parent of it. Otherwise skip.
+                // workspace-isolation: the session must run IN `workspacePath` or inside a
+                // sub-directory of it. Otherwise skip.
                 if (!string.IsNullOrEmpty(parsed.Value.Cwd))
                 {
-                    // The check runs both ways, so a session in a sub-folder or in a parent folder
-                    // of the workspace is accepted. An unrelated sibling folder fails both checks.
-                    var cwdInsideWs = WorkspacePathMatcher.IsInside(parsed.Value.Cwd, workspacePath);
-                    var wsInsideCwd = WorkspacePathMatcher.IsInside(workspacePath, parsed.Value.Cwd);
-                    if (!cwdInsideWs && !wsInsideCwd)
+                    if (!WorkspacePathMatcher.IsInside(parsed.Value.Cwd, workspacePath))
                     {
                         crossWorkspaceLines++;
                         if (firstNonMatchingCwd == null)
@@ -218,6 +214,7 @@ public static class SessionReader
                         continue;
                     }
                 }
+                linesScanned++;
 
                 // Belt-and-braces skip for truly empty text; ExtractClaudeContentText
                 // already returns the empty string for non-text content.
@@ -228,9 +225,10 @@ public static class SessionReader
             }
         }
 
-        // Files are visited newest-first, but their lines are collected out of time order, so the
+        // Files and their lines are visited newest-first, so they are collected out of time order; the
         // sort by Timestamp restores chronology before the tail is taken. Lines without a
         // parseable timestamp get the current UTC time and sort last.
+        messages.Reverse();
         messages.Sort((a, b) => a.Timestamp.CompareTo(b.Timestamp));
 
         // This is logged only when nothing matched but lines were parsed and at least one was
@@ -517,22 +515,16 @@ public static class SessionReader
     }
 
     /// <summary>
-    /// Looks only in sessionsRoot/yyyy/MM/dd for the given day, using invariant-culture digits so
-    /// folder names don't depend on locale.
+    /// Looks in every sessionsRoot/yyyy/MM/dd day folder: a resumed session keeps writing the
+    /// rollout of the day it began.
     /// </summary>
-    private static string? FindNewestCodexJsonl(string sessionsRoot, DateTime day, string workspacePath)
+    private static string? FindNewestCodexJsonl(string sessionsRoot, string workspacePath)
     {
-        var yearDir = Path.Combine(sessionsRoot, day.ToString("yyyy", CultureInfo.InvariantCulture));
-        var monthDir = Path.Combine(yearDir, day.ToString("MM", CultureInfo.InvariantCulture));
-        var dayDir = Path.Combine(monthDir, day.ToString("dd", CultureInfo.InvariantCulture));
-        if (!Directory.Exists(dayDir))
-            return null;
-
         string[] files;
-        try { files = Directory.GetFiles(dayDir, "*.jsonl"); }
+        try { files = Directory.GetFiles(sessionsRoot, "*.jsonl", SearchOption.AllDirectories); }
         catch (Exception ex)
         {
-            Debug.WriteLine("[SessionReader] Enumerate " + dayDir + " failed: " + ex.Message);
+            Debug.WriteLine("[SessionReader] Enumerate " + sessionsRoot + " failed: " + ex.Message);
             return null;
         }
         if (files.Length == 0)
@@ -550,11 +542,9 @@ public static class SessionReader
             var cwd = ReadCodexSessionCwd(file);
             if (cwd == null)
                 continue;
-            // Accept a session whose cwd is INSIDE workspacePath or a parent of it, so
-            // sessions started in a sub-folder of the workspace still match.
-            var cwdInsideWs = WorkspacePathMatcher.IsInside(cwd, workspacePath);
-            var wsInsideCwd = WorkspacePathMatcher.IsInside(workspacePath, cwd);
-            if (cwdInsideWs || wsInsideCwd)
+            // Accept a session whose cwd is workspacePath or INSIDE it, so sessions started in a
+            // sub-folder of the workspace still match.
+            if (WorkspacePathMatcher.IsInside(cwd, workspacePath))
                 return file;
             // Only the first foreign cwd is remembered, solely for the log message below.
             if (crossWorkspaceCwd == null && !string.IsNullOrEmpty(cwd))
@@ -563,7 +553,7 @@ public static class SessionReader
 
         if (crossWorkspaceCwd != null)
         {
-            Debug.WriteLine($"[SessionReader] No Codex session matched cwd={workspacePath} in {dayDir}; " +
+            Debug.WriteLine($"[SessionReader] No Codex session matched cwd={workspacePath} in {sessionsRoot}; " +
                 $"found {files.Length} session(s) for other workspaces (e.g. {crossWorkspaceCwd})");
         }
         return null;
@@ -650,9 +640,8 @@ public static class SessionReader
     }
 
     // Codex layer. `~/.codex/sessions/{YYYY}/{MM}/{DD}/rollout-*.jsonl` is keyed by date.
-    // The winner is the newest .jsonl in today's dir whose session_meta.cwd matches
-    // workspacePath (same folder, sub-folder or parent); we fall through to yesterday only
-    // if today's dir yielded no workspace-matching file.
+    // The winner is the .jsonl of any day with the newest last write whose session_meta.cwd
+    // matches workspacePath (same folder or sub-folder).
     private static string? FindLatestCodexFile(string workspacePath)
     {
         var sessionRoot = Path.Combine(
@@ -664,11 +653,7 @@ public static class SessionReader
             return null;
         }
 
-        // Local time is used because the day folders are named by local date. Yesterday is also
-        // tried so that sessions just after midnight are still found.
-        var now = DateTime.Now;
-        return FindNewestCodexJsonl(sessionRoot, now, workspacePath)
-            ?? FindNewestCodexJsonl(sessionRoot, now.AddDays(-1), workspacePath);
+        return FindNewestCodexJsonl(sessionRoot, workspacePath);
     }
 
     // ~/.cursor/projects/{slug}/agent-transcripts/*.jsonl
@@ -798,8 +783,6 @@ public static class SessionReader
                     continue;
 
                 var content = File.ReadAllText(wjson);
-                // This is a plain substring match. A target like c%3a/ws also matches
-                // c%3a/ws-agent, and any parent-folder entry is missed.
                 if (!ContainsMatchingFolder(content, normalizedTarget))
                     continue;
 
@@ -857,17 +840,17 @@ public static class SessionReader
     }
 
     /// <summary>
-    /// Returns <c>true</c> when VS Code's <c>workspace.json</c> content contains the target
-    /// folder (already normalised by <see cref="NormalizeWorkspacePathForVsCode"/>).
-    /// Equality is a string-contains check on the lowercased content.
+    /// Returns <c>true</c> when VS Code's <c>workspace.json</c> <c>folder</c> URI is exactly the
+    /// target folder (already normalised by <see cref="NormalizeWorkspacePathForVsCode"/>),
+    /// compared case-insensitively.
     /// </summary>
     private static bool ContainsMatchingFolder(string workspaceJsonContent, string normalizedTarget)
     {
         if (string.IsNullOrEmpty(workspaceJsonContent) || string.IsNullOrEmpty(normalizedTarget))
             return false;
-        // Both sides are compared lowercased; normalizedTarget is already lowercase from
-        // NormalizeWorkspacePathForVsCode.
-        return workspaceJsonContent.ToLowerInvariant().Contains(normalizedTarget, StringComparison.Ordinal);
+        using var doc = JsonDocument.Parse(workspaceJsonContent);
+        return doc.RootElement.TryGetProperty("folder", out var folder) && string.Equals(folder.GetString(),
+            "file:///" + normalizedTarget.TrimStart('/'), StringComparison.OrdinalIgnoreCase);
     }
 
     #endregion

@@ -35,9 +35,10 @@ public static class ProcessSpawner
             ?? throw new InvalidOperationException($"[ProcessSpawner] Process.Start returned null for {exePath}");
         Debug.WriteLine($"[ProcessSpawner] Step 1 - Started PID={process.Id}");
 
-        IntPtr job = CreateKillOnCloseJob(process);
+        IntPtr job = IntPtr.Zero;
         try
         {
+            job = CreateKillOnCloseJob(process);
             // A launcher may hand off to a child process that owns the window; give it a moment to
             // appear before the first PID sweep.
             await Task.Delay(500);

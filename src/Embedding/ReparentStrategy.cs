@@ -60,11 +60,12 @@ public sealed class ReparentStrategy : IEmbedStrategy
         int lastErr = Marshal.GetLastWin32Error();
         Debug.WriteLine($"[ReparentStrategy] SetParent(0x{appHwnd:X} -> 0x{containerHwnd:X}): returned 0x{oldParent:X}, GetLastError={lastErr}");
 
-        // A zero previous parent is treated as failure. The styles already changed are left in
-        // place on this path.
+        // A zero previous parent is treated as failure. The saved styles are put back (WS_CHILD
+        // and the stripped frame undone), so the fallback finds the window as it was.
         if (oldParent == IntPtr.Zero)
         {
             Debug.WriteLine("[ReparentStrategy] SetParent FAILED — returning false for fallback");
+            StyleStripper.RestoreStyles(appHwnd, _originalStyle, _originalExStyle);
             return false;
         }
 

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace TorteFen.Process;
 
@@ -110,11 +111,12 @@ public static class MsixLauncher
         }
 
         // Each argument is always wrapped in quotes, even without spaces. For example, ["a b",
-        // "x\"y"] becomes "a b" "x\"y". Backslashes next to a quote are not doubled.
+        // "x\"y"] becomes "a b" "x\"y". Backslashes before a quote, the closing one included, are
+        // doubled, so C:\ws\ becomes "C:\ws\\".
         return string.Join(" ", args.Select(a =>
         {
             // Escape embedded double-quotes per CommandLineToArgvW semantics
-            string escaped = a.Replace("\"", "\\\"");
+            string escaped = Regex.Replace(a, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Value.Replace("\"", "\\\""));
             return $"\"{escaped}\"";
         }));
     }

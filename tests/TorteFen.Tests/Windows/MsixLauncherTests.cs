@@ -10,6 +10,8 @@ public class MsixLauncherTests
     {
         Assert.Equal("\"--new-window\" \"C:\\my work\" \"x\\\"y\"",
             MsixLauncher.QuoteArgs(new[] { "--new-window", "C:\\my work", "x\"y" }));
+        // Backslashes before a quote, the closing one included, are doubled; others stay single.
+        Assert.Equal(@"""C:\ws\\"" ""a\\\""b\c""", MsixLauncher.QuoteArgs(new[] { @"C:\ws\", @"a\""b\c" }));
         Assert.Null(MsixLauncher.QuoteArgs(null));
         Assert.Null(MsixLauncher.QuoteArgs(Array.Empty<string>()));
     }

@@ -2987,8 +2987,9 @@ namespace TorteFen.Shell
             TabBarControl.Tabs.Remove(tab);
             if (TabBarControl.Tabs.Count > 0)
             {
-                // After a close, the first remaining tab becomes active, not the neighbour of the
-                // closed tab.
+                // Closing a background tab leaves the active one as it is. After closing the active
+                // tab, the first remaining tab becomes active, not the neighbour of the closed tab.
+                if (!ReferenceEquals(tab, _activeTab)) return;
                 var next = TabBarControl.Tabs[0];
                 TabBarControl.SetActiveTab(next);
                 OnTabSwitchRequested(next);

@@ -3618,6 +3618,10 @@ namespace TorteFen.Shell
                     Debug.WriteLine($"[MainWindow] Sub-phase 4c (wait) failed: " + ex.Message);
                 }
 
+                // An IDE still running after its graceful close wait is killed now, while its
+                // session is still in _sessions (CleanupTab below removes it).
+                ForceKillRemainingSessions();
+
                 UpdateShutdownSubtext("Cleaning up sessions...");
 
                 // Tab cleanup (remove from _sessions + container-HWND destroy).
@@ -3638,8 +3642,7 @@ namespace TorteFen.Shell
             try
             {
                 UpdateShutdownSubtext("Force-closing remaining processes...");
-                // Runs even if phase 4 threw. Sessions that CleanupTab removed are no longer in
-                // _sessions, so only leftovers are killed.
+                // Runs even if phase 4 threw, for the sessions phase 4 left in _sessions.
                 ForceKillRemainingSessions();
             }
             catch (Exception ex) { Debug.WriteLine($"[MainWindow] Phase 5 (force-kill sweep) failed: " + ex.Message); }

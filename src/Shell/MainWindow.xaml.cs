@@ -2734,6 +2734,9 @@ namespace TorteFen.Shell
                     processInfo = await SpawnWithSlowStartupRetryAsync(tab, argsArray);
                 }
                 Debug.WriteLine($"[MainWindow] Process spawned ({(isMsix ? "msix" : "classic")}): {processInfo}");
+                // CleanupTab (tab closed, workspace changed, Welcome shown) destroyed the container
+                // meanwhile: the launch goes no further (see the catch).
+                if (tab.ContainerHwnd != containerHwnd) throw new OperationCanceledException("Tab cleaned up during launch");
 
                 // Hide every visible top-level window owned by any discovered pid
                 // BEFORE embed, so auxiliary windows don't float free on the desktop.
@@ -2758,6 +2761,7 @@ namespace TorteFen.Shell
                     strategy = await _strategyDetector.DetectAsync(processInfo, containerHwnd, CancellationToken.None);
                 }
                 Debug.WriteLine($"[MainWindow] Strategy detected: {strategy.Type} for {tab.Name}");
+                if (tab.ContainerHwnd != containerHwnd) throw new OperationCanceledException("Tab cleaned up during launch");
 
                 // Stabilization DPI: capture the host's current DPI as the embed-time
                 // anchor. Used later to decide whether a WM_DPICHANGED forces a strategy
@@ -2805,6 +2809,16 @@ namespace TorteFen.Shell
             {
                 Debug.WriteLine($"[MainWindow] === Embed FAILED for {tab.Name}: {ex.GetType().Name}: {ex.Message} ===");
                 Debug.WriteLine(ex.ToString());
+                // A launch whose tab was cleaned up meanwhile ends its process (an MSIX app has no
+                // job object to end it) and records nothing for the tab.
+                if (tab.ContainerHwnd != containerHwnd)
+                {
+                    try { processInfo?.Process.Kill(entireProcessTree: true); }
+                    catch (Exception e2) { Debug.WriteLine("[MainWindow] Kill after tab cleanup: " + e2.Message); }
+                    processInfo?.Dispose();
+                    if (_activeTab == null) { StopLoadingAnimation(); LoadingOverlay.Visibility = Visibility.Collapsed; }
+                    return;
+                }
                 // On failure, the process and the container are both released, and the tab is
                 // marked Crashed so the launch overlay offers a retry.
                 if (processInfo != null)

@@ -1278,7 +1278,7 @@ namespace TorteFen.Shell
         /// <summary>
         /// Captures a Turn snapshot for `ideName` off the UI thread. Until the
         /// task completes, the dictionary holds `TurnSnapshot.InFlight`, which
-        /// `TakeTurnSnapshotOrDefault` reads as `None` (slice everything).
+        /// `TakeTurnSnapshotOrDefault` waits out (the task pulses the lock).
         /// </summary>
         private void StartTurnSnapshotCapture(string ideName, string workspacePath)
         {
@@ -1286,8 +1286,8 @@ namespace TorteFen.Shell
                 return;
 
             // The sentinel is stored before the background task starts, so a flush that comes
-            // before the capture finishes sees InFlight and treats it as None, not as a stale
-            // earlier snapshot.
+            // before the capture finishes sees InFlight and waits for it, not a stale earlier
+            // snapshot.
             lock (_turnSnapshotLock)
                 _turnSnapshotByIde[ideName] = TurnSnapshot.InFlight;
 
@@ -1311,6 +1311,7 @@ namespace TorteFen.Shell
                         {
                             _turnSnapshotByIde[ideCap] = snap;
                         }
+                        Monitor.PulseAll(_turnSnapshotLock);
                     }
                     Debug.WriteLine(
                         $"[MainWindow] Turn snapshot for '{ideCap}': count={snap.TurnCount} " +
@@ -1330,6 +1331,7 @@ namespace TorteFen.Shell
                         {
                             _turnSnapshotByIde.Remove(ideCap);
                         }
+                        Monitor.PulseAll(_turnSnapshotLock);
                     }
                 }
             });
@@ -1383,9 +1385,11 @@ namespace TorteFen.Shell
                 // Build a per-file snapshot alongside the latest session path.
                 var filesSnap = BuildCursorFilesSnapshot(workspacePath);
                 // For Cursor, the per-file snapshot is published as a side effect of computing the
-                // turn snapshot. WriteContinuityForOutgoingIde consumes and clears it at flush.
+                // turn snapshot, only while this capture's InFlight entry is still there.
+                // WriteContinuityForOutgoingIde consumes and clears it at flush.
                 lock (_turnSnapshotLock)
-                    _cursorFilesSnapByIde[ideName] = filesSnap;
+                    if (_turnSnapshotByIde.TryGetValue(ideName, out var own) && own.TurnCount == TurnSnapshot.InFlight.TurnCount)
+                        _cursorFilesSnapByIde[ideName] = filesSnap;
 
                 var lines = SessionReader.ReadAllSessionLines(sessionPath);
                 var cursorEvents = CursorSessionParser.ParseTranscript(lines);
@@ -1406,15 +1410,16 @@ namespace TorteFen.Shell
         {
             lock (_turnSnapshotLock)
             {
+                // A capture still in flight is waited for (Wait releases the lock the capture
+                // needs), so the flush skips the turns counted at activation.
+                while (_turnSnapshotByIde.TryGetValue(ideName, out var pending) && pending.TurnCount < 0)
+                    Monitor.Wait(_turnSnapshotLock);
                 if (_turnSnapshotByIde.TryGetValue(ideName, out var snap))
                 {
                     // Removing the entry on read stops a later flush for the same IDE from reusing
                     // this activation's base count.
                     _turnSnapshotByIde.Remove(ideName);
-                    // A capture still in flight reads as None, so the flush skips no turns at all.
-                    // Taking the entry removes it, which means each activation's snapshot is used
-                    // at most once.
-                    return snap.TurnCount < 0 ? TurnSnapshot.None : snap;
+                    return snap;
                 }
                 return TurnSnapshot.None;
             }

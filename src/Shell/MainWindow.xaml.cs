@@ -1280,7 +1280,7 @@ namespace TorteFen.Shell
         /// <summary>
         /// Captures a Turn snapshot for `ideName` off the UI thread. Until the
         /// task completes, the dictionary holds `TurnSnapshot.InFlight`, which
-        /// `TakeTurnSnapshotOrDefault` reads as `None` (slice everything).
+        /// `TakeTurnSnapshotOrDefault` waits out (the task pulses the lock).
         /// </summary>
         private void StartTurnSnapshotCapture(string ideName, string workspacePath)
         {
@@ -1288,8 +1288,8 @@ namespace TorteFen.Shell
                 return;
 
             // The sentinel is stored before the background task starts, so a flush that comes
-            // before the capture finishes sees InFlight and treats it as None, not as a stale
-            // earlier snapshot.
+            // before the capture finishes sees InFlight and waits for it, not a stale earlier
+            // snapshot.
             lock (_turnSnapshotLock)
                 _turnSnapshotByIde[ideName] = TurnSnapshot.InFlight;
 
@@ -1313,6 +1313,7 @@ namespace TorteFen.Shell
                         {
                             _turnSnapshotByIde[ideCap] = snap;
                         }
+                        Monitor.PulseAll(_turnSnapshotLock);
                     }
                     Debug.WriteLine(
                         $"[MainWindow] Turn snapshot for '{ideCap}': count={snap.TurnCount} " +
@@ -1332,6 +1333,7 @@ namespace TorteFen.Shell
                         {
                             _turnSnapshotByIde.Remove(ideCap);
                         }
+                        Monitor.PulseAll(_turnSnapshotLock);
                     }
                 }
             });
@@ -1385,9 +1387,11 @@ namespace TorteFen.Shell
                 // Build a per-file snapshot alongside the latest session path.
                 var filesSnap = BuildCursorFilesSnapshot(workspacePath);
                 // For Cursor, the per-file snapshot is published as a side effect of computing the
-                // turn snapshot. WriteContinuityForOutgoingIde consumes and clears it at flush.
+                // turn snapshot, only while this capture's InFlight entry is still there.
+                // WriteContinuityForOutgoingIde consumes and clears it at flush.
                 lock (_turnSnapshotLock)
-                    _cursorFilesSnapByIde[ideName] = filesSnap;
+                    if (_turnSnapshotByIde.TryGetValue(ideName, out var own) && own.TurnCount == TurnSnapshot.InFlight.TurnCount)
+                        _cursorFilesSnapByIde[ideName] = filesSnap;
 
                 var lines = SessionReader.ReadAllSessionLines(sessionPath);
                 var cursorEvents = CursorSessionParser.ParseTranscript(lines);
@@ -1408,15 +1412,16 @@ namespace TorteFen.Shell
         {
             lock (_turnSnapshotLock)
             {
+                // A capture still in flight is waited for (Wait releases the lock the capture
+                // needs), so the flush skips the turns counted at activation.
+                while (_turnSnapshotByIde.TryGetValue(ideName, out var pending) && pending.TurnCount < 0)
+                    Monitor.Wait(_turnSnapshotLock);
                 if (_turnSnapshotByIde.TryGetValue(ideName, out var snap))
                 {
                     // Removing the entry on read stops a later flush for the same IDE from reusing
                     // this activation's base count.
                     _turnSnapshotByIde.Remove(ideName);
-                    // A capture still in flight reads as None, so the flush skips no turns at all.
-                    // Taking the entry removes it, which means each activation's snapshot is used
-                    // at most once.
-                    return snap.TurnCount < 0 ? TurnSnapshot.None : snap;
+                    return snap;
                 }
                 return TurnSnapshot.None;
             }
@@ -2736,6 +2741,9 @@ namespace TorteFen.Shell
                     processInfo = await SpawnWithSlowStartupRetryAsync(tab, argsArray);
                 }
                 Debug.WriteLine($"[MainWindow] Process spawned ({(isMsix ? "msix" : "classic")}): {processInfo}");
+                // CleanupTab (tab closed, workspace changed, Welcome shown) destroyed the container
+                // meanwhile: the launch goes no further (see the catch).
+                if (tab.ContainerHwnd != containerHwnd) throw new OperationCanceledException("Tab cleaned up during launch");
 
                 // Hide every visible top-level window owned by any discovered pid
                 // BEFORE embed, so auxiliary windows don't float free on the desktop.
@@ -2760,6 +2768,7 @@ namespace TorteFen.Shell
                     strategy = await _strategyDetector.DetectAsync(processInfo, containerHwnd, CancellationToken.None);
                 }
                 Debug.WriteLine($"[MainWindow] Strategy detected: {strategy.Type} for {tab.Name}");
+                if (tab.ContainerHwnd != containerHwnd) throw new OperationCanceledException("Tab cleaned up during launch");
 
                 // Stabilization DPI: capture the host's current DPI as the embed-time
                 // anchor. Used later to decide whether a WM_DPICHANGED forces a strategy
@@ -2807,6 +2816,16 @@ namespace TorteFen.Shell
             {
                 Debug.WriteLine($"[MainWindow] === Embed FAILED for {tab.Name}: {ex.GetType().Name}: {ex.Message} ===");
                 Debug.WriteLine(ex.ToString());
+                // A launch whose tab was cleaned up meanwhile ends its process (an MSIX app has no
+                // job object to end it) and records nothing for the tab.
+                if (tab.ContainerHwnd != containerHwnd)
+                {
+                    try { processInfo?.Process.Kill(entireProcessTree: true); }
+                    catch (Exception e2) { Debug.WriteLine("[MainWindow] Kill after tab cleanup: " + e2.Message); }
+                    processInfo?.Dispose();
+                    if (_activeTab == null) { StopLoadingAnimation(); LoadingOverlay.Visibility = Visibility.Collapsed; }
+                    return;
+                }
                 // On failure, the process and the container are both released, and the tab is
                 // marked Crashed so the launch overlay offers a retry.
                 if (processInfo != null)
@@ -2989,8 +3008,9 @@ namespace TorteFen.Shell
             TabBarControl.Tabs.Remove(tab);
             if (TabBarControl.Tabs.Count > 0)
             {
-                // After a close, the first remaining tab becomes active, not the neighbour of the
-                // closed tab.
+                // Closing a background tab leaves the active one as it is. After closing the active
+                // tab, the first remaining tab becomes active, not the neighbour of the closed tab.
+                if (!ReferenceEquals(tab, _activeTab)) return;
                 var next = TabBarControl.Tabs[0];
                 TabBarControl.SetActiveTab(next);
                 OnTabSwitchRequested(next);
@@ -3619,6 +3639,10 @@ namespace TorteFen.Shell
                     Debug.WriteLine($"[MainWindow] Sub-phase 4c (wait) failed: " + ex.Message);
                 }
 
+                // An IDE still running after its graceful close wait is killed now, while its
+                // session is still in _sessions (CleanupTab below removes it).
+                ForceKillRemainingSessions();
+
                 UpdateShutdownSubtext("Cleaning up sessions...");
 
                 // Tab cleanup (remove from _sessions + container-HWND destroy).
@@ -3639,8 +3663,7 @@ namespace TorteFen.Shell
             try
             {
                 UpdateShutdownSubtext("Force-closing remaining processes...");
-                // Runs even if phase 4 threw. Sessions that CleanupTab removed are no longer in
-                // _sessions, so only leftovers are killed.
+                // Runs even if phase 4 threw, for the sessions phase 4 left in _sessions.
                 ForceKillRemainingSessions();
             }
             catch (Exception ex) { Debug.WriteLine($"[MainWindow] Phase 5 (force-kill sweep) failed: " + ex.Message); }

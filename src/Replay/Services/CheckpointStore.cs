@@ -212,11 +212,13 @@ public sealed class CheckpointStore
 
     
     /// <summary>
-    /// True only when reconstruction failed in a way that means the current file couldn't be read;
-    /// these reason prefixes must match the strings the reconstruction step produces.
+    /// True when reconstruction gave no post content (the turn deleted the file) or failed in a way
+    /// that means the current file couldn't be read; these reason prefixes must match the strings
+    /// the reconstruction step produces.
     /// </summary>
     private static bool IsPostStateMissing(ReconstructionResult r)
     {
+        if (r.PostContent is null) return true;
         if (r.Status is not ReconstructionStatus.Unreconstructable
                     and not ReconstructionStatus.Uncertain)
             return false;

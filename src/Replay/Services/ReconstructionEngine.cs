@@ -122,9 +122,9 @@ namespace TorteFen.Replay.Services
                         if (string.IsNullOrEmpty(newStr) && string.IsNullOrEmpty(oldStr))
                             break; // no-op
 
-                        // The first occurrence is undone; when NewString appears more than once
-                        // and the edit hit a later copy, the result is wrong and is caught only by
-                        // the forward check.
+                        // The first occurrence is undone. An empty NewString, or one that appears
+                        // more than once, doesn't tell which spot the edit hit, and the forward
+                        // check re-applies at the same spot, so the pre-state is Uncertain.
                         int idx = pre.IndexOf(newStr, StringComparison.Ordinal);
                         if (idx < 0)
                         {
@@ -133,6 +133,11 @@ namespace TorteFen.Replay.Services
                             status = ReconstructionStatus.Uncertain;
                             if (msg == null) msg = $"NewString not found in current file (op #{i})";
                             break;
+                        }
+                        if (status == ReconstructionStatus.Verified && (newStr.Length == 0 || pre.IndexOf(newStr, idx + 1, StringComparison.Ordinal) >= 0))
+                        {
+                            status = ReconstructionStatus.Uncertain;
+                            msg = $"NewString empty or not unique in current file (op #{i})";
                         }
                         pre = pre.Substring(0, idx) + oldStr + pre.Substring(idx + newStr.Length);
                         break;
@@ -144,12 +149,14 @@ namespace TorteFen.Replay.Services
                         if (msg == null) msg = $"Write op #{i}: pre-state not in tool args";
                         break;
                     case EditOpType.Create:
-                        // Inverse of create = empty file
-                        pre = string.Empty;
-                        break;
                     case EditOpType.Delete:
-                        // Inverse of delete restores the content carried in OldString.
-                        pre = NormalizeOpToFile(op.OldString, fileHasCrlf);
+                        // Before a create there was no file, and a delete restores the content
+                        // carried in OldString; no content stands for "no file" or for a delete
+                        // that carries none (apply_patch's Delete File), so those are unknown.
+                        pre = op.OpType == EditOpType.Delete && !string.IsNullOrEmpty(op.OldString) ? NormalizeOpToFile(op.OldString, fileHasCrlf) : null;
+                        if (pre != null) break;
+                        status = ReconstructionStatus.Unreconstructable;
+                        if (msg == null) msg = $"{op.OpType} op #{i}: no pre-state content";
                         break;
                 }
             }
@@ -178,16 +185,18 @@ namespace TorteFen.Replay.Services
         {
             // File was deleted after the turn. If the last op was a Delete, its OldString holds the pre-content.
             var lastOp = ops[ops.Count - 1];
-            // Only a final Delete explains the missing file; otherwise the post-state is treated
-            // as empty and the pre-state as unknown.
+            // Only a final Delete explains the missing file: its post-state is no file (null, so
+            // the checkpoint marks it Missing), and an empty OldString leaves the pre-state unknown.
+            // Otherwise the post-state is treated as empty and the pre-state as unknown.
             if (lastOp.OpType == EditOpType.Delete)
             {
+                bool known = !string.IsNullOrEmpty(lastOp.OldString);
                 return new ReconstructionResult(
                     filePath,
-                    lastOp.OldString,
-                    string.Empty,
-                    ReconstructionStatus.Verified,
-                    null);
+                    known ? lastOp.OldString : null,
+                    null,
+                    known ? ReconstructionStatus.Verified : ReconstructionStatus.Unreconstructable,
+                    known ? null : "Delete op: no pre-state content");
             }
 
             return new ReconstructionResult(

@@ -237,13 +237,13 @@ namespace TorteFen.Replay.Core
                     default:
                         Debug.WriteLine($"[ApplyPatchParser] Unexpected hunk prefix '{prefix}' at line {i}, terminating hunk");
                         // The count stops before the unexpected line: start=5 and i=8 gives 3.
-                        return (oldSb.ToString(), newSb.ToString(), i - start);
+                        return (Text(oldSb), Text(newSb), i - start);
                 }
 
                 i++;
             }
 
-            return (oldSb.ToString(), newSb.ToString(), i - start);
+            return (Text(oldSb), Text(newSb), i - start);
         }
 
         /// <summary>
@@ -281,7 +281,7 @@ namespace TorteFen.Replay.Core
 
             // A Create op is added even when the body is empty, so an Add File header with no
             // lines still creates an empty file.
-            ops.Add(new EditOp(filePath, string.Empty, sb.ToString(), EditOpType.Create));
+            ops.Add(new EditOp(filePath, string.Empty, Text(sb), EditOpType.Create));
             return i;
         }
 
@@ -302,7 +302,7 @@ namespace TorteFen.Replay.Core
                 else if (ln.Length == 0)
                     AppendLine(sb, string.Empty);
             }
-            return sb.ToString();
+            return Text(sb);
         }
 
         /// <summary>
@@ -320,20 +320,21 @@ namespace TorteFen.Replay.Core
                 else if (ln.Length == 0)
                     AppendLine(sb, string.Empty);
             }
-            return sb.ToString();
+            return Text(sb);
         }
 
         /// <summary>
         /// 라인 구분자(\n)를 내부적으로 처리하는 헬퍼.
-        /// 최초 요소 앞에는 \n 없이 추가, 이후 요소는 \n 로 구분.
+        /// 모든 요소 앞에 \n 을 붙이고, Text 가 맨 앞의 \n 하나를 뗀다.
         /// </summary>
         private static void AppendLine(StringBuilder sb, string body)
         {
-            // Separators are added only between lines, so the result has no trailing newline: "a",
-            // "b" gives "a\nb". A leading empty line is lost, because sb is still empty after it.
-            if (sb.Length > 0)
-                sb.Append('\n');
-            sb.Append(body);
+            // Every line is preceded by a separator and Text drops the first, so the result has no
+            // trailing newline ("a", "b" gives "a\nb") and a leading empty line is kept ("", "a"
+            // gives "\na").
+            sb.Append('\n').Append(body);
         }
+
+        private static string Text(StringBuilder sb) => sb.Length == 0 ? string.Empty : sb.ToString(1, sb.Length - 1);
     }
 }

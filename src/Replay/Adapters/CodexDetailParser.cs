@@ -187,15 +187,30 @@ namespace TorteFen.Replay.Adapters
                 return null;
             }
 
-            // Only the first task_complete closes a turn. Entries after it stay in the buffer for
-            // the next turn.
+            // The first task_complete or turn_aborted closes a turn, and so does a second
+            // user_message (an interrupted turn with no abort written), just before it. Entries
+            // after the end stay in the buffer for the next turn.
             int completeIdx = -1;
+            bool sawUserMessage = false;
             for (int i = 0; i < buffer.Count; i++)
             {
                 if (IsTaskComplete(buffer[i].Json))
                 {
                     completeIdx = i;
                     break;
+                }
+
+                JsonElement root = buffer[i].Json;
+                if (ReadStringProp(root, "type") == "event_msg" && root.TryGetProperty("payload", out JsonElement p)
+                    && ReadStringProp(p, "type") == "user_message")
+                {
+                    if (sawUserMessage)
+                    {
+                        completeIdx = i - 1;
+                        break;
+                    }
+
+                    sawUserMessage = true;
                 }
             }
 
@@ -560,7 +575,8 @@ namespace TorteFen.Replay.Adapters
                 return false;
             }
 
-            return ReadStringProp(payload, "type") == "task_complete";
+            // An interrupted turn ends at its turn_aborted.
+            return ReadStringProp(payload, "type") is "task_complete" or "turn_aborted";
         }
 
         private static bool TryReadTimestamp(JsonElement root, out DateTime ts)

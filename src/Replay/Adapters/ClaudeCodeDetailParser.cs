@@ -227,9 +227,12 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
             break;
         }
 
+        // A prompt left unanswered before the next one gets no turn: it is dropped, so the next
+        // prompt opens the turn instead of every later prompt piling up behind it.
         if (!sawAssistantText)
         {
-            return null;
+            buffer.RemoveRange(first, next - first);
+            return TryCompleteTurn(buffer);
         }
 
         // The turn spans from index 0, not from `first`, so any prefix entries before the first
@@ -266,8 +269,10 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
             return false;
         }
 
-        // Whitespace-only text does not count as a prompt, so it cannot start or split a turn.
-        return !string.IsNullOrEmpty(ExtractUserContent(msg).Trim());
+        // Whitespace-only text, and the "[Request interrupted by user]" marker Claude Code writes on
+        // Esc, do not count as a prompt, so they cannot start or split a turn.
+        var text = ExtractUserContent(msg).Trim();
+        return !string.IsNullOrEmpty(text) && !text.StartsWith("[Request interrupted by user", StringComparison.Ordinal);
     }
 
     public TurnRecord? FlushPendingTurn(List<RawEntry> buffer)

@@ -53,10 +53,12 @@ namespace TorteFen.Replay.Core
                 // A second handle reads each line's terminator, which ReadLine drops.
                 using var peek = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-                // Lines appended after this point can still be read, but lineEnd is capped at this
-                // length.
+                // Lines appended after this point are left for the next read (see the loop).
                 long fileLen = fs.Length;
                 long runningPos = effectiveOffset;
+                // The reader skips a UTF-8 BOM at byte 0, so it is counted here.
+                if (effectiveOffset == 0 && peek.ReadByte() == 0xEF && peek.ReadByte() == 0xBB && peek.ReadByte() == 0xBF)
+                    runningPos = 3;
 
                 string? line;
 
@@ -67,6 +69,10 @@ namespace TorteFen.Replay.Core
                     // Positions count UTF-8 bytes, not characters: "é" is 2 bytes, so the line "é"
                     // spans 3 bytes with its LF.
                     int numBytes = Encoding.UTF8.GetByteCount(line);
+                    // A line running past the length taken at open was appended since: it is left,
+                    // with newOffset at its start, for the next read.
+                    if (lineStart + numBytes > fileLen)
+                        break;
                     long lineEnd = lineStart + numBytes + TerminatorLength(peek, lineStart + numBytes);
 
                     // fileLen 초과 방지 (마지막 라인에 \r\n 없는 경우)

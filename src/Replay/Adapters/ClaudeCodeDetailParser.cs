@@ -112,10 +112,8 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
     }
 
     /// <summary>
-    /// Pass through every entry whose cwd lies inside the bound workspace. Includes
-    /// both directions of nesting:
-    ///   - parent-cwd session working in a workspace subfolder
-    ///   - subfolder-cwd session (e.g. frontend/) writing into a parent workspace
+    /// Pass through every entry whose cwd is the bound workspace or lies inside it, such as a
+    /// subfolder-cwd session (e.g. frontend/); a session in a parent folder is not this workspace's.
     /// Also passes through entries without a cwd field — those are continuations or
     /// service events that will inherit within-segment alignment later.
     /// </summary>
@@ -136,12 +134,9 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
                 yield return entry;
                 continue;
             }
-            // Both directions are tested. With workspace C:\ws, a cwd of C:\ws\frontend passes by
-            // the first check, and a cwd of C:\ the second check admits; an unrelated cwd is
-            // dropped.
-            var cwdInsideWs = WorkspacePathMatcher.IsInside(cwd, _workspacePath);
-            var wsInsideCwd = WorkspacePathMatcher.IsInside(_workspacePath!, cwd);
-            if (cwdInsideWs || wsInsideCwd)
+            // With workspace C:\ws, a cwd of C:\ws\frontend passes; a parent such as C:\ or an
+            // unrelated cwd is dropped.
+            if (WorkspacePathMatcher.IsInside(cwd, _workspacePath))
             {
                 yield return entry;
             }

@@ -61,11 +61,9 @@ namespace TorteFen.Replay.Adapters
                         continue; // no session_meta in the first few lines
                     }
 
-                    // Accept sessions whose cwd is inside the workspace OR whose cwd is an
-                    // ancestor of the workspace (the session was started in a parent folder).
-                    bool cwdInsideWs = WorkspacePathMatcher.IsInside(cwd, workspacePath);
-                    bool wsInsideCwd = WorkspacePathMatcher.IsInside(workspacePath, cwd);
-                    if (cwdInsideWs || wsInsideCwd)
+                    // Accept sessions whose cwd is the workspace or inside it; a session started in
+                    // a parent folder is not this workspace's.
+                    if (WorkspacePathMatcher.IsInside(cwd, workspacePath))
                     {
                         matches.Add(filePath);
                         matched++;

@@ -51,17 +51,21 @@ public class SessionLookupTests
         using var home = new TestHome();
         var proj = home.Dir("proj");
         var ws = home.Dir("proj/shop-api");
-        File.WriteAllLines(Path.Combine(home.Dir(".claude/projects/p"), "s.jsonl"), new[]
+        var claude = Path.Combine(home.Dir(".claude/projects/p"), "s.jsonl");
+        File.WriteAllLines(claude, new[]
         {
             ClaudeUser(proj, "Tidy the monorepo", 0),
             ClaudeUser(Path.Combine(ws, "src"), "Add the orders route", 1),
         });
         Assert.Equal(new[] { "Add the orders route" }, SessionReader.ReadLastMessages("Claude Code", ws).Select(m => m.Content));
+        // The replay timeline reads the same lines through its own filter.
+        Assert.Single(new TorteFen.Replay.Adapters.ClaudeCodeDetailParser(ws).ReadNewEntries(claude, 0, out _));
 
         var day = CodexDay(home, DateTime.Now);
         var inside = CodexRollout(day, "rollout-1.jsonl", ws, "Fix the build", DateTime.UtcNow.AddMinutes(-5));
         CodexRollout(day, "rollout-2.jsonl", proj, "Bump all versions", DateTime.UtcNow);
         Assert.Equal(inside, SessionReader.FindLatestSessionFile("Codex", ws));
+        Assert.Equal(new[] { inside }, new TorteFen.Replay.Adapters.CodexDetailParser().GetSessionPaths(ws));
 
         var brain = home.Dir("brain");
         var logs = home.Dir($"{brain}/cascade-0001/.system_generated/logs");

@@ -213,10 +213,9 @@ namespace TorteFen.Replay.Services
                     catch (Exception ex)
                     {
                         Debug.WriteLine("[BackupService] Failed to capture " + rawPath + ": " + ex.Message);
-                        // A file that could not be read is also marked missing, so a later restore
-                        // deletes it instead of leaving the patched version in place. The size
-                        // keeps whatever was read before the failure.
-                        manifestFiles.Add(new BackupFileEntry(rel, size, Missing: true, OutOfWorkspace: false));
+                        // A file that could not be read is left out of the manifest, so a later
+                        // restore neither deletes it nor writes back the part read before the
+                        // failure.
                     }
                 }
 

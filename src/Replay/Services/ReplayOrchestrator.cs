@@ -265,8 +265,8 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
 
     /// <summary>
     /// True when a per-turn snapshot holds the turn's state in that direction. Post is the turn's
-    /// own; Pre is the previous turn's post snapshot, or the workspace baseline for a first turn
-    /// that began after it.
+    /// own; Pre is the previous turn's post snapshot, or the workspace baseline for a first turn,
+    /// when taken before the turn began and after the last turn deleted (one may lie between).
     /// </summary>
     public bool HasTurnSnapshot(string turnId, RestoreDirection direction)
         => FindTurnSnapshotId(turnId, direction) != null;
@@ -284,10 +284,11 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
             int index = -1;
             for (int i = 0; i < turns.Count && index < 0; i++)
                 if (string.Equals(turns[i].Id, turnId, StringComparison.Ordinal)) index = i;
-            // The baseline holds the workspace as first opened: the pre-state only of a turn begun after it.
-            var baseline = index == 0 ? turnSnapshots.GetSnapshotsForTurn(TurnSnapshotService.BaselineTurnId) : null;
-            if (baseline != null && turns[0].Timestamp >= baseline.UpdatedUtc) id = baseline.PostSnapshotId;
-            else if (index > 0) id = turnSnapshots.GetSnapshotsForTurn(turns[index - 1].Id)?.PostSnapshotId;
+            // The snapshot before the turn (the baseline holds the workspace as first opened) is its
+            // pre-state only if taken before it began, and if no turn deleted since lay between them.
+            var before = turnSnapshots.GetSnapshotsForTurn(index == 0 ? TurnSnapshotService.BaselineTurnId : index > 0 ? turns[index - 1].Id : string.Empty);
+            if (before != null && turns[index].Timestamp >= before.UpdatedUtc && System.IO.File.GetLastWriteTimeUtc(store.DeletedPath) < before.UpdatedUtc)
+                id = before.PostSnapshotId;
         }
         return string.IsNullOrEmpty(id) ? null : id;
     }

@@ -165,6 +165,51 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
+    public async Task PreOfATurnReadWithTheOneBeforeOrAfterThatOneIsDeletedComesFromTheCheckpoint()
+    {
+        static string Line(object o) => JsonSerializer.Serialize(o);
+        var brain = _home.Dir("brain");
+        var logs = Directory.CreateDirectory(Path.Combine(brain, "c1", ".system_generated", "logs")).FullName;
+        AntigravityTranscriptLocator.BrainRootsOverrideForTest = new[] { brain };
+        AntigravityWorkspaceResolver.ClearCachesForTest();
+        try
+        {
+            await using var orch = Create();
+            await orch.InitializeAsync();
+            // Two turns of this session, old → new → newer, read together when the tab is left.
+            var now = DateTime.UtcNow.ToString("o");
+            File.WriteAllLines(Path.Combine(logs, "transcript.jsonl"), new[] { ("old", "new"), ("new", "newer") }.SelectMany(s => new[]
+            {
+                Line(new { type = "USER_INPUT", created_at = now, content = "<USER_REQUEST>say " + s.Item2 + "</USER_REQUEST>" }),
+                Line(new { type = "PLANNER_RESPONSE", created_at = now, content = "Done.", tool_calls = new[] { new { name = "replace_file_content",
+                    args = new { TargetFile = Line(_file), TargetContent = Line(s.Item1), ReplacementContent = Line(s.Item2) } } } }),
+            }));
+            File.WriteAllText(_file, "hello newer\n");
+            await orch.OnAntigravityTabDeactivatedAsync();
+            var (first, second) = (orch.Store!.GetTurns()[0], orch.Store.GetTurns()[1]);
+
+            // The first turn's post snapshot, taken after both ran, holds the second's result;
+            // once the first is deleted, the baseline before it lacks its change.
+            foreach (var deleteFirst in new[] { false, true })
+            {
+                if (deleteFirst)
+                {
+                    Assert.True(await orch.Store.DeleteTurnAsync(first.Id));
+                    await orch.TurnSnapshots!.DeleteSnapshotsForTurnAsync(first.Id);
+                }
+                File.WriteAllText(_file, "hello newer\n");
+                var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+                Assert.True(result.Success, result.Error);
+                Assert.Equal("hello new\n", File.ReadAllText(_file));
+            }
+        }
+        finally
+        {
+            AntigravityTranscriptLocator.BrainRootsOverrideForTest = null;
+        }
+    }
+
+    [Fact]
     public async Task RestoreTurnPreHardReplacePutsTheOldTextBackAndRollbackUndoesIt()
     {
         await using var orch = Create();

@@ -21,7 +21,7 @@ namespace TorteFen.Replay.Adapters;
 /// </summary>
 public static class CopilotProxiedTurnRelabeler
 {
-    private const string CopilotIdeName = "VS Code (Copilot)";
+    internal const string CopilotIdeName = "VS Code (Copilot)";
 
     /// <summary>
     /// If the turn should be relabeled, returns a copy with a different

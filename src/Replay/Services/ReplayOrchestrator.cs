@@ -157,7 +157,9 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
                 if (_disposed) return;
                 _watcher = watcher;
             }
-            watcher.Initialize(WorkspacePath, registry.All, store.GetMaxOffsetEnd);
+            // Claude Code turns the Copilot proxy routed are stored under the Copilot name.
+            watcher.Initialize(WorkspacePath, registry.All, (ide, path) => Math.Max(store.GetMaxOffsetEnd(ide, path),
+                store.GetMaxOffsetEnd(CopilotProxiedTurnRelabeler.CopilotIdeName, path)));
             _live = true;
 
             lock (_gate)

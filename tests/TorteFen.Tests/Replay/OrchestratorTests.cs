@@ -210,6 +210,28 @@ public sealed class OrchestratorTests : IDisposable
     }
 
     [Fact]
+    public async Task CopilotProxiedSessionIsReadOnFromWhereItStoppedAfterARestart()
+    {
+        // The Copilot proxy routes this Claude Code session: its turns are stored under Copilot's name.
+        File.WriteAllText(Path.Combine(_home.Dir(".tortefen"), "copilot-proxy-session.json"),
+            JsonSerializer.Serialize(new { workspacePath = _ws, providerType = "claude-code", externalSessionId = "s" }));
+        var session = Path.Combine(_home.Dir(".claude/projects/p"), "s.jsonl");
+        string Line(string role, object content) => JsonSerializer.Serialize(new { cwd = _ws, timestamp = DateTime.UtcNow.ToString("o"), message = new { role, content } });
+        object[] Edit(string to) => new object[] { new { type = "tool_use", name = "Edit", input = new { file_path = _file, old_string = "old", new_string = to } } };
+
+        // Shutdown stores the open turn; its answer goes on while the app is closed.
+        File.WriteAllLines(session, new[] { Line("user", "change it"), Line("assistant", Edit("new")) });
+        await using (var orch = Create())
+            await orch.InitializeAsync();
+        File.AppendAllLines(session, new[] { Line("assistant", Edit("newer")), Line("user", "next") });
+
+        await using var reopened = Create();
+        await reopened.InitializeAsync();
+        await reopened.PollAsync();
+        Assert.Equal("VS Code (Copilot)", Assert.Single(reopened.Store!.GetTurns(), t => t.UserPrompt == "change it").IdeName);
+    }
+
+    [Fact]
     public async Task RestoreTurnPreHardReplacePutsTheOldTextBackAndRollbackUndoesIt()
     {
         await using var orch = Create();

@@ -19,7 +19,10 @@ public sealed class TimelineViewModel
     private Action<TurnRecord>? _onTurn;
     private Action<SnapshotManifest>? _onSnapshotCreated;
     private Action<string>? _onSnapshotDeleted;
-    /// <summary>Bumped by every Attach and Detach, so updates of an earlier attachment are dropped.</summary>
+    /// <summary>
+    /// Bumped by every Attach and Detach, so updates of an earlier attachment are dropped (turns go by
+    /// orchestrator instead, see Attach).
+    /// </summary>
     private int _generation;
 
     public TimelineViewModel(Dispatcher dispatcher)
@@ -40,11 +43,19 @@ public sealed class TimelineViewModel
     public void Attach(ReplayOrchestrator orchestrator)
     {
         ArgumentNullException.ThrowIfNull(orchestrator);
+        // A pending turn is raised once: re-attaching the same orchestrator keeps its cards and the
+        // turns raised to the earlier handler, and the new handler is added first so none is missed.
+        var pending = orchestrator == _orchestrator ? Items.OfType<TurnCardViewModel>().Where(c => c.IsPending).ToList() : new();
+        Action<TurnRecord> onTurn = turn => _dispatcher.BeginInvoke((Action)(() =>
+        {
+            if (_orchestrator == orchestrator) AddOrReplace(CreateTurnCard(orchestrator, turn));
+        }));
+        orchestrator.TurnReceived += onTurn;
         Detach();
         int generation = _generation;
         _orchestrator = orchestrator;
-        _onTurn = turn => OnUi(generation, () => AddOrReplace(CreateTurnCard(orchestrator, turn)));
-        orchestrator.TurnReceived += _onTurn;
+        _onTurn = onTurn;
+        OnUi(generation, () => pending.ForEach(AddOrReplace));
         _snapshots = orchestrator.Snapshots;
         if (_snapshots != null)
         {
@@ -58,7 +69,7 @@ public sealed class TimelineViewModel
             _snapshots.SnapshotDeleted += _onSnapshotDeleted;
         }
 
-        // Manifests are read off the UI thread; cards that arrived meanwhile are kept.
+        // Manifests are read off the UI thread; cards that arrived meanwhile are kept, in time order.
         Task.Run(() => BuildCards(orchestrator)).ContinueWith(t =>
         {
             if (t.IsFaulted)
@@ -71,7 +82,7 @@ public sealed class TimelineViewModel
                 var loaded = new HashSet<string>(t.Result.Select(Key), StringComparer.Ordinal);
                 var arrived = Items.Where(c => !loaded.Contains(Key(c))).ToList();
                 Items.Clear();
-                foreach (var card in t.Result.Concat(arrived)) Items.Add(card);
+                foreach (var card in t.Result.Concat(arrived).OrderBy(At)) Items.Add(card);
             });
         }, TaskScheduler.Default);
     }
@@ -163,8 +174,9 @@ public sealed class TimelineViewModel
     };
 
     /// <summary>
-    /// A pending turn's card is replaced by its later versions (same id); a new card goes after
-    /// every card not later than it (a turn read late, e.g. Antigravity's, may have begun earlier).
+    /// A pending turn's card is replaced by its later versions (same id), a completed one never by
+    /// a pending copy read after it; a new card goes after every card not later than it (a turn
+    /// read late, e.g. Antigravity's, may have begun earlier).
     /// </summary>
     private void AddOrReplace(TurnCardViewModel card)
     {
@@ -172,6 +184,7 @@ public sealed class TimelineViewModel
         {
             if (Items[i] is TurnCardViewModel old && old.Record.Id == card.Record.Id)
             {
+                if (card.IsPending && !old.IsPending) return;
                 Items[i] = card;
                 return;
             }

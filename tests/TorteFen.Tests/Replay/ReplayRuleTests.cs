@@ -144,4 +144,48 @@ public sealed class ReplayRuleTests : IDisposable
         Assert.Equal(3, next.Json.GetProperty("n").GetInt32());
         Assert.Equal(27, offset);
     }
+
+    [Fact]
+    public async Task JsonlLineReaderCountsAUtf8BomAndGivesLinesAppendedWhileReadingOnce()
+    {
+        var path = Path.Combine(_ws, "s.jsonl");
+        File.WriteAllText(path, "{\"n\":0}\n", new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        var first = Assert.Single(JsonlLineReader.ReadLines(path, 0, out long offset, "codex"));
+        Assert.Equal((3L, 11L, 11L), (first.OffsetStart, first.OffsetEnd, offset));
+
+        const int count = 20000;
+        var writer = Task.Run(() =>
+        {
+            using var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+            for (int n = 1; n < count; n++)
+            {
+                fs.Write(Encoding.UTF8.GetBytes("{\"n\":" + n + "}\n"));
+                fs.Flush();
+            }
+        });
+        var seen = new List<int> { 0 };
+        bool done;
+        do
+        {
+            done = writer.IsCompleted;
+            seen.AddRange(JsonlLineReader.ReadLines(path, offset, out offset, "codex").Select(e => e.Json.GetProperty("n").GetInt32()));
+        } while (!done);
+        await writer;
+        Assert.Equal(Enumerable.Range(0, count), seen);
+    }
+
+    [Fact]
+    public async Task FileHeldOpenWhileTheBackupRanIsLeftInPlaceByTheRollback()
+    {
+        var file = Path.Combine(_ws, "a.txt");
+        File.WriteAllText(file, "mine\n");
+        var backups = new BackupService(_ws);
+        string zip;
+        // Held without sharing, as another program may hold it: the backup can't read it.
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            zip = await backups.CreateBackupAsync(new[] { file }, "pre_restore");
+
+        Assert.True(await backups.RestoreFromBackupAsync(zip));
+        Assert.Equal("mine\n", File.ReadAllText(file));
+    }
 }

@@ -776,10 +776,11 @@ public sealed class ContinuityLogger
         if (raw.Length >= 2 && raw[0] == 0xFF && raw[1] == 0xFE)
         {
             // UTF-16 LE BOM. Walk the code units after the BOM until a line
-            // starts with a non-zero high byte — the UTF-16 LE part of the file.
+            // (the first one included) starts with a non-zero high byte — the
+            // UTF-16 LE part of the file.
             var bomEnd = 2;
             var i = bomEnd;
-            while (i + 1 < raw.Length && (raw[i + 1] == 0 || raw[i - 2] != (byte)'\n' || raw[i - 1] != 0))
+            while (i + 1 < raw.Length && (raw[i + 1] == 0 || i > bomEnd && (raw[i - 2] != (byte)'\n' || raw[i - 1] != 0)))
             {
                 i += 2;
             }

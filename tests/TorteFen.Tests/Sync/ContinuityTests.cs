@@ -116,6 +116,11 @@ public class ContinuityTests
         Assert.DoesNotContain('\0', File.ReadAllText(notes));
         Assert.Equal(2, logger.ReadActivity().VerifiedEntries.Count);
         Assert.False(SyncWarningService.ComputeForIde(ws, "Cursor").HasUnsynced);
+
+        // A UTF-16 writer that left only its BOM, then a row appended by a UTF-8 writer.
+        File.WriteAllBytes(notes, Encoding.Unicode.GetPreamble()
+            .Concat(Encoding.UTF8.GetBytes($"2026-01-02T10:05:00Z | Cursor | block-{id} | verified | ok\n")).ToArray());
+        Assert.Single(new ContinuityLogger(ws).ReadActivity().VerifiedEntries);
     }
 
     [Fact]

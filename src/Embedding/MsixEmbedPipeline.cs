@@ -118,7 +118,8 @@ public sealed class MsixEmbedPipeline
         var posSync = new PositionSyncStrategy(_hostHwnd);
         if (await posSync.EmbedAsync(info.MainWindowHwnd, containerHwnd, info.TitleBarOffset, ct))
         {
-            if (persistToCache)
+            // A container destroyed meanwhile (its tab cleaned up) gets nothing recorded.
+            if (persistToCache && Win32Interop.IsWindow(containerHwnd))
             {
                 _compatDb.SetEntry(exeName, "position-sync", info.AppDpi);
             }

@@ -100,7 +100,8 @@ public sealed class StrategyDetector
 
             if (healthy)
             {
-                _compatDb.SetEntry(exeName, "reparent", info.AppDpi);
+                // A container destroyed meanwhile (its tab cleaned up) gets nothing recorded.
+                if (Win32Interop.IsWindow(containerHwnd)) _compatDb.SetEntry(exeName, "reparent", info.AppDpi);
                 info.Strategy = EmbedStrategyType.Reparent;
                 Debug.WriteLine("[StrategyDetector] === DetectAsync COMPLETE: reparent ===");
                 return reparentStrategy;
@@ -143,7 +144,8 @@ public sealed class StrategyDetector
         {
             // Only persist to compat cache for non-DPI-mismatch paths.
             // DPI mismatch forces position-sync for THIS instance only.
-            if (persistToCache)
+            // A container destroyed meanwhile (its tab cleaned up) gets nothing recorded.
+            if (persistToCache && Win32Interop.IsWindow(containerHwnd))
             {
                 _compatDb.SetEntry(exeName, "position-sync", info.AppDpi);
             }

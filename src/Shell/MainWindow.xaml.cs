@@ -2981,7 +2981,8 @@ namespace TorteFen.Shell
                         tab.ExePath!, args, tab.WorkspacePath,
                         hwndTimeout: retryTimeouts[attempt]);
                 }
-                catch (TimeoutException tex) when (attempt < retryTimeouts.Length - 1)
+                // A tab cleaned up meanwhile (container gone) gets no further attempt.
+                catch (TimeoutException tex) when (attempt < retryTimeouts.Length - 1 && tab.ContainerHwnd != IntPtr.Zero)
                 {
                     lastEx = tex;
                     var nextSec = (int)retryTimeouts[attempt + 1].TotalSeconds;

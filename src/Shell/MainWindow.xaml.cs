@@ -2823,7 +2823,13 @@ namespace TorteFen.Shell
                     try { processInfo?.Process.Kill(entireProcessTree: true); }
                     catch (Exception e2) { Debug.WriteLine("[MainWindow] Kill after tab cleanup: " + e2.Message); }
                     processInfo?.Dispose();
-                    if (_activeTab == null) { StopLoadingAnimation(); LoadingOverlay.Visibility = Visibility.Collapsed; }
+                    // The overlay is left to another tab's launch still going on.
+                    if (_activeTab?.State is not (TabState.Loading or TabState.SlowStartup))
+                    {
+                        StopLoadingAnimation();
+                        LoadingOverlay.Visibility = Visibility.Collapsed;
+                        _loadingOverlayShownAtUtc = default;
+                    }
                     return;
                 }
                 // On failure, the process and the container are both released, and the tab is

@@ -3716,10 +3716,10 @@ namespace TorteFen.Shell
             Close();
         }
 
-        /// <summary>Last-resort sweep that runs after all session teardown
-        /// phases. Kills any process still tracked in _sessions that resisted
-        /// graceful exit, plus its sibling pids. Independent of strategy
-        /// lifecycle so a botched detach can't prevent termination.</summary>
+        /// <summary>Sweep that runs after the graceful close wait, and again as a
+        /// last resort after all session teardown phases. Kills any process still
+        /// tracked in _sessions that resisted graceful exit, plus its sibling pids.
+        /// Independent of strategy lifecycle so a botched detach can't prevent termination.</summary>
         private void ForceKillRemainingSessions()
         {
             if (_sessions.Count == 0) return;

@@ -2823,7 +2823,13 @@ namespace TorteFen.Shell
                     try { processInfo?.Process.Kill(entireProcessTree: true); }
                     catch (Exception e2) { Debug.WriteLine("[MainWindow] Kill after tab cleanup: " + e2.Message); }
                     processInfo?.Dispose();
-                    if (_activeTab == null) { StopLoadingAnimation(); LoadingOverlay.Visibility = Visibility.Collapsed; }
+                    // The overlay is left to another tab's launch still going on.
+                    if (_activeTab?.State is not (TabState.Loading or TabState.SlowStartup))
+                    {
+                        StopLoadingAnimation();
+                        LoadingOverlay.Visibility = Visibility.Collapsed;
+                        _loadingOverlayShownAtUtc = default;
+                    }
                     return;
                 }
                 // On failure, the process and the container are both released, and the tab is
@@ -2981,7 +2987,8 @@ namespace TorteFen.Shell
                         tab.ExePath!, args, tab.WorkspacePath,
                         hwndTimeout: retryTimeouts[attempt]);
                 }
-                catch (TimeoutException tex) when (attempt < retryTimeouts.Length - 1)
+                // A tab cleaned up meanwhile (container gone) gets no further attempt.
+                catch (TimeoutException tex) when (attempt < retryTimeouts.Length - 1 && tab.ContainerHwnd != IntPtr.Zero)
                 {
                     lastEx = tex;
                     var nextSec = (int)retryTimeouts[attempt + 1].TotalSeconds;
@@ -3709,10 +3716,10 @@ namespace TorteFen.Shell
             Close();
         }
 
-        /// <summary>Last-resort sweep that runs after all session teardown
-        /// phases. Kills any process still tracked in _sessions that resisted
-        /// graceful exit, plus its sibling pids. Independent of strategy
-        /// lifecycle so a botched detach can't prevent termination.</summary>
+        /// <summary>Sweep that runs after the graceful close wait, and again as a
+        /// last resort after all session teardown phases. Kills any process still
+        /// tracked in _sessions that resisted graceful exit, plus its sibling pids.
+        /// Independent of strategy lifecycle so a botched detach can't prevent termination.</summary>
         private void ForceKillRemainingSessions()
         {
             if (_sessions.Count == 0) return;

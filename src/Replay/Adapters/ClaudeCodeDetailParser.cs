@@ -415,9 +415,10 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
             var role = ReadStringProp(msg, "role");
             if (role == "user")
             {
-                // Only the first non-empty user content is kept. tool_result user entries carry no
-                // text blocks and extract as empty, so they never claim the prompt slot.
-                if (string.IsNullOrEmpty(userPrompt))
+                // Only the first prompt (see HasUserText) is kept. tool_result user entries carry no
+                // text blocks and extract as empty, and the interruption marker is no prompt, so
+                // neither claims the prompt slot.
+                if (string.IsNullOrEmpty(userPrompt) && HasUserText(buffer[i]))
                 {
                     userPrompt = ExtractUserContent(msg).Trim();
                 }

@@ -207,6 +207,7 @@ public sealed class ReplayJobTests : IDisposable
         object User(string text) => new { cwd = _ws, message = new { role = "user", content = text } };
         object Answer(string text) => new { cwd = _ws, message = new { role = "assistant", stop_reason = "end_turn", content = new object[] { new { type = "text", text } } } };
         var claude = Watch(new ClaudeCodeDetailParser(_ws), Path.Combine(_home.Path, ".claude", "projects", "p", "s.jsonl"),
+            User("[Request interrupted by user]"), // left by an earlier turn
             User("hello?"), // never answered
             User("rename foo to bar"), Answer("Renaming."), User("[Request interrupted by user]"),
             User("add a README"), Answer("Added."),

@@ -174,7 +174,8 @@ namespace TorteFen.Replay.Adapters
         }
 
         /// <summary>
-        /// Completion marker: `event_msg` with payload.type == "task_complete".
+        /// Completion marker: `event_msg` with payload.type == "task_complete" (for an interrupted
+        /// turn "turn_aborted", or else the next user_message).
         /// That is the end-of-turn boundary, distinct from the streaming `agent_message`
         /// deltas that may appear many times before the turn finalises.
         /// </summary>

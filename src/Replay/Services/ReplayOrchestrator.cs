@@ -268,7 +268,7 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
     /// <summary>
     /// True when a per-turn snapshot holds the turn's state in that direction. Post is the turn's
     /// own; Pre is the previous turn's post snapshot, or the workspace baseline for a first turn,
-    /// when taken before the turn began and after the last turn deleted (one may lie between).
+    /// when taken before the turn began and no deleted turn lay between them.
     /// </summary>
     public bool HasTurnSnapshot(string turnId, RestoreDirection direction)
         => FindTurnSnapshotId(turnId, direction) != null;
@@ -287,9 +287,11 @@ public sealed class ReplayOrchestrator : IDisposable, IAsyncDisposable
             for (int i = 0; i < turns.Count && index < 0; i++)
                 if (string.Equals(turns[i].Id, turnId, StringComparison.Ordinal)) index = i;
             // The snapshot before the turn (the baseline holds the workspace as first opened) is its
-            // pre-state only if taken before it began, and if no turn deleted since lay between them.
+            // pre-state only if taken before it began, and if no deleted turn began between the
+            // previous turn (for a first turn, any time) and this one.
             var before = turnSnapshots.GetSnapshotsForTurn(index == 0 ? TurnSnapshotService.BaselineTurnId : index > 0 ? turns[index - 1].Id : string.Empty);
-            if (before != null && turns[index].Timestamp >= before.UpdatedUtc && System.IO.File.GetLastWriteTimeUtc(store.DeletedPath) < before.UpdatedUtc)
+            if (before != null && turns[index].Timestamp >= before.UpdatedUtc
+                && !store.MayHaveDeletedTurnBetween((index > 0 ? turns[index - 1].Timestamp : null) ?? DateTime.MinValue, turns[index].Timestamp!.Value))
                 id = before.PostSnapshotId;
         }
         return string.IsNullOrEmpty(id) ? null : id;

@@ -69,6 +69,9 @@ namespace TorteFen.Replay.Services
         // LoadTurnsLocked (drop on load) and AppendTurnSync (defense-in-depth).
         // The tombstone log is never truncated.
         private readonly HashSet<string> _deletedTurnIds = new HashSet<string>(StringComparer.Ordinal);
+        // When each tombstoned turn began (Began), or, where that is not known (a pending turn, an
+        // older tombstone), when it was deleted: it began no later than that.
+        private readonly List<(DateTime At, bool Began)> _deletedTurnTimes = new List<(DateTime At, bool Began)>();
 
         public ReplayStore(string workspacePath)
         {
@@ -130,6 +133,7 @@ namespace TorteFen.Replay.Services
         private void LoadDeletedIdsLocked()
         {
             _deletedTurnIds.Clear();
+            _deletedTurnTimes.Clear();
 
             if (!File.Exists(_deletedPath))
             {
@@ -178,6 +182,8 @@ namespace TorteFen.Replay.Services
                                 if (_deletedTurnIds.Add(idValue))
                                 {
                                     loaded++;
+                                    var began = ReadUtc(doc.RootElement, "startedAt");
+                                    _deletedTurnTimes.Add((began ?? ReadUtc(doc.RootElement, "deletedAt") ?? DateTime.MaxValue, began != null));
                                 }
                             }
                         }
@@ -684,12 +690,16 @@ namespace TorteFen.Replay.Services
         {
             // The ISO 8601 round-trip format uses InvariantCulture so the tombstone timestamp
             // reads the same under any culture.
-            string sessionHelperDepsTimestamp = DateTime.UtcNow.ToString("O",
+            var deletedAt = DateTime.UtcNow;
+            string sessionHelperDepsTimestamp = deletedAt.ToString("O",
                 System.Globalization.CultureInfo.InvariantCulture);
+            DateTime? startedAt;
+            lock (_lock) startedAt = _turns.Find(t => string.Equals(t.Id, turnId, StringComparison.Ordinal))?.Timestamp;
             string line = JsonSerializer.Serialize(new
             {
                 id = turnId,
                 deletedAt = sessionHelperDepsTimestamp,
+                startedAt,
             });
 
             lock (_lock)
@@ -701,6 +711,7 @@ namespace TorteFen.Replay.Services
                     // write fails, the turn stays visible and the method returns false.
                     File.AppendAllText(_deletedPath, line + "\n");
                     _deletedTurnIds.Add(turnId);
+                    _deletedTurnTimes.Add((startedAt ?? deletedAt, startedAt != null));
 
                     // Mirror the in-memory drop so readers see the entry
                     // disappear without a disk re-load.
@@ -729,6 +740,23 @@ namespace TorteFen.Replay.Services
                 return _deletedTurnIds.Contains(turnId);
             }
         }
+
+        /// <summary>
+        /// True when a deleted turn began between <paramref name="from"/> and <paramref name="to"/>
+        /// (UTC, inclusive), or may have: one whose start is not known counts unless deleted before
+        /// <paramref name="from"/>.
+        /// </summary>
+        public bool MayHaveDeletedTurnBetween(DateTime from, DateTime to)
+        {
+            lock (_lock)
+            {
+                return _deletedTurnTimes.Exists(d => d.At >= from && (!d.Began || d.At <= to));
+            }
+        }
+
+        private static DateTime? ReadUtc(JsonElement root, string name)
+            => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String && v.TryGetDateTime(out var at)
+                ? at.ToUniversalTime() : null;
 
         public IReadOnlyList<TurnRecord> GetTurns()
         {

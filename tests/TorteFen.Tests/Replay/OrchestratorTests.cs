@@ -235,8 +235,13 @@ public sealed class OrchestratorTests : IDisposable
     public async Task RestoreTurnPreHardReplacePutsTheOldTextBackAndRollbackUndoesIt()
     {
         await using var orch = Create();
-        // The first turn's pre-state is the workspace baseline taken at start.
+        // The first turn's pre-state is the workspace baseline taken at start, also once the turn
+        // after it is answered and deleted.
         var turn = await RecordTurnAsync(orch, wholeFile: true);
+        File.AppendAllLines(Path.Combine(_home.Dir(".claude/projects/p"), "s.jsonl"), new[] { "assistant", "user" }.Select(role => JsonSerializer.Serialize(
+            new { cwd = _ws, timestamp = DateTime.UtcNow.ToString("o"), message = new { role, content = new object[] { new { type = "text", text = "ok" } } } })));
+        await orch.PollAsync();
+        Assert.True(await orch.Store!.DeleteTurnAsync(orch.Store.GetTurns()[1].Id));
 
         var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
         Assert.True(result.Success, result.Error);

@@ -26,7 +26,11 @@ public sealed class OrchestratorTests : IDisposable
         File.WriteAllText(_file, "hello old\n");
     }
 
-    public void Dispose() => _home.Dispose();
+    public void Dispose()
+    {
+        AntigravityTranscriptLocator.BrainRootsOverrideForTest = null;
+        _home.Dispose();
+    }
 
     private ReplayOrchestrator Create(bool turnSnapshots = true) => new(
         _ws, 500, new AntigravityCredentialCache(),
@@ -56,6 +60,22 @@ public sealed class OrchestratorTests : IDisposable
             Line("user", "next"),
         });
         File.WriteAllText(_file, "hello new\n");
+    }
+
+    /// <summary>An Antigravity cascade whose turns ("say To", at At) each replace From with To in a.txt.</summary>
+    private void WriteAntigravityTurns(params (string At, string From, string To)[] turns)
+    {
+        static string Line(object o) => JsonSerializer.Serialize(o);
+        var brain = _home.Dir("brain");
+        var logs = Directory.CreateDirectory(Path.Combine(brain, "c1", ".system_generated", "logs")).FullName;
+        File.WriteAllLines(Path.Combine(logs, "transcript.jsonl"), turns.SelectMany(t => new[]
+        {
+            Line(new { type = "USER_INPUT", created_at = t.At, content = "<USER_REQUEST>say " + t.To + "</USER_REQUEST>" }),
+            Line(new { type = "PLANNER_RESPONSE", created_at = t.At, content = "Done.", tool_calls = new[] { new { name = "replace_file_content",
+                args = new { TargetFile = Line(_file), TargetContent = Line(t.From), ReplacementContent = Line(t.To) } } } }),
+        }));
+        AntigravityTranscriptLocator.BrainRootsOverrideForTest = new[] { brain };
+        AntigravityWorkspaceResolver.ClearCachesForTest();
     }
 
     private async Task<TurnRecord> RecordTurnAsync(ReplayOrchestrator orch, bool wholeFile = false)
@@ -133,79 +153,44 @@ public sealed class OrchestratorTests : IDisposable
     [Fact]
     public async Task AntigravityTurnsOlderThanTheSessionGetNoTurnSnapshotAndRestoreFromTheirCheckpoint()
     {
-        static string Line(object o) => JsonSerializer.Serialize(o);
-        var brain = _home.Dir("brain");
-        var logs = Directory.CreateDirectory(Path.Combine(brain, "c1", ".system_generated", "logs")).FullName;
-        File.WriteAllLines(Path.Combine(logs, "transcript.jsonl"), new[] { ("2026-01-02T10:00:00Z", "hello"), ("2026-01-02T10:01:00Z", "old") }
-            .SelectMany(s => new[]
-            {
-                Line(new { type = "USER_INPUT", created_at = s.Item1, content = "<USER_REQUEST>say " + s.Item2 + "</USER_REQUEST>" }),
-                Line(new { type = "PLANNER_RESPONSE", created_at = s.Item1, content = "Done.", tool_calls = new[] { new { name = "replace_file_content",
-                    args = new { TargetFile = Line(_file), TargetContent = Line(s.Item2 == "hello" ? "hi" : "new"), ReplacementContent = Line(s.Item2) } } } }),
-            }));
-        AntigravityTranscriptLocator.BrainRootsOverrideForTest = new[] { brain };
-        AntigravityWorkspaceResolver.ClearCachesForTest();
-        try
-        {
-            await using var orch = Create();
-            await orch.InitializeAsync();
-            await orch.OnAntigravityTabDeactivatedAsync();
+        WriteAntigravityTurns(("2026-01-02T10:00:00Z", "hi", "hello"), ("2026-01-02T10:01:00Z", "new", "old"));
+        await using var orch = Create();
+        await orch.InitializeAsync();
+        await orch.OnAntigravityTabDeactivatedAsync();
 
-            var second = orch.Store!.GetTurns()[1];
-            Assert.Equal("say old", second.UserPrompt);
-            Assert.False(orch.HasTurnSnapshot(second.Id, RestoreDirection.Pre));
-            var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
-            Assert.True(result.Success, result.Error);
-            Assert.Equal("hello new\n", File.ReadAllText(_file));
-        }
-        finally
-        {
-            AntigravityTranscriptLocator.BrainRootsOverrideForTest = null;
-        }
+        var second = orch.Store!.GetTurns()[1];
+        Assert.Equal("say old", second.UserPrompt);
+        Assert.False(orch.HasTurnSnapshot(second.Id, RestoreDirection.Pre));
+        var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+        Assert.True(result.Success, result.Error);
+        Assert.Equal("hello new\n", File.ReadAllText(_file));
     }
 
     [Fact]
     public async Task PreOfATurnReadWithTheOneBeforeOrAfterThatOneIsDeletedComesFromTheCheckpoint()
     {
-        static string Line(object o) => JsonSerializer.Serialize(o);
-        var brain = _home.Dir("brain");
-        var logs = Directory.CreateDirectory(Path.Combine(brain, "c1", ".system_generated", "logs")).FullName;
-        AntigravityTranscriptLocator.BrainRootsOverrideForTest = new[] { brain };
-        AntigravityWorkspaceResolver.ClearCachesForTest();
-        try
-        {
-            await using var orch = Create();
-            await orch.InitializeAsync();
-            // Two turns of this session, old → new → newer, read together when the tab is left.
-            var now = DateTime.UtcNow.ToString("o");
-            File.WriteAllLines(Path.Combine(logs, "transcript.jsonl"), new[] { ("old", "new"), ("new", "newer") }.SelectMany(s => new[]
-            {
-                Line(new { type = "USER_INPUT", created_at = now, content = "<USER_REQUEST>say " + s.Item2 + "</USER_REQUEST>" }),
-                Line(new { type = "PLANNER_RESPONSE", created_at = now, content = "Done.", tool_calls = new[] { new { name = "replace_file_content",
-                    args = new { TargetFile = Line(_file), TargetContent = Line(s.Item1), ReplacementContent = Line(s.Item2) } } } }),
-            }));
-            File.WriteAllText(_file, "hello newer\n");
-            await orch.OnAntigravityTabDeactivatedAsync();
-            var (first, second) = (orch.Store!.GetTurns()[0], orch.Store.GetTurns()[1]);
+        await using var orch = Create();
+        await orch.InitializeAsync();
+        // Two turns of this session, old → new → newer, read together when the tab is left.
+        var now = DateTime.UtcNow.ToString("o");
+        WriteAntigravityTurns((now, "old", "new"), (now, "new", "newer"));
+        File.WriteAllText(_file, "hello newer\n");
+        await orch.OnAntigravityTabDeactivatedAsync();
+        var (first, second) = (orch.Store!.GetTurns()[0], orch.Store.GetTurns()[1]);
 
-            // The first turn's post snapshot, taken after both ran, holds the second's result;
-            // once the first is deleted, the baseline before it lacks its change.
-            foreach (var deleteFirst in new[] { false, true })
-            {
-                if (deleteFirst)
-                {
-                    Assert.True(await orch.Store.DeleteTurnAsync(first.Id));
-                    await orch.TurnSnapshots!.DeleteSnapshotsForTurnAsync(first.Id);
-                }
-                File.WriteAllText(_file, "hello newer\n");
-                var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
-                Assert.True(result.Success, result.Error);
-                Assert.Equal("hello new\n", File.ReadAllText(_file));
-            }
-        }
-        finally
+        // The first turn's post snapshot, taken after both ran, holds the second's result;
+        // once the first is deleted, the baseline before it lacks its change.
+        foreach (var deleteFirst in new[] { false, true })
         {
-            AntigravityTranscriptLocator.BrainRootsOverrideForTest = null;
+            if (deleteFirst)
+            {
+                Assert.True(await orch.Store.DeleteTurnAsync(first.Id));
+                await orch.TurnSnapshots!.DeleteSnapshotsForTurnAsync(first.Id);
+            }
+            File.WriteAllText(_file, "hello newer\n");
+            var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+            Assert.True(result.Success, result.Error);
+            Assert.Equal("hello new\n", File.ReadAllText(_file));
         }
     }
 

@@ -135,8 +135,7 @@ public static class CursorSessionParser
                     // Assistant content joins the latest turn even across several assistant lines;
                     // only a new user line starts a new turn.
                     currentTurn ??= OpenAssistantInitiativeTurn(turns);
-                    answered |= !string.IsNullOrWhiteSpace(ExtractAllText(content));
-                    ProcessAssistantContent(content, currentTurn);
+                    answered |= ProcessAssistantContent(content, currentTurn);
                 }
             }
             catch (JsonException ex)
@@ -159,9 +158,10 @@ public static class CursorSessionParser
     /// <summary>
     /// Walk assistant content blocks (<c>type:"text"</c> + <c>type:"tool_use"</c>).
     /// Response body = join all text blocks; file paths and write intent from
-    /// tool_use blocks populate FilesChanged for the turn.
+    /// tool_use blocks populate FilesChanged for the turn. Returns whether any text arrived, kept
+    /// or not, which makes the turn answered.
     /// </summary>
-    private static void ProcessAssistantContent(JsonElement content, UserTurn turn)
+    private static bool ProcessAssistantContent(JsonElement content, UserTurn turn)
     {
         var textBlocks = new List<string>();
 
@@ -187,7 +187,7 @@ public static class CursorSessionParser
             }
         }
 
-        if (textBlocks.Count == 0) return;
+        if (textBlocks.Count == 0) return false;
 
         // Collapse long blanks between blocks and strip [REDACTED] markers,
         // then filter on min word count.
@@ -197,11 +197,11 @@ public static class CursorSessionParser
         // The second collapse is needed because removing a marker can leave a fresh run of three
         // or more newlines.
         var final = MultiBlankLineRegex.Replace(cleaned, "\n\n").Trim();
-        if (string.IsNullOrEmpty(final)) return;
+        if (string.IsNullOrEmpty(final)) return true;
 
         // Progress updates (<10 words) are not kept so the chat stream stays
         // readable; the turn still counts as answered.
-        if (CountWords(final) < ProgressUpdateWordThreshold) return;
+        if (CountWords(final) < ProgressUpdateWordThreshold) return true;
 
         // So a turn ends with at most one assistant message: the last text of at least ten words.
         if (turn.AssistantMessages.Count > 0)
@@ -214,6 +214,7 @@ public static class CursorSessionParser
         {
             turn.AssistantMessages.Add(final);
         }
+        return true;
     }
 
     private static void HandleToolUse(JsonElement block, UserTurn turn)

@@ -78,6 +78,14 @@ public sealed class OrchestratorTests : IDisposable
         AntigravityWorkspaceResolver.ClearCachesForTest();
     }
 
+    /// <summary>Restores the workspace to before the turn (hard replace) and checks that it succeeded.</summary>
+    private static async Task<RestoreOperationResult> RestorePreAsync(ReplayOrchestrator orch, TurnRecord turn)
+    {
+        var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
+        Assert.True(result.Success, result.Error);
+        return result;
+    }
+
     private async Task<TurnRecord> RecordTurnAsync(ReplayOrchestrator orch, bool wholeFile = false)
     {
         await orch.InitializeAsync();
@@ -145,8 +153,7 @@ public sealed class OrchestratorTests : IDisposable
         Assert.False(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Post));
         // The baseline, taken after this turn, is not its pre-state: the checkpoint restores it.
         Assert.False(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Pre));
-        var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
-        Assert.True(result.Success, result.Error);
+        await RestorePreAsync(orch, turn);
         Assert.Equal("hello old\n", File.ReadAllText(_file));
     }
 
@@ -161,8 +168,7 @@ public sealed class OrchestratorTests : IDisposable
         var second = orch.Store!.GetTurns()[1];
         Assert.Equal("say old", second.UserPrompt);
         Assert.False(orch.HasTurnSnapshot(second.Id, RestoreDirection.Pre));
-        var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
-        Assert.True(result.Success, result.Error);
+        await RestorePreAsync(orch, second);
         Assert.Equal("hello new\n", File.ReadAllText(_file));
     }
 
@@ -188,8 +194,7 @@ public sealed class OrchestratorTests : IDisposable
                 await orch.TurnSnapshots!.DeleteSnapshotsForTurnAsync(first.Id);
             }
             File.WriteAllText(_file, "hello newer\n");
-            var result = await orch.RestoreTurnAsync(second.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
-            Assert.True(result.Success, result.Error);
+            await RestorePreAsync(orch, second);
             Assert.Equal("hello new\n", File.ReadAllText(_file));
         }
     }
@@ -228,8 +233,7 @@ public sealed class OrchestratorTests : IDisposable
         await orch.PollAsync();
         Assert.True(await orch.Store!.DeleteTurnAsync(orch.Store.GetTurns()[1].Id));
 
-        var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
-        Assert.True(result.Success, result.Error);
+        var result = await RestorePreAsync(orch, turn);
         Assert.Equal("hello old\n", File.ReadAllText(_file));
 
         Assert.True((await orch.Restorer!.RollbackAsync(result.BackupPath!)).Success);
@@ -243,8 +247,7 @@ public sealed class OrchestratorTests : IDisposable
         var turn = await RecordTurnAsync(orch);
         Assert.False(orch.HasTurnSnapshot(turn.Id, RestoreDirection.Pre));
 
-        var result = await orch.RestoreTurnAsync(turn.Id, RestoreDirection.Pre, RestoreMode.HardReplace, null, CancellationToken.None);
-        Assert.True(result.Success, result.Error);
+        await RestorePreAsync(orch, turn);
         Assert.Equal("hello old\n", File.ReadAllText(_file));
     }
 

@@ -153,9 +153,8 @@ public sealed class BlobStore
     private static byte[] Decompress(string path, bool brotli)
     {
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        // Files without the .br suffix are read as GZip, so an unsuffixed blob must be GZip data
-        // or the read fails and returns null.
-        Stream stream = brotli ? new BrotliStream(fs, CompressionMode.Decompress) : new GZipStream(fs, CompressionMode.Decompress);
+        // Files without the .br suffix are legacy uncompressed blobs and are returned as stored.
+        Stream stream = brotli ? new BrotliStream(fs, CompressionMode.Decompress) : fs;
         using (stream)
         using (var ms = new MemoryStream())
         {

@@ -122,9 +122,17 @@ namespace TorteFen.Replay.Services
                         if (string.IsNullOrEmpty(newStr) && string.IsNullOrEmpty(oldStr))
                             break; // no-op
 
-                        // The first occurrence is undone. An empty NewString, or one that appears
-                        // more than once, doesn't tell which spot the edit hit, and the forward
-                        // check re-applies at the same spot, so the pre-state is Uncertain.
+                        if (string.IsNullOrEmpty(newStr))
+                        {
+                            // A pure deletion leaves no text to locate, so its position is unknown.
+                            status = ReconstructionStatus.Uncertain;
+                            if (msg == null) msg = $"deletion op #{i}: position of removed text unknown";
+                            break;
+                        }
+
+                        // The first occurrence is undone. A NewString that appears more than once
+                        // doesn't tell which spot the edit hit, and the forward check re-applies
+                        // at the same spot, so the pre-state is Uncertain.
                         int idx = pre.IndexOf(newStr, StringComparison.Ordinal);
                         if (idx < 0)
                         {
@@ -134,10 +142,10 @@ namespace TorteFen.Replay.Services
                             if (msg == null) msg = $"NewString not found in current file (op #{i})";
                             break;
                         }
-                        if (status == ReconstructionStatus.Verified && (newStr.Length == 0 || pre.IndexOf(newStr, idx + 1, StringComparison.Ordinal) >= 0))
+                        if (status == ReconstructionStatus.Verified && pre.IndexOf(newStr, idx + 1, StringComparison.Ordinal) >= 0)
                         {
                             status = ReconstructionStatus.Uncertain;
-                            msg = $"NewString empty or not unique in current file (op #{i})";
+                            msg = $"NewString not unique in current file (op #{i})";
                         }
                         pre = pre.Substring(0, idx) + oldStr + pre.Substring(idx + newStr.Length);
                         break;
@@ -183,14 +191,15 @@ namespace TorteFen.Replay.Services
 
         private static ReconstructionResult ReconstructFileMissingPostState(string filePath, List<EditOp> ops)
         {
-            // File was deleted after the turn. If the last op was a Delete, its OldString holds the pre-content.
+            // File was deleted after the turn. If the only op was a Delete, its OldString holds the pre-content.
             var lastOp = ops[ops.Count - 1];
             // Only a final Delete explains the missing file: its post-state is no file (null, so
-            // the checkpoint marks it Missing), and an empty OldString leaves the pre-state unknown.
+            // the checkpoint marks it Missing), and an empty OldString, or earlier ops of the turn
+            // that changed the file before it was deleted, leave the pre-state unknown.
             // Otherwise the post-state is treated as empty and the pre-state as unknown.
             if (lastOp.OpType == EditOpType.Delete)
             {
-                bool known = !string.IsNullOrEmpty(lastOp.OldString);
+                bool known = ops.Count == 1 && !string.IsNullOrEmpty(lastOp.OldString);
                 return new ReconstructionResult(
                     filePath,
                     known ? lastOp.OldString : null,

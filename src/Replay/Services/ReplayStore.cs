@@ -224,6 +224,9 @@ namespace TorteFen.Replay.Services
                     int skipLegacy = 0;
                     int dedupSame = 0;
                     int dedupSubset = 0;
+                    // Tombstoned prompt-bearing rows, kept aside so their continuation rows can
+                    // still be folded into them and leave together with them.
+                    var tombstonedHeads = new List<TurnRecord>();
                     while ((line = reader.ReadLine()) != null)
                     {
                         if (string.IsNullOrWhiteSpace(line)) { continue; }
@@ -254,13 +257,14 @@ namespace TorteFen.Replay.Services
                             // a deleted row still blocks its duplicates.
                             if (!_seenTurnKeys.Add(key)) { dedupSame++; continue; }
                             // Tombstone filter — turns the user has marked
-                            // as deleted never reach _turns.
+                            // as deleted never stay in _turns.
                             if (_deletedTurnIds.Contains(turn.Id))
                             {
                                 // Tombstoned rows are counted under skipMalformed. That still adds
                                 // them to the compaction total, so a rewrite drops them from disk
                                 // for good.
                                 skipMalformed++;
+                                if (!string.IsNullOrEmpty(turn.UserPrompt)) { tombstonedHeads.Add(turn); }
                                 continue;
                             }
                             _turns.Add(turn);
@@ -281,7 +285,11 @@ namespace TorteFen.Replay.Services
                     // Third pass: stitch split-pair Claude records (empty-prompt
                     // assistant turns immediately following a user-prompt turn at the
                     // adjoining offset) into one chat exchange with the union of files changed.
+                    // Tombstoned heads take part in stitching only, so the continuations of a
+                    // deleted exchange fold into them and are removed with them.
+                    _turns.AddRange(tombstonedHeads);
                     int stitchLocal = StitchSplitClaudeTurnsLocked();
+                    _turns.RemoveAll(t => _deletedTurnIds.Contains(t.Id));
                     Debug.WriteLine($"[ReplayStore] Loaded {loaded} turns from {_turnsPath} " +
                         $"(skipped {skipMalformed} malformed, dropped {skipForeign} foreign, dropped {skipLegacy} legacy/unscoped, " +
                         $"dedup {dedupSame} disk duplicates, dropped {dedupSubset} overlapping subsets, " +

@@ -307,47 +307,55 @@ public sealed class SnapshotRestoreService
         using var sem = new SemaphoreSlim(ParallelDegree, ParallelDegree);
         var tasks = new List<Task>(files.Count);
 
-        foreach (var fe in files)
+        try
         {
-            // Cancelling while tasks are being queued throws out of the method instead of reaching
-            // the rollback step below.
-            ct.ThrowIfCancellationRequested();
-            // Waiting here, not inside the task, keeps at most ParallelDegree tasks alive at a
-            // time.
-            await sem.WaitAsync(ct).ConfigureAwait(false);
-            tasks.Add(Task.Run(() =>
+            foreach (var fe in files)
             {
-                try
+                // Cancelling while tasks are being queued stops queueing and falls through to the
+                // wait and rollback steps below.
+                ct.ThrowIfCancellationRequested();
+                // Waiting here, not inside the task, keeps at most ParallelDegree tasks alive at a
+                // time.
+                await sem.WaitAsync(ct).ConfigureAwait(false);
+                tasks.Add(Task.Run(() =>
                 {
-                    // Skips work once an abort is flagged; aborted is plain shared state with no
-                    // lock.
-                    if (aborted) return;
-                    var data = _blobs.ReadBlob(fe.BlobHash);
-                    if (data is null)
+                    try
                     {
-                        lock (skippedLock) skipped.Add(fe.RelativePath);
-                        return;
+                        // Skips work once an abort is flagged; aborted is plain shared state with no
+                        // lock.
+                        if (aborted) return;
+                        var data = _blobs.ReadBlob(fe.BlobHash);
+                        if (data is null)
+                        {
+                            lock (skippedLock) skipped.Add(fe.RelativePath);
+                            return;
+                        }
+                        var abs = WorkspacePathHelper.ResolveAbsolute(_workspacePath, fe.RelativePath);
+                        // A false return counts the file as skipped, and the existing file is treated
+                        // as still holding its original content.
+                        if (FileWriteHelper.TryAtomicWrite(abs, data, "SnapshotRestoreService", ct))
+                            Interlocked.Increment(ref restored);
+                        else
+                            lock (skippedLock) skipped.Add(fe.RelativePath);
                     }
-                    var abs = WorkspacePathHelper.ResolveAbsolute(_workspacePath, fe.RelativePath);
-                    // A false return counts the file as skipped, and the existing file is treated
-                    // as still holding its original content.
-                    if (FileWriteHelper.TryAtomicWrite(abs, data, "SnapshotRestoreService", ct))
-                        Interlocked.Increment(ref restored);
-                    else
+                    catch (Exception ex)
+                    {
+                        Debug.WriteLine($"[SnapshotRestoreService] Per-file restore threw: {ex.Message}");
                         lock (skippedLock) skipped.Add(fe.RelativePath);
-                }
-                catch (Exception ex)
-                {
-                    Debug.WriteLine($"[SnapshotRestoreService] Per-file restore threw: {ex.Message}");
-                    lock (skippedLock) skipped.Add(fe.RelativePath);
-                }
-                finally
-                {
-                    // Release sits in finally so every early return and exception frees a slot;
-                    // otherwise the queueing loop would stall.
-                    sem.Release();
-                }
-            }, ct));
+                    }
+                    finally
+                    {
+                        // Release sits in finally so every early return and exception frees a slot;
+                        // otherwise the queueing loop would stall.
+                        sem.Release();
+                    }
+                }, ct));
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            aborted = true;
+            abortError = "Restore was cancelled.";
         }
 
         try

@@ -206,6 +206,7 @@ public sealed class SnapshotService
             int missing = 0;
             int skippedByRules = 0;
             int ioSinceYield = 0;
+            DateTime captureStartUtc = DateTime.UtcNow;
 
             foreach (string absolutePath in WorkspaceFileWalker.EnumerateFiles(_workspacePath, ct))
             {
@@ -334,7 +335,7 @@ public sealed class SnapshotService
 
             var manifest = new Core.SnapshotManifest(
                 Id: snapshotId,
-                CreatedAtUtc: DateTime.UtcNow,
+                CreatedAtUtc: captureStartUtc,
                 Reason: reason ?? string.Empty,
                 FileCount: archived,
                 TotalBytes: totalBytes,

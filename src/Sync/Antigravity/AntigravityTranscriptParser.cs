@@ -178,9 +178,9 @@ internal static class AntigravityTranscriptParser
         };
 
         var content = ReadString(obj, "content") ?? string.Empty;
-        // The raw, unprefixed type is switched on; step types not listed here keep only their
+        // The unprefixed type is switched on; step types not listed here keep only their
         // common fields.
-        switch (rawType)
+        switch (rawType.StartsWith(StepTypePrefix, StringComparison.Ordinal) ? rawType[StepTypePrefix.Length..] : rawType)
         {
             case "USER_INPUT":
                 var request = UnwrapUserRequest(content);

@@ -117,7 +117,7 @@ public static class CursorSessionParser
                             currentTurn.UserMessage = cleaned;
                         }
                     }
-                    else
+                    else if (currentTurn == null || !string.IsNullOrWhiteSpace(cleaned))
                     {
                         // The timestamp is the parse time, not the time in the transcript, so
                         // reparsing the same file gives new timestamps.

@@ -664,6 +664,16 @@ if (!existsSync(globalIndex)) {
 }
 await import(pathToFileURL(globalIndex).href);";
 
+        /// <summary>
+        /// package.json written beside the workspace shim so Node loads the
+        /// shim as an ES module regardless of Node version or any enclosing
+        /// workspace package.json.
+        /// </summary>
+        private const string ShimPackageJsonContent = @"{
+  ""type"": ""module"",
+  ""private"": true
+}";
+
         // ── Throttle ──────────────────────────────────────────────────────────
 
         /// <summary>
@@ -823,6 +833,10 @@ await import(pathToFileURL(globalIndex).href);";
             // written is kept while the old per-workspace package, lock, sentinels and
             // node_modules are removed.
             CleanupWorkspaceLocalServerArtifacts(workspaceMcpServerDir);
+            WriteTemplateIfDifferent(
+                Path.Combine(workspaceMcpServerDir, "package.json"),
+                ShimPackageJsonContent,
+                "workspace shim package.json");
             // Hiding runs after the shim write because that write creates .tortefen when it does
             // not exist yet. The Hidden attribute has nothing to apply to before then.
             TryHideTorteFenFolder(workspacePath);
@@ -1165,7 +1179,8 @@ await import(pathToFileURL(globalIndex).href);";
         /// One-time cleanup for the retired per-workspace server copy
         /// (Phase 6): pre-existing installs left a full package.json +
         /// index.js + lock + sentinel + node_modules inside each
-        /// workspace. The shim that replaces them needs none of it —
+        /// workspace. The shim that replaces them needs only a module-type
+        /// package.json, kept when present —
         /// everything else would pollute the mcp-server folder and
         /// multiply node_modules by workspace count. Best-effort.
         /// </summary>
@@ -1176,7 +1191,8 @@ await import(pathToFileURL(globalIndex).href);";
                 if (!Directory.Exists(mcpServerDir)) return;
 
                 var localPackage = Path.Combine(mcpServerDir, "package.json");
-                if (File.Exists(localPackage))
+                if (File.Exists(localPackage) &&
+                    !string.Equals(File.ReadAllText(localPackage), ShimPackageJsonContent, StringComparison.Ordinal))
                 {
                     try { File.Delete(localPackage); } catch (Exception ex) { Debug.WriteLine($"[McpServerProvisioner] cleanup package.json failed: {ex.Message}"); }
                 }

@@ -146,6 +146,12 @@ public sealed class ReplayJobTests : IDisposable
         var store = new ReplayStore(_ws);
         store.Initialize();
         await store.AppendTurnAsync(turn);
+        // A reply stored as its own row at the next offset is stitched into the turn on load, and leaves with it.
+        await store.AppendTurnAsync(turn with { Id = TurnRecord.StableIdFromOffset(turn.SessionPath, turn.OffsetEnd),
+            OffsetStart = turn.OffsetEnd, OffsetEnd = turn.OffsetEnd + 10, UserPrompt = "" });
+        store = new ReplayStore(_ws);
+        store.Initialize();
+        Assert.Equal(turn.Id, Assert.Single(store.GetTurns()).Id);
         await new HighlightService(store).SetAsync(turn.Id, HighlightColors.Green, "keep");
         Assert.True(await store.DeleteTurnAsync(turn.Id));
 
@@ -168,6 +174,8 @@ public sealed class ReplayJobTests : IDisposable
             new("m.py", "    return 0", "    return 1", EditOpType.StrReplace),
             new("n.txt", "drop\n", "", EditOpType.StrReplace),
             new("docs/todo.md", "", "- buy milk\n", EditOpType.Create),
+            new("gone.txt", "one\n", "two\n", EditOpType.StrReplace),
+            new("gone.txt", "two\n", "", EditOpType.Delete),
         };
         ops.AddRange(ApplyPatchParser.ParseFullPatch(
             "*** Begin Patch\n*** Update File: app.py\n@@\n-\n def main():\n*** Delete File: notes.txt\n*** End Patch"));
@@ -175,8 +183,8 @@ public sealed class ReplayJobTests : IDisposable
 
         var results = await new ReconstructionEngine().ProcessTurnAsync(turn, _ws);
         Assert.Equal(new[] { ReconstructionStatus.Uncertain, ReconstructionStatus.Uncertain, ReconstructionStatus.Unreconstructable,
-            ReconstructionStatus.Verified, ReconstructionStatus.Unreconstructable }, results.Select(r => r.Status));
-        Assert.Equal("import os\n\ndef main():\n    pass\n", results[3].PreContent);
+            ReconstructionStatus.Unreconstructable, ReconstructionStatus.Verified, ReconstructionStatus.Unreconstructable }, results.Select(r => r.Status));
+        Assert.Equal("import os\n\ndef main():\n    pass\n", results[4].PreContent);
 
         var checkpoints = new CheckpointStore(_ws, 50);
         await checkpoints.SaveAsync(turn.Id, turn.IdeName, results);
@@ -187,6 +195,7 @@ public sealed class ReplayJobTests : IDisposable
             Assert.True((await restore.RestoreAsync(turn.Id, direction, RestoreMode.HardReplace)).Success);
             Assert.Equal("- buy milk\n", File.ReadAllText(todo));
             Assert.False(File.Exists(notes));
+            Assert.False(File.Exists(Path.Combine(_ws, "gone.txt")));
         }
     }
 

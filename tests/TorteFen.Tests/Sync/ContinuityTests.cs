@@ -155,6 +155,9 @@ public class ContinuityTests
                 new { type = "tool_use", name = "Edit", input = new { path = "src/Foo.cs" } },
                 new { type = "tool_use", name = "Shell", input = new { command = "make" } },
             } } }),
+            // A user line holding only the tool's result continues the same turn.
+            Line(new { role = "user", message = new { content = new[] { new { type = "tool_result", content = "ok" } } } }),
+            Line(new { role = "assistant", message = new { content = new[] { new { type = "text", text = "Renamed." } } } }),
         });
         var cursorFile = SessionReader.FindLatestSessionFile("Cursor", ws);
         var cursor = ConversationSummarizer.Summarize(
@@ -219,7 +222,7 @@ public class ContinuityTests
 
             // A skipped pull is still cut to the recent-turns cap.
             File.AppendAllLines(transcript, new[] { "Add tests", "Ship it" }.Select((text, i) =>
-                Line(new { type = "USER_INPUT", created_at = $"2026-01-02T10:0{i + 1}:00Z", content = $"<USER_REQUEST>{text}</USER_REQUEST>" })));
+                Line(new { type = "CORTEX_STEP_TYPE_USER_INPUT", created_at = $"2026-01-02T10:0{i + 1}:00Z", content = $"<USER_REQUEST>{text}</USER_REQUEST>" })));
             AntigravityWorkspaceResolver.ClearCachesForTest();
             var capped = await new AntigravitySessionReader(ws).TryReadHandoffMarkdownAsync(new RenderOptions { SkipFirstNUserTurns = 1, SliceLastNTurns = 1 });
             Assert.StartsWith("[CONTINUITY CONTEXT from Antigravity — 1 turn]", capped);

@@ -45,7 +45,6 @@ namespace TorteFen.Shell
         private StrategyDetector? _strategyDetector;
         private MsixEmbedPipeline? _msixPipeline;
         private TransitionEngine? _transitionEngine;
-        // Phase 5
         private readonly AppConfig _appConfig;
         private TabItemModel? _activeTab;
         private bool _isClosing;
@@ -63,7 +62,7 @@ namespace TorteFen.Shell
         private bool _shutdownInProgress;
         private ShutdownWindow? _shutdownWindow;
 
-        // PHASE 7: Context Sync (Session Bridge AI)
+        // Context Sync (Session Bridge AI)
         private ContextTracker? _contextTracker;
         private ContextLogger? _contextLogger;
         private ContinuityLogger? _continuityLogger;
@@ -118,7 +117,7 @@ namespace TorteFen.Shell
         private readonly Dictionary<string, IReadOnlyDictionary<string, CursorFileSnap>?>
             _cursorAnchorFilesSnapByIde = new(StringComparer.OrdinalIgnoreCase);
 
-        // Per-tab filesystem watcher (Plan 7) — see ContinuityLogger. Re-created
+        // Per-tab filesystem watcher — see ContinuityLogger. Re-created
         // on workspace change, disposed on tab/window teardown. Drives Sync
         // Activity Window UI; no longer auto-switches the Welcome widget.
         private FileSystemWatcher? _torteFenWatcher;
@@ -138,10 +137,10 @@ namespace TorteFen.Shell
         private readonly object _pendingContinuityLock = new();
         private readonly List<Task> _pendingContinuityWrites = new();
 
-        // Phase 8: Live context-sync status refresh (every 2s while a tab is tracking).
+        // Live context-sync status refresh (every 2s while a tab is tracking).
         private DispatcherTimer? _syncStatusTimer;
 
-        // Phase 9: Live license chip refresh — once per hour; refresh
+        // Live license chip refresh — once per hour; refresh
         // immediately after an activation succeeds.
         private DispatcherTimer? _licenseChipTimer;
 
@@ -168,7 +167,7 @@ namespace TorteFen.Shell
             WireWelcomeScreenEvents();
             WireReplayPanelEvents();
 
-            // Phase 8: Sync indicator interactions.
+            // Sync indicator interactions.
             StatusBarControl.FlushNowRequested += OnFlushNowRequested;
 
             // v1.0.2: persist a dismissal only when the active advisory has a
@@ -180,13 +179,13 @@ namespace TorteFen.Shell
             // approves the MCP server in Cursor.
             StatusBarControl.McpAdvisoryShown += OnMcpAdvisoryShown;
 
-            // Phase 9: License chip interactions.
+            // License chip interactions.
             StatusBarControl.LicenseChipClicked += OnLicenseChipClicked;
 
-            // PHASE 7: Pending-handoff indicator clicked → open Sync Activity Window.
+            // Pending-handoff indicator clicked → open Sync Activity Window.
             StatusBarControl.SyncWarningClicked += OnSyncWarningClicked;
 
-            // Phase 8: poll the context tracker every 2s for the live status display.
+            // Poll the context tracker every 2s for the live status display.
             _syncStatusTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(2),
@@ -194,7 +193,7 @@ namespace TorteFen.Shell
             _syncStatusTimer.Tick += OnSyncStatusTick;
             _syncStatusTimer.Start();
 
-            // Phase 9: refresh chip on a 1-hour cadence so "Xd remaining"
+            // Refresh chip on a 1-hour cadence so "Xd remaining"
             // ticks down without requiring an activation event.
             _licenseChipTimer = new DispatcherTimer
             {
@@ -305,7 +304,7 @@ namespace TorteFen.Shell
                 // WindowState=Maximized.
                 if (WindowState != WindowState.Normal) return;
 
-                // V13.1: also skip while the user is actively dragging/resizing the
+                // Also skip while the user is actively dragging/resizing the
                 // window. LocationChanged can fire during this on monitor crossings
                 // and the clamp would teleport the window back to a stale anchor.
                 if (_inInteractiveSizeMove) return;
@@ -459,7 +458,7 @@ namespace TorteFen.Shell
                         X = (work.Right - work.Left) + frameX * 2,
                         Y = (work.Bottom - work.Top) + frameY * 2,
                     };
-                    // X1 fix: MinWidth/MinHeight are in DIPs; ptMinTrackSize
+                    // MinWidth/MinHeight are in DIPs; ptMinTrackSize
                     // is consumed by Windows as PHYSICAL pixels under PM2.
                     mmi.ptMinTrackSize = new Win32Interop.POINT
                     {
@@ -561,7 +560,7 @@ namespace TorteFen.Shell
                 }
             }
 
-            // Z3: WM_ACTIVATE fires when the host window becomes active or inactive.
+            // WM_ACTIVATE fires when the host window becomes active or inactive.
             // WParam low word: 0 = WA_INACTIVE, 1 = WA_ACTIVE, 2 = WA_CLICKACTIVE.
             // On any activation, route focus to the embedded app so its keyboard
             // stream is fresh. RouteFocusToEmbedded resolves the active session.
@@ -675,7 +674,7 @@ namespace TorteFen.Shell
                 if (WindowState != WindowState.Normal) return;
                 if (_hostHwnd == IntPtr.Zero) return;
 
-                // V13.1: skip while user is actively dragging. Driving
+                // Skip while user is actively dragging. Driving
                 // Width/Height inside a drag session fights the cursor.
                 if (_inInteractiveSizeMove) return;
 
@@ -864,7 +863,7 @@ namespace TorteFen.Shell
         }
 
         // ────────────────────────────────────────────────────────────
-        // Phase 7 — Context Sync (Session Bridge AI)
+        // Context Sync (Session Bridge AI)
         // ────────────────────────────────────────────────────────────
 
         /// <summary>
@@ -907,7 +906,7 @@ namespace TorteFen.Shell
                 Debug.WriteLine("[MainWindow] ContextLogger.WriteAutoEntry failed: " + ex.Message);
             }
 
-            // Phase 7.x — read the locked snapshot captured at tab-activate.
+            // Read the locked snapshot captured at tab-activate.
             // Tier 1 and Tier 2 slice against the snapshot's session id + skip
             // the first N turns. See `TurnSnapshot` and `StartTurnSnapshotCapture`.
             var snapshot = TakeTurnSnapshotOrDefault(ideName);
@@ -1723,7 +1722,7 @@ namespace TorteFen.Shell
             _torteFenDebounceTimer?.Stop();
             if (_isClosing) return;
 
-            // Plan 31 — after a debounced write that touched sync-notes.md,
+            // After a debounced write that touched sync-notes.md,
             // run a cull pass to keep continuity-log.md under control.
             if (Interlocked.Exchange(ref _syncNotesDirty, 0) == 1)
             {
@@ -1809,7 +1808,7 @@ namespace TorteFen.Shell
         }
 
         // ────────────────────────────────────────────────────────────
-        // Phase 8 — Live sync indicator + manual flush
+        // Live sync indicator + manual flush
         // ────────────────────────────────────────────────────────────
 
         /// <summary>
@@ -1912,7 +1911,7 @@ namespace TorteFen.Shell
         }
 
         // ────────────────────────────────────────────────────────────
-        // Phase 9 — License chip refresh + click
+        // License chip refresh + click
         // ────────────────────────────────────────────────────────────
 
         private void RefreshLicenseChip()
@@ -2123,7 +2122,7 @@ namespace TorteFen.Shell
         }
 
         // ────────────────────────────────────────────────────────────
-        // Phase 5 — Welcome / workspace / detection orchestration
+        // Welcome / workspace / detection orchestration
         // ────────────────────────────────────────────────────────────
 
         private void InitialLoad()
@@ -2141,14 +2140,14 @@ namespace TorteFen.Shell
         {
             Debug.WriteLine("[MainWindow] ShowWelcomeScreen — surfacing Welcome UI");
 
-            // Phase 7: finalize the active IDE's tracker before tearing the
+            // Finalize the active IDE's tracker before tearing the
             // workspace's sync services down.
             FlushActiveTrackerIfAny();
             _contextTracker?.Dispose();
             _contextTracker = null;
             _contextLogger = null;
             _continuityLogger = null;
-            // Plan 31 follow-up — explicitly clear the per-IDE accumulate
+            // Explicitly clear the per-IDE accumulate
             // state here too.
             ResetContinuityAccumulateState();
             StopTorteFenWatcher();
@@ -2170,7 +2169,7 @@ namespace TorteFen.Shell
 
         private async Task OpenWorkspace(string path, string? preferredToolName = null)
         {
-            // Step 2B.1: dismiss the welcome screen and show the loading overlay
+            // Dismiss the welcome screen and show the loading overlay
             // BEFORE any synchronous I/O, so the user doesn't stare at a frozen
             // WelcomeScreen while the work below runs.
             WelcomeScreenControl.Visibility = Visibility.Collapsed;
@@ -2194,7 +2193,7 @@ namespace TorteFen.Shell
             await Task.Delay(80);
             Debug.WriteLine("[MainWindow] LoadingOverlay paint-frame wait completed");
 
-            // Phase 7 — capture any in-flight tracker BEFORE we tear it down so
+            // Capture any in-flight tracker BEFORE we tear it down so
             // its diff lands in the PREVIOUS workspace's log, not the new one.
             // It runs before AddRecentWorkspace: with no active tab the flush
             // reads the outgoing IDE's sessions under LastWorkspacePath.
@@ -2203,13 +2202,13 @@ namespace TorteFen.Shell
             _appConfig.AddRecentWorkspace(path);
             _appConfig.Save();
             _contextTracker?.Dispose();
-            // Phase 10.2a — tear down the previous workspace's orchestrator. Detach
+            // Tear down the previous workspace's orchestrator. Detach
             // the panel first so no in-flight binding lands on a disposed instance.
             ReplayPanelControl.DetachOrchestrator();
             _replayOrchestrator?.Dispose();
             _replayOrchestrator = null;
 
-            // Plan 31 Phase 3 guard — clear the per-IDE accumulate state when
+            // Clear the per-IDE accumulate state when
             // the user switches workspaces so the FIRST continuity write in the
             // new workspace can't use a stale `_lastChattingIde`.
             ResetContinuityAccumulateState();
@@ -2246,7 +2245,7 @@ namespace TorteFen.Shell
                 _continuityLogger = null;
             }
 
-            // Phase 10.2a — construct the per-workspace ReplayOrchestrator, attach it
+            // Construct the per-workspace ReplayOrchestrator, attach it
             // to the panel, then initialize it in the background and re-attach once
             // initialization has finished.
             try
@@ -2310,7 +2309,7 @@ namespace TorteFen.Shell
                 _replayOrchestrator = null;
             }
 
-            // Phase 10.1: (re)start the .tortefen/ watcher for the active workspace.
+            // (Re)start the .tortefen/ watcher for the active workspace.
             StartTorteFenWatcher(path);
 
             ApplyReplayPanelLayout(animate: true);
@@ -2550,7 +2549,7 @@ namespace TorteFen.Shell
             StatusBarControl.UpdateWorkspacePath(tab.WorkspacePath);
             ApplyReplayPanelLayout(animate: true);
 
-            // Phase 7 — flush the outgoing IDE's session before tracking the new one.
+            // Flush the outgoing IDE's session before tracking the new one.
             FlushActiveTrackerIfAny();
 
             if (!string.IsNullOrWhiteSpace(tab.Name))
@@ -2576,7 +2575,7 @@ namespace TorteFen.Shell
                         Debug.WriteLine("[MainWindow] TransitionEngine.SwitchVisualAsync threw: " + ex.Message);
                     }
 
-                    // Z3: route input focus to the newly active embedded app once
+                    // Route input focus to the newly active embedded app once
                     // the transition finishes.
                     if (_sessions.TryGetValue(tab.Id, out var tabSwitchSession)
                         && tabSwitchSession.Strategy is ReparentStrategy)
@@ -2602,7 +2601,7 @@ namespace TorteFen.Shell
                 && !string.IsNullOrEmpty(tab.ExePath)
                 && !string.IsNullOrEmpty(tab.WorkspacePath))
             {
-                // Step 2B.2: show the loading overlay BEFORE the 80ms cosmetic yield
+                // Show the loading overlay BEFORE the 80ms cosmetic yield
                 // so the user sees the click registered.
                 LoadingOverlay.Visibility = Visibility.Visible;
                 if (_loadingOverlayShownAtUtc == DateTime.MinValue)

@@ -3322,7 +3322,8 @@ namespace TorteFen.Shell
                         Win32Interop.SetWindowLongPtr(appHwnd, Win32Interop.GWL_EXSTYLE, (IntPtr)session.ProcessInfo.OriginalExStyle);
                         Win32Interop.SetWindowLongPtr(appHwnd, Win32Interop.GWL_HWNDPARENT, IntPtr.Zero);
                         Win32Interop.SetWindowPos(appHwnd, IntPtr.Zero, 0, 0, 0, 0,
-                            0x0020 | 0x0004 | 0x0002 | 0x0001 | 0x0010);
+                            Win32Interop.SWP_FRAMECHANGED | Win32Interop.SWP_NOZORDER |
+                            Win32Interop.SWP_NOMOVE | Win32Interop.SWP_NOSIZE | Win32Interop.SWP_NOACTIVATE);
                         var fallback = new ReparentStrategy();
                         bool backOk;
                         try

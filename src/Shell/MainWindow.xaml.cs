@@ -653,10 +653,10 @@ namespace TorteFen.Shell
             // Only a change from Maximized to Normal triggers the restore-size correction.
             // Minimized to Normal does not.
             var wasMaximized = _lastWindowState == WindowState.Maximized;
-            var isNow = WindowState;
-            _lastWindowState = isNow;
+            var currentState = WindowState;
+            _lastWindowState = currentState;
 
-            if (wasMaximized && isNow == WindowState.Normal)
+            if (wasMaximized && currentState == WindowState.Normal)
             {
                 // The check is posted so it runs after WPF has applied the restored size.
                 Dispatcher.BeginInvoke(() => EnsureRestoredWindowIsNotFullScreen());
@@ -1034,7 +1034,7 @@ namespace TorteFen.Shell
 
             if (ideName.Contains("antigravity", StringComparison.OrdinalIgnoreCase))
             {
-                var cap = workspacePath;
+                var wsCap = workspacePath;
                 var durCap = dur;
                 var credCache = _antigravityCreds;
                 var logger = _continuityLogger;
@@ -1050,7 +1050,7 @@ namespace TorteFen.Shell
                 {
                     try
                     {
-                        var areader = new AntigravitySessionReader(cap, credCache);
+                        var areader = new AntigravitySessionReader(wsCap, credCache);
                         var aOptions = TorteFen.Sync.Antigravity.RenderOptions.Continuity();
                         aOptions.SkipFirstNUserTurns = skipCap;
                         aOptions.SliceLastNTurns = recentTurnsCap;
@@ -1072,7 +1072,7 @@ namespace TorteFen.Shell
                         }
                         else
                         {
-                            Debug.WriteLine("[MainWindow] Antigravity continuity produced no markdown for " + cap);
+                            Debug.WriteLine("[MainWindow] Antigravity continuity produced no markdown for " + wsCap);
                         }
                     }
                     catch (Exception ex)

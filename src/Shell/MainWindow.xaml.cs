@@ -1100,7 +1100,7 @@ namespace TorteFen.Shell
             var cursorSnapForFlush = isChatting ? cursorAnchorSnap : cursorSnap;
             var loggerSnap = _continuityLogger;
 
-            void FlushSingleFileFallback()
+            void WriteSessionContinuity()
             {
                 try
                 {
@@ -1231,7 +1231,7 @@ namespace TorteFen.Shell
                 }
             }
 
-            TrackContinuityWrite(Task.Run(FlushSingleFileFallback));
+            TrackContinuityWrite(Task.Run(WriteSessionContinuity));
         }
 
         /// <summary>

@@ -217,8 +217,7 @@ namespace TorteFen.Shell
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
-            var helper = new WindowInteropHelper(this);
-            _hostHwnd = helper.Handle;
+            _hostHwnd = new WindowInteropHelper(this).Handle;
             Debug.WriteLine($"[MainWindow] HWND = 0x{_hostHwnd:X}");
 
             // Resize-to-largest-comfortable-size + center (ComfortableBounds) so
@@ -376,14 +375,9 @@ namespace TorteFen.Shell
                 // the position is left unchanged.
                 if (hmonAny != IntPtr.Zero) return;
 
-                var wpLeftX = workPhys.Left / scale;
-                var wpTopY = workPhys.Top / scale;
-                var wpRightX = workPhys.Right / scale;
-                var wpBottomY = workPhys.Bottom / scale;
-
                 var (targetLeft, targetTop) = WindowRescueMath.RescueTarget(
                     curLeft, curTop, curWidth, curHeight,
-                    wpLeftX, wpTopY, wpRightX, wpBottomY);
+                    workLeft, workTop, workRight, workBottom);
 
                 // The window moves only if the target differs by more than half a DIP, so rounding
                 // does not trigger a LocationChanged loop.

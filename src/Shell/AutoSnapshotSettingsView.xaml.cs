@@ -10,8 +10,7 @@ using TorteFen.Replay.Services;
 namespace TorteFen.Shell
 {
     /// <summary>
-    /// Auto Snapshot tab — lets the user tune the periodic snapshot loop
-    /// (Sprint 25.6, AGE-77 polish).
+    /// Auto Snapshot tab — lets the user tune the periodic snapshot loop.
     ///
     /// Settings (AppConfig):
     ///   AutoSnapshotEnabled

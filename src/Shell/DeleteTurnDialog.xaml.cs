@@ -8,8 +8,8 @@ using TorteFen.Replay.UI;
 namespace TorteFen.Shell
 {
     /// <summary>
-    /// Sprint 26.3 — confirmation dialog for single-turn deletion with rich
-    /// context (AGE-102). User sees the IDE accent stripe, prompt preview,
+    /// Confirmation dialog for single-turn deletion with rich
+    /// context. User sees the IDE accent stripe, prompt preview,
     /// timestamp, and scope metrics before committing to a destructive operation.
     ///
     /// Returns DialogResult=true on Delete, false on Cancel.

@@ -60,7 +60,7 @@ namespace TorteFen.Shell
         /// of the page to open.
         /// </summary>
         public event Action<string>? LicenseChipClicked;
-        private string? _licenseClickUrl;
+        private string? _licenseClickRoute;
 
         /// <summary>
         /// Fires when the user clicks "Flush Now" on the sync-indicator row.
@@ -377,7 +377,7 @@ namespace TorteFen.Shell
             if (chip is null)
             {
                 LicenseChipBorder.Visibility = Visibility.Collapsed;
-                _licenseClickUrl = null;
+                _licenseClickRoute = null;
                 return;
             }
 
@@ -403,8 +403,8 @@ namespace TorteFen.Shell
             LicenseChipBorder.Cursor = chip.IsActionable ? Cursors.Hand : Cursors.Arrow;
             LicenseChipBorder.Visibility = Visibility.Visible;
 
-            // URL mapping is a function of the palette, not of cached license_error.
-            _licenseClickUrl = chip.Palette switch
+            // Route mapping is a function of the palette, not of cached license_error.
+            _licenseClickRoute = chip.Palette switch
             {
                 LicenseStatusFormatter.LicenseChipPalette.Warning => "account",
                 LicenseStatusFormatter.LicenseChipPalette.Critical => "account",
@@ -416,13 +416,13 @@ namespace TorteFen.Shell
         {
             // Clicks before the first UpdateLicenseStatus, or after a null chip, have no route and
             // are ignored.
-            if (string.IsNullOrEmpty(_licenseClickUrl))
+            if (string.IsNullOrEmpty(_licenseClickRoute))
             {
                 System.Diagnostics.Debug.WriteLine(
                     "[StatusBar] LicenseChip clicked but no URL set; ignoring");
                 return;
             }
-            LicenseChipClicked?.Invoke(_licenseClickUrl);
+            LicenseChipClicked?.Invoke(_licenseClickRoute);
         }
     }
 }

@@ -250,7 +250,7 @@ namespace TorteFen.Replay.Adapters
                 }
             }
 
-            var anyWrites = editOps.Count == 0 || editOps.All(op => op.OpType != EditOpType.Write);
+            var reconstructable = editOps.Count == 0 || editOps.All(op => op.OpType != EditOpType.Write);
             // A settled turn with no user text, no reply and no edits is dropped. A pending turn
             // is kept even when empty, so the timeline can show that work is in progress.
             if (!isPending && string.IsNullOrEmpty(userText) && assistantParts.Count == 0 && editOps.Count == 0)
@@ -278,7 +278,7 @@ namespace TorteFen.Replay.Adapters
                 AssistantSummary: SummarizeAssistant(assistantParts),
                 EditOps: editOps,
                 AllFilesAffected: allFiles,
-                IsReconstructable: anyWrites,
+                IsReconstructable: reconstructable,
                 WorkspacePath: _workspacePath,
                 IsPending: isPending);
         }

@@ -400,7 +400,7 @@ public sealed class CursorDetailParser : IIdeDetailParser
         var summary = SummarizeAssistant(assistantParts);
         // Marked true when there are no ops or every op is a StrReplace, Patch, Create or Delete;
         // a single Write op makes it false.
-        var hash = ops.Count == 0 || ops.All(op => op.OpType is EditOpType.StrReplace or EditOpType.Patch or EditOpType.Create or EditOpType.Delete);
+        var reconstructable = ops.Count == 0 || ops.All(op => op.OpType is EditOpType.StrReplace or EditOpType.Patch or EditOpType.Create or EditOpType.Delete);
 
         return new TurnRecord(
             TurnRecord.StableIdFromOffset(sessionPath, offStart),
@@ -414,7 +414,7 @@ public sealed class CursorDetailParser : IIdeDetailParser
             summary,
             ops,
             allFiles,
-            hash,
+            reconstructable,
             _workspacePath,
             isPending);
     }

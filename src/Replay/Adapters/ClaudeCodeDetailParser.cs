@@ -279,7 +279,7 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
 
         var sawUser = false;
         var sawAssistant = false;
-        var anyAssistantPendingTool = false; // last assistant message stopped on tool_use
+        var lastAssistantPendingTool = false; // last assistant message stopped on tool_use
         foreach (var entry in buffer)
         {
             if (entry.Json.ValueKind != JsonValueKind.Object)
@@ -303,7 +303,7 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
                 sawAssistant = true;
                 // This is overwritten on every assistant entry, so only the last assistant message
                 // decides. An earlier tool_use that was later answered does not block the flush.
-                anyAssistantPendingTool = ReadStringProp(msg, "stop_reason") == "tool_use";
+                lastAssistantPendingTool = ReadStringProp(msg, "stop_reason") == "tool_use";
             }
         }
 
@@ -319,7 +319,7 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
 
         // Assistant is mid tool_use chain (waiting for tool_result user message) — wait
         // until the user's next real prompt to flush, otherwise the turn is incomplete.
-        if (anyAssistantPendingTool)
+        if (lastAssistantPendingTool)
         {
             return null;
         }

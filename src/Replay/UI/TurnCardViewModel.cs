@@ -228,8 +228,8 @@ public sealed class TurnCardViewModel : INotifyPropertyChanged
         // ToLocalTime treats a value of Unspecified kind as UTC. Only a local calendar date equal
         // to today gets the seconds format.
         DateTime local = ts.Value.ToLocalTime();
-        DateTime now   = DateTime.Now.Date;
-        return local.Date == now
+        DateTime today = DateTime.Now.Date;
+        return local.Date == today
             ? local.ToString("HH:mm:ss", CultureInfo.InvariantCulture)
             : local.ToString("MMM d HH:mm", CultureInfo.InvariantCulture);
     }

@@ -5,7 +5,7 @@ using System.IO;
 namespace TorteFen.Replay.Core
 {
     /// <summary>
-    /// 임시 파일 + Move(overwrite) 로 원자 교체해 부분 쓰기를 방지하는 헬퍼 (PR-3b).
+    /// 임시 파일 + Move(overwrite) 로 원자 교체해 부분 쓰기를 방지하는 헬퍼.
     ///
     /// <para>사용 패턴 1: 직접 텍스트 쓰기</para>
     /// <code>

@@ -3,7 +3,7 @@ using System;
 namespace TorteFen.Replay.Core
 {
     /// <summary>
-    /// 네트워크 없는 주기적 자동 스냅샷 정책 (NO_NET).
+    /// 네트워크 없는 주기적 자동 스냅샷 정책.
     /// Enabled=false 가 기본값 — 사용자 명시적 옵트인 필요.
     /// </summary>
     public sealed record AutoSnapshotConfig(

@@ -12,7 +12,7 @@ namespace TorteFen.Replay.Core
         [property: JsonPropertyName("createdAt")] DateTime CreatedAt);
 
     /// <summary>
-    /// highlights.json 에서 허용하는 하이라이트 색상 상수. (HARM_006 방지 — 자유 문자열 대신 화이트리스트)
+    /// highlights.json 에서 허용하는 하이라이트 색상 상수. (자유 문자열 대신 화이트리스트)
     /// </summary>
     public static class HighlightColors
     {

@@ -43,7 +43,7 @@ public static class ReplayPaths
     }
 
     /// <summary>
-    /// Returns the OLD (pre-Phase-6) replay storage path: &lt;workspace&gt;/.tortefen/replay
+    /// Returns the OLD replay storage path: &lt;workspace&gt;/.tortefen/replay
     /// </summary>
     public static string GetLegacyReplayRoot(string workspacePath)
         => Path.Combine(workspacePath, ".tortefen", ReplayFolderName);

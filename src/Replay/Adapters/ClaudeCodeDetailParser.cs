@@ -458,7 +458,7 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
 
         // True when the turn contains no whole-file Write, i.e. only string replacements or no
         // edits at all.
-        var actionsClear = editOps.Count == 0 || editOps.All(op => op.OpType != EditOpType.Write);
+        var reconstructable = editOps.Count == 0 || editOps.All(op => op.OpType != EditOpType.Write);
         return new TurnRecord(
             TurnRecord.StableIdFromOffset(sessionPath, offsetStart),
             IdeName,
@@ -471,7 +471,7 @@ public sealed class ClaudeCodeDetailParser : IIdeDetailParser
             SummarizeAssistant(assistantTextParts),
             editOps,
             allFiles,
-            actionsClear,
+            reconstructable,
             _workspacePath,
             isPending);
     }

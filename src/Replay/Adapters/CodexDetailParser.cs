@@ -531,9 +531,9 @@ namespace TorteFen.Replay.Adapters
                 ? summarySource.Substring(0, MaxStoredSummaryLength) + "…[truncated for storage]"
                 : summarySource;
 
-            // A turn is read-only unless at least one op is a Write. Create, Delete and Patch ops
-            // alone still leave it read-only.
-            bool readOnly = ops.Count == 0 || ops.All(op => op.OpType != EditOpType.Write);
+            // A turn is reconstructable unless at least one op is a Write. Create, Delete and Patch
+            // ops alone still leave it reconstructable.
+            bool reconstructable = ops.Count == 0 || ops.All(op => op.OpType != EditOpType.Write);
 
             return new TurnRecord(
                 Id: TurnRecord.StableIdFromOffset(sessionPath, offsetStart),
@@ -547,7 +547,7 @@ namespace TorteFen.Replay.Adapters
                 AssistantSummary: summary,
                 EditOps: ops,
                 AllFilesAffected: filesAll,
-                IsReconstructable: readOnly,
+                IsReconstructable: reconstructable,
                 WorkspacePath: _workspacePath,
                 IsPending: isPending);
         }

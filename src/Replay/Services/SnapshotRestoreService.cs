@@ -10,7 +10,7 @@ using TorteFen.Replay.Core;
 namespace TorteFen.Replay.Services;
 
 /// <summary>
-/// Phase 2.4 — Restore a snapshot to one of three modes:
+/// Restore a snapshot to one of three modes:
 /// <list type="bullet">
 ///   <item><description><see cref="RestoreMode.ViewOnly"/> — materialize the snapshot's files
 ///   under <c>.replay/preview/&lt;snapshotId&gt;/</c> and open Explorer. No workspace mutation.</description></item>

@@ -5,7 +5,7 @@ using TorteFen.Replay.Core;
 namespace TorteFen.Replay.Services;
 
 /// <summary>
-/// Phase 2 — manual + FIFO snapshot retention policy.
+/// Manual + FIFO snapshot retention policy.
 ///
 /// The selection rules are:
 ///   1. Never purge turn-scoped snapshots (reason starting with "turn_pre_" or

@@ -114,7 +114,7 @@ public sealed class SnapshotService
         catch (OperationCanceledException) { return false; }
         catch (Exception ex)
         {
-            // P1.6: walker hit a transport error (network share, EIO, etc.).
+            // Walker hit a transport error (network share, EIO, etc.).
             // Conservatively report "changed" so the caller captures —
             // better to over-snapshot than to silently miss real drift.
             Debug.WriteLine($"[SnapshotService] HasWorkspaceChangedSince failed, conservatively returning true: {ex.Message}");
@@ -137,7 +137,7 @@ public sealed class SnapshotService
             // Errors here are only logged. A missing directory then shows up later as a failed
             // manifest write.
             Directory.CreateDirectory(_snapshotsDir);
-            // P1.3: sweep up .tortefen-tmp orphans left behind by a crashed
+            // Sweep up .tortefen-tmp orphans left behind by a crashed
             // manifest write so they don't accumulate forever.
             AtomicFileWriter.CleanupOrphans(_snapshotsDir);
         }
@@ -218,7 +218,7 @@ public sealed class SnapshotService
                     Thread.Sleep(0);
                 }
 
-                // P2.2: shared relative-path normalization with BranchIndex.
+                // Shared relative-path normalization with BranchIndex.
                 string? relativeNorm = WorkspacePathHelper.TryRelativize(_workspacePath, absolutePath, "SnapshotService");
                 // Paths that cannot be made relative to the workspace are dropped silently and are
                 // not counted in any tally.
@@ -345,7 +345,7 @@ public sealed class SnapshotService
             // from an id.
             string manifestPath = Path.Combine(_snapshotsDir, snapshotId + ManifestFileExt);
             string json = JsonSerializer.Serialize(manifest, JsonOpts);
-            // P1.2 + P1.3: atomic manifest write so a reader can never observe
+            // Atomic manifest write so a reader can never observe
             // a half-written manifest.
             if (!AtomicFileWriter.WriteAllText(manifestPath, json))
             {

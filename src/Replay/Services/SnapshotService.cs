@@ -16,7 +16,7 @@ public sealed class SnapshotService
 {
     private const string SnapshotsFolderName = "snapshots";
     private const string ManifestFileExt = ".json";
-    // F2 hardening: cross-process advisory lock name. ProcessLock is already
+    // Cross-process advisory lock name. ProcessLock is already
     // used for blob GC/eviction — now we extend it to cover snapshot writes too.
     private const string ProcessLockName = "snapshot-mutator";
     private const int MaxTornReadAttempts = 2;
@@ -51,7 +51,7 @@ public sealed class SnapshotService
     private readonly object _lock = new();
 
     /// <summary>
-    /// C.2.1: <paramref name="rulesFactory"/> defaults to <see cref="SnapshotIgnoreRules.Default"/>.
+    /// <paramref name="rulesFactory"/> defaults to <see cref="SnapshotIgnoreRules.Default"/>.
     /// BranchIndex passes one built from the current AppConfig so snapshots stop
     /// shipping node_modules / build outputs into the blob store.
     /// </summary>
@@ -74,7 +74,7 @@ public sealed class SnapshotService
     public event Action<string>? SnapshotDeleted;
 
     /// <summary>
-    /// J.1 (H4 fix): true if any workspace file's mtime is newer than
+    /// True if any workspace file's mtime is newer than
     /// <paramref name="sinceUtc"/>. Used by BranchIndex to detect whether
     /// the latest post-turn snapshot still reflects the workspace state
     /// (so we can reuse it as the next turn's pre-snapshot) or whether
@@ -151,7 +151,7 @@ public sealed class SnapshotService
     /// Captures the current state of the workspace and stores each non-ignored
     /// file as a content-addressed blob. Returns the manifest describing the
     /// snapshot. Runs synchronously on a worker thread — safe to await.
-    /// C.2.1: uses the constructor-provided rules. Use
+    /// Uses the constructor-provided rules. Use
     /// <see cref="CreateAsync(string, SnapshotIgnoreRules, CancellationToken)"/>
     /// to override per-capture.
     /// </summary>
@@ -159,7 +159,7 @@ public sealed class SnapshotService
         => CreateAsync(reason, rulesOverride: null, ct);
 
     /// <summary>
-    /// C.2.1: per-call rule override. <paramref name="rulesOverride"/> = null
+    /// Per-call rule override. <paramref name="rulesOverride"/> = null
     /// falls back to the constructor-provided factory. Tier limit check is performed
     /// before the capture starts so a locked-out feature never wastes CPU.
     /// </summary>
@@ -183,7 +183,7 @@ public sealed class SnapshotService
             // the folder was removed since the last call.
             Initialize();
 
-            // F2: cross-process lock for blob writes + manifest write —
+            // Cross-process lock for blob writes + manifest write —
             // prevents GarbageCollectAsync from another TorteFen instance
             // deleting blobs we are about to reference.
             using ReplayProcessLock? procLock = ReplayProcessLock.TryAcquire(_workspacePath, ProcessLockName, ProcessLockTimeout, ct);
@@ -225,7 +225,7 @@ public sealed class SnapshotService
                 if (relativeNorm == null)
                     continue;
 
-                // I.1: defense against future walker refactors that drop the
+                // Defense against future walker refactors that drop the
                 // segment filter.
                 if (WorkspacePathHelper.HasIgnoredSegment(relativeNorm))
                     continue;
@@ -247,7 +247,7 @@ public sealed class SnapshotService
                 string blobHash = string.Empty;
                 bool wasMissing = false;
 
-                // C.3 Layer 3: hash + read under FileShare.ReadWrite, then verify
+                // Layer 3: hash + read under FileShare.ReadWrite, then verify
                 // mtime stability. CLI tools (Codex/Claude/etc.) write configs via
                 // fopen(w+)/fflush (no fsync) — Layer 1 ReadWrite gives concurrent
                 // access, Layer 3 adds opportunistic detection:
@@ -354,7 +354,7 @@ public sealed class SnapshotService
             }
 
             Debug.WriteLine($"[SnapshotService] Created snapshot {snapshotId}: {archived} files, {totalBytes:N0} raw bytes, {missing} missing, {skippedByRules} skipped by rules, blobs total {_blobs.GetTotalSize():N0}");
-            // G.1: surface the new snapshot to subscribers.
+            // Surface the new snapshot to subscribers.
             try { SnapshotCreated?.Invoke(manifest); }
             catch (Exception ex) { Debug.WriteLine($"[SnapshotService] SnapshotCreated handler threw: {ex.Message}"); }
             return manifest;
@@ -410,7 +410,7 @@ public sealed class SnapshotService
     /// <summary>
     /// Deletes a snapshot manifest. Blobs are left in place — call
     /// <see cref="GarbageCollectAsync"/> separately to reclaim orphaned blobs.
-    /// F1: cooperates with the service lock so a deletion can't slice the
+    /// Cooperates with the service lock so a deletion can't slice the
     /// directory out from under a concurrent snapshot creation.
     /// </summary>
     public Task<bool> DeleteAsync(string snapshotId, CancellationToken ct = default) => Task.Run(() =>
@@ -445,7 +445,7 @@ public sealed class SnapshotService
     }, ct);
 
     /// <summary>
-    /// C.2.5: drops manifests older than the effective cutoff.
+    /// Drops manifests older than the effective cutoff.
     /// <c>retentionDays &lt;= 0</c> disables time-based retention. After manifest
     /// deletion, runs a blob GC so the reclaimed manifests actually free disk bytes.
     /// </summary>
@@ -491,9 +491,9 @@ public sealed class SnapshotService
     /// store. Run it only after bulk deletions.
     /// </summary>
     /// <remarks>
-    /// GC.1: the candidate list comes from <see cref="BlobStore.EnumerateAllHashes"/>;
+    /// The candidate list comes from <see cref="BlobStore.EnumerateAllHashes"/>;
     /// any hash not referenced by a live manifest is deleted.
-    /// GC.3: if any manifest cannot be parsed, abort the sweep — deleting
+    /// If any manifest cannot be parsed, abort the sweep — deleting
     /// blobs while we cannot prove all references would be data loss.
     /// </remarks>
     public Task<int> GarbageCollectAsync(CancellationToken ct = default) => Task.Run(() =>
@@ -503,7 +503,7 @@ public sealed class SnapshotService
         lock (_lock)
         {
             ct.ThrowIfCancellationRequested();
-            // F2: cross-process lock — another TorteFen instance may be
+            // Cross-process lock — another TorteFen instance may be
             // creating snapshots referencing the very blobs we're about
             // to delete. Acquire before scanning so the file set is stable.
             using ReplayProcessLock? procLock = ReplayProcessLock.TryAcquire(_workspacePath, ProcessLockName, ProcessLockTimeout, ct);
@@ -536,7 +536,7 @@ public sealed class SnapshotService
                 }
             }
 
-            // GC.3: refuse to sweep if we couldn't decode at least one manifest —
+            // Refuse to sweep if we couldn't decode at least one manifest —
             // its references are unknown, so any blob might still be in use.
             if (unreadableManifests > 0)
             {

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace TorteFen.Replay.Services;
 
 /// <summary>
-/// turn ↔ snapshot 매핑 항목 (Phase B). turn 별 사전/사후 snapshotId 를 보관.
+/// turn ↔ snapshot 매핑 항목. turn 별 사전/사후 snapshotId 를 보관.
 /// </summary>
 public sealed record TurnSnapshotEntry(
     [property: JsonPropertyName("turnId")] string TurnId,

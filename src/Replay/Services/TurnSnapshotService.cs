@@ -11,7 +11,7 @@ using TorteFen.Replay.Core;
 namespace TorteFen.Replay.Services;
 
 /// <summary>
-/// K.1: Per-turn snapshot capture for workspace restore.
+/// Per-turn snapshot capture for workspace restore.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -47,7 +47,7 @@ public sealed class TurnSnapshotService
     /// </summary>
     private const string ReasonBaseline = "turn_baseline";
     /// <summary>
-    /// TreeView.1: sentinel turnId for the workspace-open baseline snapshot. Two
+    /// Sentinel turnId for the workspace-open baseline snapshot. Two
     /// underscores on each side keep it from colliding with any UUID-style turn id.
     /// </summary>
     internal const string BaselineTurnId = "__baseline__";
@@ -58,7 +58,7 @@ public sealed class TurnSnapshotService
     };
 
     /// <summary>
-    /// J.4.2: per-file size cap (MB) for code-only turn snapshots.
+    /// Per-file size cap (MB) for code-only turn snapshots.
     /// </summary>
     private const int CodeOnlyMaxFileSizeMb = 2;
 
@@ -120,7 +120,7 @@ public sealed class TurnSnapshotService
                 // Lines with no turn id cannot be keyed and are ignored.
                 if (entry is null || string.IsNullOrEmpty(entry.TurnId)) continue;
 
-                // K.1.5b: a tombstone (both Pre/Post null) means the user
+                // A tombstone (both Pre/Post null) means the user
                 // explicitly erased this turn's snapshots — drop the mapping
                 // entirely so GetSnapshotsForTurn returns null.
                 if (string.IsNullOrEmpty(entry.PreSnapshotId) && string.IsNullOrEmpty(entry.PostSnapshotId))
@@ -138,7 +138,7 @@ public sealed class TurnSnapshotService
     }
 
     /// <summary>
-    /// TreeView.1: capture the workspace baseline — a one-shot snapshot taken on
+    /// Capture the workspace baseline — a one-shot snapshot taken on
     /// workspace open with reason <c>turn_baseline</c>. The History tab uses this as
     /// a "Start" node so the user sees the workspace state at the moment TorteFen
     /// opened the folder (i.e. *before* the first agent turn ran). Subsequent calls
@@ -160,7 +160,7 @@ public sealed class TurnSnapshotService
     }
 
     /// <summary>
-    /// K.1.1: capture the post-turn snapshot once the turn has completed. No-op
+    /// Capture the post-turn snapshot once the turn has completed. No-op
     /// when the enabled provider returns false. Skips on cross-process lock
     /// contention or capture errors — the turn just won't have a restore point.
     /// </summary>
@@ -170,7 +170,7 @@ public sealed class TurnSnapshotService
     }
 
     /// <summary>
-    /// TreeView.1: workspace-baseline snapshot id, or null when CaptureBaselineAsync
+    /// Workspace-baseline snapshot id, or null when CaptureBaselineAsync
     /// has not yet completed for this workspace.
     /// </summary>
     public string? GetBaselineSnapshotId()
@@ -220,7 +220,7 @@ public sealed class TurnSnapshotService
                 ? ReasonBaseline
                 : (isStart ? ReasonPrefixPre : ReasonPrefixPost) + turnId;
 
-            // J.4.2: code-only rules with a tighter per-file size cap.
+            // Code-only rules with a tighter per-file size cap.
             SnapshotIgnoreRules rules = SnapshotIgnoreRules.Create(
                 _workspacePath,
                 false,
@@ -310,7 +310,7 @@ public sealed class TurnSnapshotService
     }
 
     /// <summary>
-    /// K.1.5b: forget the pre/post snapshots tied to a single turn. Removes
+    /// Forget the pre/post snapshots tied to a single turn. Removes
     /// both snapshot manifests (via SnapshotService.DeleteAsync) and the
     /// in-memory mapping entry, then appends a tombstone line to the index.
     /// Returns the count of snapshots actually removed.
@@ -350,7 +350,7 @@ public sealed class TurnSnapshotService
             // The entry is removed even if a manifest delete failed, so the turn loses its mapping
             // while that manifest may remain on disk.
             _byTurnId.Remove(turnId);
-            // K.1: persist the deletion as a tombstone JSONL line. Without
+            // Persist the deletion as a tombstone JSONL line. Without
             // this, the next workspace open would replay the index and
             // resurrect the now-bogus snapshot id, and the restore button
             // would re-enable against a snapshot that was just removed

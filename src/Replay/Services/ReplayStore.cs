@@ -288,18 +288,18 @@ namespace TorteFen.Replay.Services
                     // Tombstoned heads take part in stitching only, so the continuations of a
                     // deleted exchange fold into them and are removed with them.
                     _turns.AddRange(tombstonedHeads);
-                    int stitchLocal = StitchSplitClaudeTurnsLocked();
+                    int stitched = StitchSplitClaudeTurnsLocked();
                     _turns.RemoveAll(t => _deletedTurnIds.Contains(t.Id));
                     Debug.WriteLine($"[ReplayStore] Loaded {loaded} turns from {_turnsPath} " +
                         $"(skipped {skipMalformed} malformed, dropped {skipForeign} foreign, dropped {skipLegacy} legacy/unscoped, " +
                         $"dedup {dedupSame} disk duplicates, dropped {dedupSubset} overlapping subsets, " +
-                        $"stitched {stitchLocal} split-pair Claude turns)");
+                        $"stitched {stitched} split-pair Claude turns)");
 
                     // Compaction decision: dead rows are skipMalformed + skipForeign + skipLegacy +
                     // dedupSame + dedupSubset + stitch. Once that count reaches a threshold
                     // we rewrite turns.jsonl from the in-memory list so the file does not
                     // grow with dead rows forever.
-                    int wastedLines = skipMalformed + skipForeign + skipLegacy + dedupSame + dedupSubset + stitchLocal;
+                    int wastedLines = skipMalformed + skipForeign + skipLegacy + dedupSame + dedupSubset + stitched;
                     // Example: 30 malformed, 15 duplicate and 5 stitched rows give 50, which
                     // reaches the threshold and triggers a rewrite. A total of 49 leaves the file
                     // as it is.
@@ -618,9 +618,9 @@ namespace TorteFen.Replay.Services
                 // The rewrite comes from _turns as it stands after filtering and stitching, so
                 // stitched rows are saved in their merged form.
                 var sb = new StringBuilder(_turns.Count * 256);
-                foreach (var kvp in _turns)
+                foreach (var turn in _turns)
                 {
-                    sb.Append(JsonSerializer.Serialize(kvp, TurnJsonOptions));
+                    sb.Append(JsonSerializer.Serialize(turn, TurnJsonOptions));
                     // A bare '\n' is used so the line format is the same as File.AppendAllText in
                     // AppendTurnSync.
                     sb.Append('\n');
@@ -699,14 +699,14 @@ namespace TorteFen.Replay.Services
             // The ISO 8601 round-trip format uses InvariantCulture so the tombstone timestamp
             // reads the same under any culture.
             var deletedAt = DateTime.UtcNow;
-            string sessionHelperDepsTimestamp = deletedAt.ToString("O",
+            string deletedAtText = deletedAt.ToString("O",
                 System.Globalization.CultureInfo.InvariantCulture);
             DateTime? startedAt;
             lock (_lock) startedAt = _turns.Find(t => string.Equals(t.Id, turnId, StringComparison.Ordinal))?.Timestamp;
             string line = JsonSerializer.Serialize(new
             {
                 id = turnId,
-                deletedAt = sessionHelperDepsTimestamp,
+                deletedAt = deletedAtText,
                 startedAt,
             });
 

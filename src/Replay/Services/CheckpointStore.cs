@@ -67,8 +67,7 @@ public sealed class CheckpointStore
         // Caps below 50 MB are raised to 50; the cast to long happens before multiplying, so 2048
         // MB gives 2,147,483,648 bytes without int overflow.
         var capChecked = Math.Max(50, capMb);
-        long capBytes = (long)capChecked * 1024L * 1024L;
-        _capBytes = capBytes;
+        _capBytes = (long)capChecked * 1024L * 1024L;
     }
 
     public string CheckpointsDir => _checkpointsDir;

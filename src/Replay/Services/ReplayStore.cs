@@ -278,10 +278,9 @@ namespace TorteFen.Replay.Services
                     }
                     // Second pass: drop turns whose offset range sits fully inside the
                     // range of another turn of the same session that carries content.
-                    int dedupSubsetLocal = DropOverlappingTurnsLocked();
+                    dedupSubset = DropOverlappingTurnsLocked();
                     // Overlap removal runs before stitching. This way a chain is built only from
                     // rows that are not already covered by a wider row with content.
-                    dedupSubset = dedupSubsetLocal;
                     // Third pass: stitch split-pair Claude records (empty-prompt
                     // assistant turns immediately following a user-prompt turn at the
                     // adjoining offset) into one chat exchange with the union of files changed.
@@ -407,7 +406,7 @@ namespace TorteFen.Replay.Services
 
                 if (j == i + 1) { continue; }  // no continuations consumed
 
-                var merged2 = a with
+                _turns[i] = a with
                 {
                     AssistantSummary = mergedAssistant,
                     EditOps = mergedEdits,
@@ -416,7 +415,6 @@ namespace TorteFen.Replay.Services
                     IsReconstructable = mergedReconstructable,
                     Timestamp = mergedTimestamp,
                 };
-                _turns[i] = merged2;
                 // Example: i=3 and j=6 remove records 4 and 5, and merged goes up by 2.
                 _turns.RemoveRange(i + 1, j - (i + 1));
                 merged += (j - (i + 1));

@@ -278,7 +278,7 @@ public sealed class RestoreService
                         var content = direction == RestoreDirection.Pre ? f.PreContent : f.PostContent;
                         // Atomic write: on failure after retries the original content is kept
                         // and the file is reported as skipped.
-                        if (FileWriteHelper.TryAtomicWrite(f.AbsolutePath, content!, "RestoreService", ct, 3, 500))
+                        if (FileWriteHelper.TryAtomicWrite(f.AbsolutePath, content!, "RestoreService", ct, FileWriteHelper.DefaultLockRetryCount, FileWriteHelper.DefaultLockRetryDelayMs))
                         {
                             // Interlocked is needed because up to four tasks increment this
                             // counter at the same time.

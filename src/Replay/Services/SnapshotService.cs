@@ -257,7 +257,7 @@ public sealed class SnapshotService
                 {
                     // At most two reads per file. After that the file is recorded as missing
                     // instead of being retried forever.
-                    for (int attempt = 1; attempt <= 2; attempt++)
+                    for (int attempt = 1; attempt <= MaxTornReadAttempts; attempt++)
                     {
                         // An equal mtime before and after the read is taken as "no write happened
                         // during the read". A writer that keeps the mtime unchanged would not be

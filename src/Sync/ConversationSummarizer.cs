@@ -1229,7 +1229,7 @@ public static class ConversationSummarizer
         // Breaks at the last space before the limit unless that would drop more than ten
         // characters; then cuts hard. With 80 chars and the last space at index 75, the cut is at
         // 75 and "..." follows; with the last space at 60, the cut is at 80.
-        if (cut < maxChars - ProgressUpdateWordThreshold) cut = maxChars;
+        if (cut < maxChars - 10) cut = maxChars;
         return text.Substring(0, cut).TrimEnd() + "...";
     }
 

@@ -353,18 +353,18 @@ public static class ConversationSummarizer
     {
         // A skip count past the end (or zero) keeps every turn rather than none, so an
         // out-of-range pull still returns the full list before the time filter.
-        var skippedTurns = skipCount > 0 && skipCount <= allTurns.Count
+        var remainingTurns = skipCount > 0 && skipCount <= allTurns.Count
             ? allTurns.GetRange(skipCount, allTurns.Count - skipCount)
             : new List<UserTurn>(allTurns);
 
         if (sinceUtc != null)
         {
             var cutoff = sinceUtc.Value;
-            skippedTurns = skippedTurns.FindAll(t => t.Timestamp >= cutoff);
+            remainingTurns = remainingTurns.FindAll(t => t.Timestamp >= cutoff);
         }
 
         // Every summary, pull slice or not, is trimmed to the tail, and never to fewer than one turn.
-        var recent = TakeTail(skippedTurns, Math.Max(1, recentTurns));
+        var recent = TakeTail(remainingTurns, Math.Max(1, recentTurns));
 
         return new ConversationSummary
         {
@@ -902,7 +902,7 @@ public static class ConversationSummarizer
     {
         // Files are de-duplicated by path, case-insensitively, so same-named files in different
         // folders are each listed (by short name).
-        var seenNames = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenPaths = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var ordered = new List<string>();
         foreach (var turn in turns)
         {
@@ -910,7 +910,7 @@ public static class ConversationSummarizer
             {
                 var name = ShortFileName(file);
                 if (string.IsNullOrEmpty(name)) continue;
-                if (seenNames.Add(file)) ordered.Add(name);
+                if (seenPaths.Add(file)) ordered.Add(name);
             }
         }
         return ordered;

@@ -72,16 +72,16 @@ public static class CursorSessionParser
         // Set once any assistant text arrives for the current turn, kept as a message or not.
         var answered = false;
 
-        foreach (var wrapLine in lines)
+        foreach (var line in lines)
         {
             // Blank lines are skipped before parsing so they never reach the JsonException log.
-            if (string.IsNullOrWhiteSpace(wrapLine)) continue;
+            if (string.IsNullOrWhiteSpace(line)) continue;
 
             try
             {
                 // Each line is parsed on its own, so a bad line costs only that line and the turn
                 // state carries over to the next one.
-                using var doc = JsonDocument.Parse(wrapLine);
+                using var doc = JsonDocument.Parse(line);
                 var root = doc.RootElement;
                 if (root.ValueKind != JsonValueKind.Object) continue;
 

@@ -212,8 +212,7 @@ public static class ConversationSummarizer
         {
             try
             {
-                var dto = DateTimeOffset.FromUnixTimeMilliseconds(ms);
-                return dto.UtcDateTime;
+                return DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcDateTime;
             }
             catch (Exception) { return default; }
         }
@@ -381,8 +380,7 @@ public static class ConversationSummarizer
     public static int CountTurns(List<CodexEvent>? events, string ideName = "")
     {
         events ??= new List<CodexEvent>();
-        var turns = BuildTurns(events, ideName);
-        return turns.Count;
+        return BuildTurns(events, ideName).Count;
     }
 
     private static List<CodexEvent> ChatMessagesToEvents(List<ChatMessage> messages)

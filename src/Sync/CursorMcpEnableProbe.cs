@@ -167,10 +167,9 @@ internal static class CursorMcpEnableProbe
         using var stream = reader.GetStream(0);
         using var ms = new MemoryStream();
         stream.CopyTo(ms);
-        var bytes = ms.ToArray();
         // The bytes are decoded as UTF-8 with no BOM check, so a leading BOM would remain and make
         // JsonDocument.Parse throw.
-        return Encoding.UTF8.GetString(bytes);
+        return Encoding.UTF8.GetString(ms.ToArray());
     }
 
     /// <summary>

@@ -789,8 +789,7 @@ public static class SessionReader
                 var transcripts = Path.Combine(dir, Path.Combine(relSubPath));
                 if (!Directory.Exists(transcripts))
                     continue;
-                var jsonls = Directory.GetFiles(transcripts, "*.jsonl", SearchOption.TopDirectoryOnly);
-                allMatches.AddRange(jsonls);
+                allMatches.AddRange(Directory.GetFiles(transcripts, "*.jsonl", SearchOption.TopDirectoryOnly));
             }
             catch (Exception ex)
             {

@@ -7,7 +7,7 @@ namespace TorteFen.Sync.Antigravity
     /// Decides whether an Antigravity `targetFile` argument points at a real project file or at
     /// Antigravity's per-cascade managed artifact (the agent's own scratchpad).
     ///
-    /// Phase 0 evidence: in WF `6c5a280f-…` 100.0% of `write_to_file` calls and 100.0% of
+    /// In WF `6c5a280f-…` 100.0% of `write_to_file` calls and 100.0% of
     /// `view_file` calls targeted paths under `%USERPROFILE%\.gemini\antigravity\brain\<conv>\`.
     /// These artifacts must not appear under the "Files changed" listing in the rendered handoff.
     /// </summary>

@@ -12,7 +12,7 @@ namespace TorteFen.Sync.Antigravity
     /// Layered over <see cref="AntigravityWorkspaceResolver"/>, <see cref="AntigravityTrajectoryParser"/>,
     /// and <see cref="AntigravityHandoffRenderer"/>.
     ///
-    /// Phase 0 evidence-driven design:
+    /// Design:
     /// • Workspace → cascade attribution uses brain-on-disk linkage (sibling transcripts produced
     ///   within ±30 min) — recovers the per-tab session boundary that the global
     ///   `trajectorySummaries` map collapses.
@@ -90,7 +90,7 @@ namespace TorteFen.Sync.Antigravity
         /// <summary>
         /// Reads the newest cascade with caller-controlled <see cref="RenderOptions"/>.
         ///
-        /// Used by continuity-preset callers (per Phase 0 recommendation: slice to last 3 turns,
+        /// Used by continuity-preset callers (slice to last 3 turns,
         /// drop thinking, skip the cascade-id marker). The default
         /// <see cref="TryReadHandoffMarkdownAsync(CancellationToken)"/> overload delegates here
         /// with <see cref="RenderOptions.Continuity"/>.

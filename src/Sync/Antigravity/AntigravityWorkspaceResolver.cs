@@ -19,7 +19,7 @@ internal static class AntigravityWorkspaceResolver
 {
     /// <summary>Slack before the activity window start within which a chat-only
     /// transcript's last write still counts as a suggestion.</summary>
-    private static readonly TimeSpan Tier3Slack = TimeSpan.FromMinutes(2);
+    private static readonly TimeSpan SuggestionSlack = TimeSpan.FromMinutes(2);
 
     /// <summary>
     /// Directory-valued argument keys are compared as they are; file-valued keys below are compared
@@ -94,7 +94,7 @@ internal static class AntigravityWorkspaceResolver
             if (match == AntigravityWorkspaceMatch.NoSignals
                 && suggestion == null
                 && activitySinceUtc.HasValue
-                && candidate.LastWriteUtc >= activitySinceUtc.Value - Tier3Slack)
+                && candidate.LastWriteUtc >= activitySinceUtc.Value - SuggestionSlack)
             {
                 suggestion = transcript;
             }

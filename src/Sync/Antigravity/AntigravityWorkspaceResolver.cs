@@ -336,12 +336,12 @@ internal static class AntigravityWorkspaceResolver
     // ---------------------------------------------------------------- helpers
 
     /// <summary>
-    /// Prefix match on normalized full paths: the transcript path <paramref name="a"/> may be the
-    /// workspace root <paramref name="b"/> itself or a child of it, never a parent.
+    /// Prefix match on normalized full paths: the transcript path <paramref name="path"/> may be the
+    /// workspace root <paramref name="workspaceRoot"/> itself or a child of it, never a parent.
     /// Case-insensitive.
     /// </summary>
-    internal static bool PathsRelate(string a, string b) =>
-        IsInsideOrEqual(a, b);
+    internal static bool PathsRelate(string path, string workspaceRoot) =>
+        IsInsideOrEqual(path, workspaceRoot);
 
     private static bool IsInsideOrEqual(string candidate, string container)
     {

@@ -9,7 +9,7 @@ namespace TorteFen.Sync.Antigravity
     /// <summary>
     /// Public, tab-scoped reader for the most recent Antigravity cascade in a workspace.
     ///
-    /// Layered over <see cref="AntigravityWorkspaceResolver"/>, <see cref="AntigravityTrajectoryParser"/>,
+    /// Layered over <see cref="AntigravityWorkspaceResolver"/>, <see cref="AntigravityTranscriptParser"/>,
     /// and <see cref="AntigravityHandoffRenderer"/>.
     ///
     /// Design:

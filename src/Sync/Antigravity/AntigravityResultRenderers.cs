@@ -199,7 +199,7 @@ namespace TorteFen.Sync.Antigravity
 
             if (!string.IsNullOrEmpty(inner.ShortError))
             {
-                return inner.ShortError!;
+                return inner.ShortError;
             }
 
             // Save the raw envelope for forensics; it's useful but not prompt-friendly.

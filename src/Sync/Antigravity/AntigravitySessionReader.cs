@@ -183,7 +183,7 @@ namespace TorteFen.Sync.Antigravity
             if (string.IsNullOrWhiteSpace(firstUserRequest)) return string.Empty;
             // Only the first line is used; Split with a count of 2 avoids splitting the rest of a
             // long request.
-            var firstLine = firstUserRequest!.Split(new[] { '\n' }, 2)[0].Trim();
+            var firstLine = firstUserRequest.Split(new[] { '\n' }, 2)[0].Trim();
             // Titles longer than 60 chars are cut to 60 plus an ellipsis, so 61 chars become 60 +
             // "…".
             return firstLine.Length > 60 ? firstLine.Substring(0, 60) + "…" : firstLine;

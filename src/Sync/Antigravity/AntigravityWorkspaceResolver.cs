@@ -128,7 +128,7 @@ internal static class AntigravityWorkspaceResolver
                 JsonObject? args;
                 try
                 {
-                    args = JsonNode.Parse(toolCall.ArgumentsJson!) as JsonObject;
+                    args = JsonNode.Parse(toolCall.ArgumentsJson) as JsonObject;
                 }
                 catch (JsonException)
                 {
@@ -173,7 +173,7 @@ internal static class AntigravityWorkspaceResolver
                         continue;
 
                     observedDirCandidates = true;
-                    if (PathsRelate(parent!, workspacePath))
+                    if (PathsRelate(parent, workspacePath))
                         return AntigravityWorkspaceMatch.Match;
                 }
             }

@@ -7,7 +7,7 @@ using Xunit;
 namespace TorteFen.Tests.Licensing;
 
 /// <summary>
-/// Jobs 1-3: the start's licence check, activation, the chip and the feature gates, with the
+/// The start's licence check, activation, the chip and the feature gates, with the
 /// classes joined as App.BuildLicenseService joins them and the client pointed at the refusing
 /// stand-in server.
 /// </summary>

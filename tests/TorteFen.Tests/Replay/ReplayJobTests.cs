@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TorteFen.Tests.Replay;
 
-/// <summary>Jobs 13–16: turns collected from session files, checkpoints, restore, snapshots, highlight and delete.</summary>
+/// <summary>Turns collected from session files, checkpoints, restore, snapshots, highlight and delete.</summary>
 public sealed class ReplayJobTests : IDisposable
 {
     private readonly TestHome _home = new();

@@ -47,7 +47,7 @@ public sealed class ReparentStrategy : IEmbedStrategy
         long newStyle = Win32Interop.GetWindowLongPtr(appHwnd, Win32Interop.GWL_STYLE);
         // WS_CHILD has to be set before SetParent. A child window's coordinates are relative to
         // its parent's client area, and SetWindowPos below depends on that.
-        newStyle |= 0x40000000L; // WS_CHILD
+        newStyle |= Win32Interop.WS_CHILD;
         nint styleResult = Win32Interop.SetWindowLongPtr(appHwnd, Win32Interop.GWL_STYLE, (nint)newStyle);
         if (styleResult == IntPtr.Zero)
         {
@@ -169,8 +169,7 @@ public sealed class ReparentStrategy : IEmbedStrategy
 
         try
         {
-            // SRCCOPY = 0x00CC0020
-            Win32Interop.BitBlt(memDc, 0, 0, width, height, screenDc, rect.Left, rect.Top, 0x00CC0020);
+            Win32Interop.BitBlt(memDc, 0, 0, width, height, screenDc, rect.Left, rect.Top, Win32Interop.SRCCOPY);
 
             var colorCounts = new System.Collections.Generic.Dictionary<uint, int>();
             // The fixed seed makes the sample points repeat between calls for the same size, so

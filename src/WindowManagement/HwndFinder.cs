@@ -88,7 +88,7 @@ namespace TorteFen.WindowManagement
                     // (800x500); the strict test also does not check owner or parent.
                     var hasSize = width > 400 && height > 300;
                     var isSystemClass = SystemClasses.Contains(className);
-                    var hasOwner = Win32Interop.GetWindow(hwnd, 4 /* GW_OWNER */) != IntPtr.Zero;
+                    var hasOwner = Win32Interop.GetWindow(hwnd, Win32Interop.GW_OWNER) != IntPtr.Zero;
                     var hasParent = Win32Interop.GetParent(hwnd) != IntPtr.Zero;
 
                     // Accept the classic main window shape.

@@ -151,8 +151,7 @@ public sealed class MsixEmbedPipeline
         var exclamation = appUserModelId.IndexOf('!');
         if (exclamation >= 0 && exclamation < appUserModelId.Length - 1)
         {
-            var candidate = appUserModelId[(exclamation + 1)..];
-            return candidate + ".exe";
+            return appUserModelId[(exclamation + 1)..] + ".exe";
         }
 
         // fallback: use ProcessName from process info

@@ -72,9 +72,8 @@ public static class MsixLauncher
             // through.
             if (hr < 0)
             {
-                int capturedHr = hr;
                 throw new Win32Exception(
-                    capturedHr,
+                    hr,
                     $"IApplicationActivationManager.ActivateApplication failed for " +
                     $"AUMID '{appUserModelId}' with HRESULT 0x{hr:X8}");
             }

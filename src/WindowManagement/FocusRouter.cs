@@ -19,8 +19,7 @@ namespace TorteFen.WindowManagement
             }
 
             var curTid = Win32Interop.GetCurrentThreadId();
-            uint targetPid = 0;
-            var targetTid = Win32Interop.GetWindowThreadProcessId(targetHwnd, out targetPid);
+            var targetTid = Win32Interop.GetWindowThreadProcessId(targetHwnd, out _);
             if (targetTid == 0)
             {
                 Debug.WriteLine($"[FocusRouter] {context}: GetWindowThreadProcessId returned 0 for 0x{targetHwnd:X} — skipping");

@@ -42,8 +42,7 @@ namespace TorteFen.WindowManagement
             {
                 // The bitmap must not still be selected into a DC, or DeleteObject fails; the
                 // capture code deselects it before wrapping.
-                var result = Win32Interop.DeleteObject(Handle);
-                if (!result)
+                if (!Win32Interop.DeleteObject(Handle))
                     Debug.WriteLine($"[GdiBitmap] DeleteObject failed for 0x{Handle:X}");
                 Handle = IntPtr.Zero;
             }

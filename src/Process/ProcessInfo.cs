@@ -37,7 +37,7 @@ public sealed class ProcessInfo : IDisposable
     public void RequestGracefulExit()
     {
         if (MainWindowHwnd == IntPtr.Zero || !Win32Interop.IsWindow(MainWindowHwnd)) return;
-        if (!Win32Interop.PostMessage(MainWindowHwnd, (uint)Win32Interop.WM_CLOSE, IntPtr.Zero, IntPtr.Zero))
+        if (!Win32Interop.PostMessage(MainWindowHwnd, Win32Interop.WM_CLOSE, IntPtr.Zero, IntPtr.Zero))
         {
             Win32Interop.CheckLastError("PostMessage(WM_CLOSE)");
         }

@@ -376,10 +376,10 @@ public static class MsixProcessSpawner
 
                 // The relaxed pass also accepts invisible windows. It needs at least 800x500 and a
                 // top-level window that has no owner.
-                bool relaxedSizeOk = w >= RelaxedMinWidth &&
+                bool relaxedEligible = w >= RelaxedMinWidth &&
                                      h >= RelaxedMinHeight &&
                                      !systemClass && !isOwned && !isChild;
-                if (relaxedPhase && relaxedSizeOk)
+                if (relaxedPhase && relaxedEligible)
                 {
                     // Area is kept only for the largest candidate. For example, 1200x800 = 960000
                     // beats 900x600 = 540000.
@@ -395,7 +395,7 @@ public static class MsixProcessSpawner
                               $"class=\"{className}\", title=\"{title}\", size={w}x{h}, " +
                               $"visible={visible}, titleOk={hasTitle}, sizeOk={bigEnough}, " +
                               $"systemClass={systemClass}, owned={isOwned}, " +
-                              $"childOrOwned={isChild}, relaxedEligible={relaxedSizeOk}");
+                              $"childOrOwned={isChild}, relaxedEligible={relaxedEligible}");
                 return true;
             }, nint.Zero);
 

@@ -377,8 +377,8 @@ public static class MsixProcessSpawner
                 // The relaxed pass also accepts invisible windows. It needs at least 800x500 and a
                 // top-level window that has no owner.
                 bool relaxedEligible = w >= RelaxedMinWidth &&
-                                     h >= RelaxedMinHeight &&
-                                     !systemClass && !isOwned && !isChild;
+                                       h >= RelaxedMinHeight &&
+                                       !systemClass && !isOwned && !isChild;
                 if (relaxedPhase && relaxedEligible)
                 {
                     // Area is kept only for the largest candidate. For example, 1200x800 = 960000

@@ -9,7 +9,7 @@ using System.Threading;
 namespace TorteFen.Sync
 {
     /// <summary>
-    /// Provisions one user-global MCP server (IDE-free, Phase 6) that every
+    /// Provisions one user-global MCP server (IDE-free) that every
     /// workspace shares:
     ///
     ///   1. Global server (once per machine, shared by all workspaces):
@@ -20,7 +20,7 @@ namespace TorteFen.Sync
     ///      index.js — small shim that pins TORTEFEN_WORKSPACE from its own
     ///      location and imports the global server. No install, no config
     ///      writes, almost instant.
-    ///   3. Workspace-local legacy cleanup: pre-Phase-6 installs left
+    ///   3. Workspace-local legacy cleanup: earlier installs left
     ///      package.json / lock / sentinels / node_modules inside the
     ///      workspace; removed so git stays clean.
     ///   4. IDE config per workspace → the shim path:
@@ -139,7 +139,7 @@ const __dirname = dirname(__filename);
 //    app and env from the Hub caller doesn't propagate. Also used when
 //    the IDE was launched outside Hub.
 //
-// 3. Script-local resolve(__dirname, "".."", "".."") — the original Phase 6
+// 3. Script-local resolve(__dirname, "".."", "".."") — the original
 //    behavior. Works when the script lives in a workspace's
 //    .tortefen/mcp-server/ folder. Last-resort fallback for direct
 //    debugging (`node index.js`) without Hub or state file.
@@ -187,7 +187,7 @@ function resolveWorkspace() {
 const RESOLVED = resolveWorkspace();
 const WORKSPACE = RESOLVED.path;
 
-// ── Workspace-mismatch guard (Sync Đợt 2 / S6 phase 2) ──
+// ── Workspace-mismatch guard ──
 // Applies ONLY to the ambiguous tiers (""state-file"" / ""cwd""): when the
 // session's actual cwd looks like a real project folder yet is unrelated
 // to the resolved workspace, this session is almost certainly a
@@ -230,7 +230,7 @@ const GUARDED_NO_WORKSPACE = RESOLVED.source === ""state-file""
   && !isInsidePath(process.cwd(), WORKSPACE)
   && !isInsidePath(WORKSPACE, process.cwd());
 
-// ── Diagnostics (Sync Đợt 1, phase 1 of the workspace-mismatch guard) ──
+// ── Diagnostics for the workspace-mismatch guard ──
 // One line per server start into ~/.tortefen/mcp-diagnostics.log:
 // which IDE-spawned cwd we run under, which workspace we resolved, and
 // via which tier. This is the EVIDENCE for whether a cwd-based guard is
@@ -699,7 +699,7 @@ await import(pathToFileURL(globalIndex).href);";
         /// <see cref="McpStatus"/> so the shell can surface MCP failures to
         /// the user instead of leaving them in Debug Console limbo.
         ///
-        /// Workspace-independent write targets (Phase 6, user-global server):
+        /// Workspace-independent write targets (user-global server):
         /// the package.json + index.js of %USERPROFILE%\.tortefen\mcp-server
         /// (installed ONCE per machine), the active-workspace state file,
         /// the Codex config and both Antigravity IDE config directories.
@@ -802,8 +802,8 @@ await import(pathToFileURL(globalIndex).href);";
             WriteActiveWorkspaceState(workspacePath);
 
             // ── 2. Global MCP server: package.json + index.js ────────────
-            // Written ONCE per machine to %USERPROFILE%\.tortefen\mcp-server
-            // (Phase 6 tier 1). Every workspace's IDE config points here
+            // Written ONCE per machine to %USERPROFILE%\.tortefen\mcp-server.
+            // Every workspace's IDE config points here
             // (through a per-workspace shim), so install/health/throttle
             // all live in this single "installed" world instead of being
             // re-verified per workspace. Rewritten only when the template
@@ -853,7 +853,7 @@ await import(pathToFileURL(globalIndex).href);";
             //   VS Code      → .vscode/mcp.json
             //   Antigravity  → ~/.gemini/antigravity/mcp_config.json
             //                  + ~/.gemini/antigravity-ide/mcp_config.json
-            //                  GLOBAL path (Phase 6): the original per-
+            //                  GLOBAL path: the original per-
             //                  workspace shim design broke on Antigravity —
             //                  its MCP host spawns with base/working dir =
             //                  install dir, not the workspace, so the old
@@ -1176,8 +1176,8 @@ await import(pathToFileURL(globalIndex).href);";
         // ── File writers ──────────────────────────────────────────────────────
 
         /// <summary>
-        /// One-time cleanup for the retired per-workspace server copy
-        /// (Phase 6): pre-existing installs left a full package.json +
+        /// One-time cleanup for the retired per-workspace server copy:
+        /// pre-existing installs left a full package.json +
         /// index.js + lock + sentinel + node_modules inside each
         /// workspace. The shim that replaces them needs only a module-type
         /// package.json, kept when present —

@@ -13,7 +13,7 @@ namespace TorteFen.Sync;
 /// Writes a multi-block continuity log file at
 /// &lt;workspace&gt;/.tortefen/continuity-log.md.
 ///
-/// ## Accumulation semantics (Option B — multi-block)
+/// ## Accumulation semantics (multi-block)
 ///
 /// Each flush MERGES a new block into the existing log:
 /// - If the last block in the file was from the SAME IDE, it is REPLACED
@@ -79,7 +79,7 @@ public sealed class ContinuityLogger
 
     /// <summary>
     /// Trailer used when the log file contains exactly one sender block.
-    /// Verbatim port of the pre-Hotfix-12 single-sender trailer.
+    /// Verbatim port of the original single-sender trailer.
     /// </summary>
     private const string SingleBlockTrailerTemplate = """
         ## For the IDE reading this now
@@ -216,7 +216,7 @@ public sealed class ContinuityLogger
 
     /// <summary>
     /// Writes a turn-block log entry from a pre-rendered markdown string
-    /// (Phase 2 / remote rail flow). Caller is responsible for providing
+    /// (remote rail flow). Caller is responsible for providing
     /// a body shape that downstream consumers can parse — see
     /// <see cref="ConversationSummary.FormatAsText"/> for the canonical
     /// shape this method's output gets merged into.

@@ -957,10 +957,10 @@ await import(pathToFileURL(globalIndex).href);";
             // Both markers are required. A sentinel left by a run whose node_modules was later
             // deleted still triggers a reinstall, and a complete node_modules with no sentinel
             // also reinstalls.
-            bool moreInstalled =
+            bool alreadyInstalled =
                 File.Exists(Path.Combine(probeDir, SentinelFileName)) &&
                 IsNodeModulesHealthy(probeDir);
-            if (moreInstalled)
+            if (alreadyInstalled)
             {
                 Debug.WriteLine($"[McpServerProvisioner] sentinel + node_modules healthy at {probeDir} — already provisioned");
                 Report(reporter, McpStatusKind.Ready, "MCP server ready");
@@ -1933,7 +1933,7 @@ await import(pathToFileURL(globalIndex).href);";
                 // The backslash must be doubled before quotes are escaped. If the order were
                 // reversed, the backslash added for \" would itself be doubled into \\". For
                 // example, C:\a\index.js becomes C:\\a\\index.js inside a TOML basic string.
-                var tomlBody = indexJsPath
+                var tomlEscapedPath = indexJsPath
                     .Replace("\\", "\\\\")   // TOML escape: \ → \\
                     .Replace("\"", "\\\"");  // TOML escape: " → \"
 
@@ -1942,7 +1942,7 @@ await import(pathToFileURL(globalIndex).href);";
                 // same line endings.
                 var blockText = "[mcp_servers.tortefen]" + Environment.NewLine
                               + "command = \"node\"" + Environment.NewLine
-                              + "args = [\"" + tomlBody + "\"]";
+                              + "args = [\"" + tomlEscapedPath + "\"]";
 
                 var existing = File.Exists(filePath) ? File.ReadAllText(filePath) : string.Empty;
 

@@ -1736,8 +1736,7 @@ await import(pathToFileURL(globalIndex).href);";
                         // An explicit "parentKey": null is replaced with an empty object. Any
                         // other non-object value, such as an array, makes us skip the file
                         // instead.
-                        var fresh = new JsonObject();
-                        root[parentKey] = fresh;
+                        root[parentKey] = new JsonObject();
                     }
                     else
                     {
@@ -1747,8 +1746,7 @@ await import(pathToFileURL(globalIndex).href);";
                 }
                 else
                 {
-                    var fresh = new JsonObject();
-                    root[parentKey] = fresh;
+                    root[parentKey] = new JsonObject();
                 }
 
                 // Skip if our entry already matches (idempotent fast path).
@@ -2000,9 +1998,8 @@ await import(pathToFileURL(globalIndex).href);";
                     }
 
                     // Replace just our body; preserve everything before + after.
-                    var replaceEnd = bodyEnd;
                     var prefix = existing.Substring(0, headerIdx);
-                    var suffix = existing.Substring(replaceEnd);
+                    var suffix = existing.Substring(bodyEnd);
                     // desiredBody had its trailing newlines trimmed, so exactly one
                     // Environment.NewLine is put back before suffix. suffix begins with the next
                     // '[' header when there is one, so the sibling table lands on its own line.

@@ -780,7 +780,7 @@ public sealed class ContinuityLogger
             // UTF-16 LE part of the file.
             var bomEnd = 2;
             var i = bomEnd;
-            while (i + 1 < raw.Length && (raw[i + 1] == 0 || i > bomEnd && (raw[i - 2] != (byte)'\n' || raw[i - 1] != 0)))
+            while (i + 1 < raw.Length && (raw[i + 1] == 0 || i > bomEnd && (raw[i - 2] != '\n' || raw[i - 1] != 0)))
             {
                 i += 2;
             }

@@ -153,7 +153,7 @@ namespace TorteFen.Shell
         {
             InitializeComponent();
 
-            Debug.WriteLine("[MainWindow] ctor — Phase 5 welcome flow");
+            Debug.WriteLine("[MainWindow] ctor — welcome flow");
 
             _compatDb.Load();
             // v1.0.2: run DPI-aware purge once at startup. After a PM1

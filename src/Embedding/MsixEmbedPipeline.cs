@@ -73,28 +73,9 @@ public sealed class MsixEmbedPipeline
         var reparentStrategy = new ReparentStrategy();
         if (await reparentStrategy.EmbedAsync(info.MainWindowHwnd, containerHwnd, info.TitleBarOffset, ct))
         {
-            // Waits before measuring so the reparented window can settle; cancellation here detaches
-            // the window before rethrowing.
-            try
-            {
-                await Task.Delay(200, ct);
-
-                // Resizes three times, 100 ms apart, so the window ends at the container's current
-                // size before the health check.
-                for (int i = 0; i < 3; i++)
-                {
-                    Win32Interop.GetClientRect(containerHwnd, out var r);
-                    int width = r.Right - r.Left;
-                    int height = r.Bottom - r.Top;
-                    reparentStrategy.Resize(info.MainWindowHwnd, width, height, info.TitleBarOffset);
-                    await Task.Delay(100, ct);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                reparentStrategy.Detach(info.MainWindowHwnd);
-                throw;
-            }
+            // Lets the reparented window settle and take the container's size before measuring;
+            // cancellation detaches it.
+            await reparentStrategy.SettleAsync(info.MainWindowHwnd, info.TitleBarOffset, ct);
 
             bool healthy = reparentStrategy.IsHealthy(info.MainWindowHwnd);
             Debug.WriteLine($"[MsixEmbedPipeline] Reparent health check: {healthy}");

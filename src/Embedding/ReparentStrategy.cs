@@ -147,6 +147,30 @@ public sealed class ReparentStrategy : IEmbedStrategy
     }
 
     /// <summary>
+    /// After a fresh embed: waits 200 ms for the window to settle, then resizes it to the
+    /// container three times, 100 ms apart, so it ends at the container's current size before a
+    /// health check. Cancellation detaches the window before rethrowing.
+    /// </summary>
+    public async Task SettleAsync(IntPtr appHwnd, int titleBarOffset, System.Threading.CancellationToken ct)
+    {
+        try
+        {
+            await Task.Delay(200, ct);
+            for (int i = 0; i < 3; i++)
+            {
+                Win32Interop.GetClientRect(_containerHwnd, out Win32Interop.RECT rect);
+                Resize(appHwnd, rect.Right - rect.Left, rect.Bottom - rect.Top, titleBarOffset);
+                await Task.Delay(100, ct);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            Detach(appHwnd);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// A heuristic for a blank or unpainted embed: it samples 100 screen pixels inside the
     /// container and fails when one colour fills more than 90 of them.
     /// </summary>

@@ -78,26 +78,8 @@ public sealed class StrategyDetector
         {
             // The delay and the three resize passes give the app time to lay out before its pixels
             // are sampled. The health check would otherwise catch a frame that is still blank.
-            // Cancellation here detaches the window before rethrowing.
-            try
-            {
-                await Task.Delay(200, ct);
-
-                // Send repeated size pokes so the app re-syncs after the post-embed delay
-                for (int retry = 0; retry < 3; retry++)
-                {
-                    Win32Interop.GetClientRect(containerHwnd, out Win32Interop.RECT retryRect);
-                    int w = retryRect.Right - retryRect.Left;
-                    int h = retryRect.Bottom - retryRect.Top;
-                    reparentStrategy.Resize(info.MainWindowHwnd, w, h, info.TitleBarOffset);
-                    await Task.Delay(100, ct);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                reparentStrategy.Detach(info.MainWindowHwnd);
-                throw;
-            }
+            // Cancellation detaches the window.
+            await reparentStrategy.SettleAsync(info.MainWindowHwnd, info.TitleBarOffset, ct);
 
             // VS Code forks (Code, cursor) skip the health check.
             bool isVsCodeFork = IsVsCodeForkExe(exeName);

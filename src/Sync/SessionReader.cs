@@ -530,12 +530,10 @@ public static class SessionReader
         if (files.Length == 0)
             return null;
 
-        // Newest first, so the first workspace-matching session wins.
-        Array.Sort(files, 0, files.Length, Comparer<string>.Create(
-            (a, b) => SafeLastWrite(b).CompareTo(SafeLastWrite(a))));
-
+        // Newest first, so the first workspace-matching session wins; each file's last write is
+        // read once.
         string? crossWorkspaceCwd = null;
-        foreach (var file in files)
+        foreach (var file in files.OrderByDescending(SafeLastWrite))
         {
             // A file with no readable session_meta cwd is skipped outright; it is never treated as
             // a match.

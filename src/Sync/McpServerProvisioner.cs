@@ -830,8 +830,8 @@ await import(pathToFileURL(globalIndex).href);";
                 ShimIndexJsContent,
                 "workspace shim index.js");
             // Cleanup runs after the shim write and never touches index.js, so the shim just
-            // written is kept while the old per-workspace package, lock, sentinels and
-            // node_modules are removed.
+            // written is kept while the old per-workspace lock, sentinels and node_modules are
+            // removed; the old package.json is overwritten by the shim's own.
             CleanupWorkspaceLocalServerArtifacts(workspaceMcpServerDir);
             WriteTemplateIfDifferent(
                 Path.Combine(workspaceMcpServerDir, "package.json"),
@@ -1179,8 +1179,8 @@ await import(pathToFileURL(globalIndex).href);";
         /// One-time cleanup for the retired per-workspace server copy:
         /// pre-existing installs left a full package.json +
         /// index.js + lock + sentinel + node_modules inside each
-        /// workspace. The shim that replaces them needs only a module-type
-        /// package.json, kept when present —
+        /// workspace. The shim that replaces them needs only its module-type
+        /// package.json, which the provisioning writes over the old one —
         /// everything else would pollute the mcp-server folder and
         /// multiply node_modules by workspace count. Best-effort.
         /// </summary>
@@ -1189,13 +1189,6 @@ await import(pathToFileURL(globalIndex).href);";
             try
             {
                 if (!Directory.Exists(mcpServerDir)) return;
-
-                var localPackage = Path.Combine(mcpServerDir, "package.json");
-                if (File.Exists(localPackage) &&
-                    !string.Equals(File.ReadAllText(localPackage), ShimPackageJsonContent, StringComparison.Ordinal))
-                {
-                    try { File.Delete(localPackage); } catch (Exception ex) { Debug.WriteLine($"[McpServerProvisioner] cleanup package.json failed: {ex.Message}"); }
-                }
 
                 // The wildcard removes every versioned sentinel that older per-workspace installs
                 // left behind, not just the current SentinelFileName.

@@ -105,6 +105,10 @@ namespace TorteFen.Replay.Core
                 return ops;
 
             var lines = unifiedDiff.Replace("\r\n", "\n").Split('\n');
+            // The ---/+++ file headers stand before the first "@@" and are no file content.
+            var firstHunk = Array.FindIndex(lines, l => l.StartsWith(HunkSep, StringComparison.Ordinal));
+            if (firstHunk > 0)
+                lines = lines[firstHunk..];
 
             if (string.Equals(changeType, "add", StringComparison.OrdinalIgnoreCase))
             {
@@ -293,8 +297,7 @@ namespace TorteFen.Replay.Core
             var sb = new StringBuilder();
             foreach (var ln in lines)
             {
-                // Hunk headers are skipped but ---/+++ headers are not; a "+++ b/x" line would go
-                // into the content as "++ b/x".
+                // Hunk headers are skipped; ParseUnifiedDiff has already cut the ---/+++ headers.
                 if (ln.StartsWith(HunkSep, StringComparison.Ordinal))
                     continue;
                 if (ln.Length > 0 && ln[0] == '+')

@@ -38,6 +38,12 @@ public sealed class ReplayRuleTests : IDisposable
             new EditOp("a.txt", "keep\nold", "keep\nnew", EditOpType.StrReplace),
             new EditOp("gone.txt", "", "", EditOpType.Delete),
         }, ops);
+
+        // A unified diff's ---/+++ file headers are not part of the added or deleted file's text.
+        Assert.Equal(new EditOp("new.txt", "", "one\ntwo", EditOpType.Create),
+            Assert.Single(ApplyPatchParser.ParseUnifiedDiff("new.txt", "--- /dev/null\n+++ b/new.txt\n@@ -0,0 +1,2 @@\n+one\n+two", "add")));
+        Assert.Equal(new EditOp("gone.txt", "old", "", EditOpType.Delete),
+            Assert.Single(ApplyPatchParser.ParseUnifiedDiff("gone.txt", "--- a/gone.txt\n+++ /dev/null\n@@ -1 +0,0 @@\n-old", "delete")));
     }
 
     [Fact]

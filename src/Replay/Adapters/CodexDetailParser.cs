@@ -233,6 +233,7 @@ namespace TorteFen.Replay.Adapters
             }
 
             bool hasComplete = false;
+            bool endsOnAnswer = false;
             for (int i = 0; i < buffer.Count; i++)
             {
                 if (IsTaskComplete(buffer[i].Json))
@@ -240,12 +241,20 @@ namespace TorteFen.Replay.Adapters
                     hasComplete = true;
                     break;
                 }
+
+                // The agent's last response item decides: after its message the open turn can be
+                // flushed; after the prompt, reasoning, a tool call or its output it is still working.
+                JsonElement root = buffer[i].Json;
+                if (ReadStringProp(root, "type") == "response_item" && root.TryGetProperty("payload", out JsonElement p))
+                {
+                    endsOnAnswer = ReadStringProp(p, "type") == "message" && ReadStringProp(p, "role") == "assistant";
+                }
             }
 
             // Unlike TryCompleteTurn, this builds the turn from the whole buffer, including
-            // anything after the first task_complete. Without a task_complete it returns null and
-            // leaves the buffer untouched.
-            if (!hasComplete)
+            // anything after the first task_complete. With neither a task_complete nor a closing
+            // answer it returns null and leaves the buffer untouched.
+            if (!hasComplete && !endsOnAnswer)
             {
                 return null;
             }

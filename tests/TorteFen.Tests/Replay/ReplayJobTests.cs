@@ -209,8 +209,10 @@ public sealed class ReplayJobTests : IDisposable
             Prompt("rename foo to bar"), End("turn_aborted"),
             Prompt("add a README"), End("task_complete", "Added README.md"),
             Prompt("run the tests"), // interrupted with no abort written
-            Prompt("fix the typo"), End("task_complete", "Fixed."));
-        Assert.Equal(new[] { ("rename foo to bar", ""), ("add a README", "Added README.md"), ("run the tests", ""), ("fix the typo", "Fixed.") },
+            Prompt("fix the typo"), End("task_complete", "Fixed."),
+            Prompt("bump the version"), // answered, then the session ended with no task_complete
+            new { type = "response_item", payload = new { type = "message", role = "assistant", content = new[] { new { type = "output_text", text = "Bumped." } } } });
+        Assert.Equal(new[] { ("rename foo to bar", ""), ("add a README", "Added README.md"), ("run the tests", ""), ("fix the typo", "Fixed."), ("bump the version", "Bumped.") },
             codex.Select(t => (t.UserPrompt, t.AssistantSummary)));
 
         object User(string text) => new { cwd = _ws, message = new { role = "user", content = text } };
